@@ -1,0 +1,14 @@
+namespace Telsatec.RimWorld.Runtime;
+
+/// <summary>
+/// Launcher self-update stages, from checking through restart or failure.
+/// </summary>
+public enum LauncherStartupState
+{
+	Checking,
+	Current,
+	Waiting,
+	Updating,
+	Restarting,
+	Failed
+}
