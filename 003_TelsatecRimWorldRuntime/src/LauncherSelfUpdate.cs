@@ -156,7 +156,7 @@ public static class LauncherSelfUpdate
         if (!file.StartsWith(".telsatec-update-", StringComparison.Ordinal) || !file.EndsWith(".healthy", StringComparison.Ordinal)) return;
         // Strips the 17-character ".telsatec-update-" prefix and the 8-character ".healthy"
         // suffix, leaving the 32-character operation id.
-        var operation = file[15..^8];
+        var operation = file[17..^8];
         if (!Guid.TryParseExact(operation, "N", out _)) return;
 
         var requestFile = Path.Combine(dir, ".telsatec-update-" + operation + ".json");

@@ -171,7 +171,7 @@ internal sealed class OperationPlanProgress
         sink?.Report(new OperationProgress(id, StepId: id,
             PlannedSteps: steps,
             StepCompleted: true,
-            StepDurationMilliseconds: duration));
+            StepElapsedMilliseconds: duration));
     }
 
     private sealed class StepProgress(

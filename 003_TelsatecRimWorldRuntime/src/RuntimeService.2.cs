@@ -26,7 +26,7 @@ public sealed partial class RuntimeService
         // The changes go onto a copy. The caller's profile is updated only after ReplaceAsync
         // finishes, so a failure or cancellation leaves it unchanged.
         var next = Copy(profile); next.InstalledGameReleaseId = release.ReleaseId; next.InstalledGameBuild = release.Build; next.InstallationState = "installed"; next.Revision++;
-        await ReplaceAsync(profile, next, gameSourceRoot, modSourceRoot, configTemplateRoot, rules, true, cancellationToken, release: release, progress: progress, createAutomaticBackup: createAutomaticBackup, localMods: localMods);
+        await ReplaceAsync(profile, next, gameSourceRoot, modSourceRoot, configTemplateRoot, rules, true, cancellationToken, newGameRelease: release, progress: progress, createAutomaticBackup: createAutomaticBackup, localMods: localMods);
         UpdateCaller(profile, next);
     }
     public bool HasActiveMultiplayer(Profile profile)

@@ -203,7 +203,7 @@ public sealed partial class RuntimeService
             {
                 // The base installation stays locked while files are copied from its root so that
                 // it cannot be changed or removed meanwhile.
-                using var _ = InstallationLock(installed);
+                using var _ = InstallationLock(installed, false);
                 RequireInstallationRoot(installed);
                 var release = AtomicJson.Read<GameRelease>(Path.Combine(Path.GetDirectoryName(installed.Root)!, "game-release.json"));
                 await InstallPackLockedAsync(profile, distribution, pack, cancellationToken, work.For("profile"),
@@ -212,7 +212,7 @@ public sealed partial class RuntimeService
             }
             if (needsGameProvision)
             {
-                using var _ = InstallationLock(installed);
+                using var _ = InstallationLock(installed, false);
                 RequireInstallationRoot(installed);
                 profile.InstalledGameBuild = installed.Build;
                 profile.InstalledGameReleaseId = installed.ReleaseId;
@@ -339,7 +339,7 @@ public sealed partial class RuntimeService
         {
             var installed = await InstallBaseAsync(Libraries.Require(profile.LibraryId), distribution, gameOffer!, cancellationToken, work.For("base"));
             work.Complete("base");
-            using var _ = InstallationLock(installed);
+            using var _ = InstallationLock(installed, false);
             RequireInstallationRoot(installed);
             var release = AtomicJson.Read<GameRelease>(Path.Combine(Path.GetDirectoryName(installed.Root)!, "game-release.json"));
             // With a pack offer, the pack install also provisions the new game files, so a
@@ -370,7 +370,7 @@ public sealed partial class RuntimeService
     {
         var registered = ListInstallations().SingleOrDefault(i => i.Id == installation.Id && i.LibraryId == installation.LibraryId)
             ?? throw new RuntimeException("BaseInvalid", "Basisinstallation ist nicht registriert.");
-        using var baseLease = InstallationLock(registered);
+        using var baseLease = InstallationLock(registered, false);
         RequireInstallationRoot(registered);
         library = Libraries.Require(library.Id);
         // Space for a full copy of the base tree plus one MiB is checked before the profile is

@@ -257,7 +257,7 @@ public sealed partial class RuntimeService
         // The existing Game/Mods folder is passed as the mod source, so installed mods carry over
         // into the new game tree.
         var mods = Path.Combine(RequireRoot(profile), "Game", "Mods");
-        await ReplaceAsync(profile, next, sourceRoot, Directory.Exists(mods) ? mods : null, null, Array.Empty<ConfigRule>(), false, cancellationToken, gameRelease: release, progress: progress);
+        await ReplaceAsync(profile, next, sourceRoot, Directory.Exists(mods) ? mods : null, null, Array.Empty<ConfigRule>(), false, cancellationToken, newGameRelease: release, progress: progress);
         UpdateCaller(profile, next);
     }
 

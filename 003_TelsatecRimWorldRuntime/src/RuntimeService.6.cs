@@ -34,7 +34,7 @@ public sealed partial class RuntimeService
                 var manifestFile = Path.Combine(root, "installed-modpack.json");
                 var template = Path.Combine(root, "OfficialConfigTemplate");
                 if (File.Exists(manifestFile) && Directory.Exists(template))
-                    await PrepareOfficialConfigLockedAsync(profile, AtomicJson.Read<ModpackRelease>(manifestFile), template, cancellationToken, restorePersonal: options?.PersonalSettings is not null);
+                    await PrepareOfficialConfigLockedAsync(profile, AtomicJson.Read<ModpackRelease>(manifestFile), template, cancellationToken, personalPrefs: options?.PersonalSettings is not null);
             }
             if (options?.PersonalSettings is { } launchSettings)
                 await Task.Run(() => PersonalGameSettings.Apply(root, profile.GameLine, launchSettings, cancellationToken), cancellationToken);

@@ -182,8 +182,8 @@ public sealed partial class RuntimeService {
       // requested id.
       StoredTemplate stored = AtomicJson.Read<StoredTemplate>(SafeFiles.Resolve(folder, "template.json"), 8L << 20);
       ValidateStored(stored, reference.Id);
-      string path = SafeFiles.Resolve(folder, "payload" + Path.GetExtension(stored.Filename).ToLowerInvariant());
-      byte[] collected = ReadTemplateBytes(path);
+      string payload = SafeFiles.Resolve(folder, "payload" + Path.GetExtension(stored.Filename).ToLowerInvariant());
+      byte[] collected = ReadTemplateBytes(payload);
       TemplateInfo collectedInfo = TemplateFormats.Inspect(collected, stored.Filename);
       // The collection folder is named by content hash, so bytes that no longer hash to the id
       // mean the stored copy was changed on disk.

@@ -149,7 +149,7 @@ public sealed partial class RuntimeService
         foreach (var path in Directory.EnumerateFileSystemEntries(root).Where(p => Path.GetFileName(p) != ".profile.lock")) { SafeFiles.RejectLinks(path); if (Directory.Exists(path)) SafeFiles.DeleteTree(path); else File.Delete(path); } }
         File.Delete(Path.Combine(root, ".profile.lock"));
         // The index entry is dropped only after the directory itself is gone.
-        Directory.Delete(root); UpdateProfileIndex(profile, forget: true); return Task.CompletedTask;
+        Directory.Delete(root); UpdateProfileIndex(profile, remove: true); return Task.CompletedTask;
     }
 
     /// <summary>
@@ -158,3 +158,5 @@ public sealed partial class RuntimeService
     /// </summary>
     public Task<ProfileSize> MeasureAsync(Profile profile, CancellationToken cancellationToken = default) => Task.Run(() => { cancellationToken.ThrowIfCancellationRequested(); var root = RequireRoot(profile); var game = SafeFiles.Size(Path.Combine(root, "Game")); var mods = SafeFiles.Size(Path.Combine(root, "Game", "Mods")); return new ProfileSize(game - mods, mods, SafeFiles.Size(Path.Combine(root, "UserData")), SafeFiles.Size(Path.Combine(root, "Sessions")), SafeFiles.Size(Path.Combine(root, "Backups")), DateTimeOffset.UtcNow); }, cancellationToken);
 }
+/// <summary>One entry of a backup's files.json, as BackupLockedAsync writes it.</summary>
+public sealed record QFile(string Path, string ShaHex, long Length);

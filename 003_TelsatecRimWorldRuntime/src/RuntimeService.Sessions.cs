@@ -154,7 +154,7 @@ public sealed partial class RuntimeService
                 RequireRoot(profile); if (running.Count == 0) { if (!IsProfileRunning(profile)) { await PrepareProfileProcessesAsync(profile, cancellationToken); Recover(profile); } continue; }
                 // Taken without waiting; if the lock is busy the resulting error is reported for
                 // this profile.
-                handle = AcquireProfileLease(profile, wait: false);
+                handle = AcquireProfileLease(profile, requireQuiet: false);
                 try
                 {
                     // A still-running game is re-attached only when exactly one session is open.

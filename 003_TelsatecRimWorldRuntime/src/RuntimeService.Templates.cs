@@ -370,6 +370,6 @@ public sealed partial class RuntimeService
         }
     }
 
-    private sealed record DiagnosticSnapshot(string Relative, string Status, byte[] Bytes,
+    public sealed record DiagnosticSnapshot(string Relative, string Status, byte[]? Bytes,
         string[]? CandidateSessions = null, DateTimeOffset? ModifiedUtc = null);
 }

@@ -334,3 +334,6 @@ public sealed partial class RuntimeService
         return ids[0].Value.Trim().ToLowerInvariant();
     }
 }
+public sealed record ProfileMigrationResult(string ProfileId,bool Completed,string Message);
+/// <summary>The profile before and after a compact-folder move, written before the folder moves.</summary>
+public sealed class ProfileMigrationJournal { public Profile Before { get; set; } = new(); public Profile After { get; set; } = new(); }

@@ -168,8 +168,8 @@ public static class SafeFiles
                     TotalBytes: size,
                     FilesCompleted: Volatile.Read(in files),
                     TotalFiles: snapshot.Length,
-                    OverallBytesCompleted: complete,
-                    OverallTotalBytes: requiredGameBaseSpace));
+                    PhaseBytesCompleted: complete,
+                    PhaseTotalBytes: requiredGameBaseSpace));
             }
         }
 
@@ -281,7 +281,7 @@ public static class SafeFiles
             files++;
         }
 
-        progress?.Report(new("Kopieren und prüfen", destination, FilesCompleted: files, TotalFiles: snapshot.Length, OverallBytesCompleted: completed, OverallTotalBytes: requiredGameBaseSpace));
+        progress?.Report(new("Kopieren und prüfen", destination, FilesCompleted: files, TotalFiles: snapshot.Length, PhaseBytesCompleted: completed, PhaseTotalBytes: requiredGameBaseSpace));
     }
 
     private sealed class InlineFileProgress(Action<Telsatec.RimWorld.Shared.OperationProgress> report) : IProgress<Telsatec.RimWorld.Shared.OperationProgress>
