@@ -4,8 +4,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Telsatec.RimWorld.Backup;
-using Telsatec.RimWorld.Platform;
 using Telsatec.RimWorld.Runtime;
 using Telsatec.RimWorld.Shared;
 

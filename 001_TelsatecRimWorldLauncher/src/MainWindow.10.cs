@@ -91,7 +91,7 @@ sealed partial class MainWindow:Window {
     /// A profile with the same name is reused, so running the preview again updates the fixtures
     /// instead of piling up duplicates.
     /// </summary>
-    private async Task<Profile> SeedPreviewProfile(Library library,string name,string type,string packId,string releaseId,string asset,ArtifactRef cover,List<ArtifactRef> screenshots,int daysAgo,bool multiplayer=false) {
+    private async Task<Profile> SeedPreviewProfile(Library library,string name,string type,string packId,string releaseId,string asset,ArtifactRef cover,List<ArtifactRef> screenshots,int minutes,bool multiplayer=false) {
         var profile=runtime.ListProfiles().FirstOrDefault(p=>p.Name==name)??runtime.CreateProfile(library,name,type,"1.6","win-x64",null,null);
         var root=runtime.GetProfileRoot(profile);Directory.CreateDirectory(Path.Combine(root,"Game","Mods"));
         profile.InstallationState="installed";profile.InstalledGameBuild=4633;profile.InstalledGameReleaseId="preview-game-1.6-4633";
@@ -116,9 +116,9 @@ sealed partial class MainWindow:Window {
         new System.Xml.Linq.XDocument(new System.Xml.Linq.XElement("ModsConfigData",new System.Xml.Linq.XElement("version","1.6"),new System.Xml.Linq.XElement("activeMods",entries.Select(mod=>new System.Xml.Linq.XElement("li",mod.PackageId))))).Save(Path.Combine(config,"ModsConfig.xml"));
         File.WriteAllText(Path.Combine(config,"Prefs.xml"),"<PrefsData><designPreview>true</designPreview></PrefsData>");
         var saves=Path.Combine(root,"UserData","Saves");Directory.CreateDirectory(saves);File.WriteAllText(Path.Combine(saves,"New Hope.rws"),"Isolated UI fixture; not a game save.");
-        // Session i starts daysAgo+i days ago and lasts one hour. With daysAgo=2, the sessions
-        // start about 2, 3 and 4 days back.
-        for(int i=0;i<3;i++){var session="preview-session-" + i;var folder=Path.Combine(root,"Sessions",session);Directory.CreateDirectory(folder);File.WriteAllText(Path.Combine(folder,"Player.log"),"Isolated native UI preview. No game was executed.");AtomicJson.Write(Path.Combine(folder,"session.json"),new Session{Id=session,ProfileId=profile.Id,StartedUtc=DateTimeOffset.UtcNow.AddDays(-daysAgo-i).AddHours(-2),EndedUtc=DateTimeOffset.UtcNow.AddDays(-daysAgo-i).AddHours(-1),Completeness="complete",LogFiles=["Player.log"],GameReleaseId=profile.InstalledGameReleaseId,ModpackReleaseId=releaseId});}
+        // Session i starts i days and the given minutes ago and lasts one hour. With minutes=7,
+        // the sessions start about 7 minutes, one day and two days back.
+        for(int i=0;i<3;i++){var session="preview-session-" + i;var folder=Path.Combine(root,"Sessions",session);Directory.CreateDirectory(folder);File.WriteAllText(Path.Combine(folder,"Player.log"),"Isolated native UI preview. No game was executed.");AtomicJson.Write(Path.Combine(folder,"session.json"),new Session{Id=session,ProfileId=profile.Id,StartedUtc=DateTimeOffset.UtcNow.AddDays(-i).AddMinutes(-minutes).AddHours(-2),EndedUtc=DateTimeOffset.UtcNow.AddDays(-i).AddMinutes(-minutes).AddHours(-1),Completeness="complete",LogFiles=["Player.log"],GameReleaseId=profile.InstalledGameReleaseId,ModpackReleaseId=releaseId});}
         // Backups are only created when none exist, which keeps repeated runs from stacking them.
         // The result is one manual backup plus two automatic ones, with the manual one listed as a
         // finished job.

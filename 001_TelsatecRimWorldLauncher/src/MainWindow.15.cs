@@ -10,7 +10,6 @@ using Avalonia.Animation;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
-using Avalonia.Automation.Provider.Internal;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Documents;
@@ -27,7 +26,6 @@ using ZipArchive = System.IO.Compression.ZipArchive;
 using ZipArchiveMode = System.IO.Compression.ZipArchiveMode;
 using ZipFile = System.IO.Compression.ZipFile;
 using RuntimeGameLine = Telsatec.RimWorld.Runtime;
-using RuntimeGameModIdentity = Telsatec.RimWorld.Runtime.GameModIdentity;
 
 namespace Telsatec.RimWorld.Launcher;
 

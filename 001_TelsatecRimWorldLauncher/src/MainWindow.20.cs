@@ -215,7 +215,7 @@ internal sealed partial class MainWindow : Window
 
         internal Task ImportAsync(CancellationToken ct)
         {
-            return ModList.Window.runtime.ImportModAsync(ModList.profile, source!, ct);
+            return ModList.Window.runtime.ImportLocalModAsync(ModList.profile, source!, ct);
         }
     }
 
@@ -226,7 +226,7 @@ internal sealed partial class MainWindow : Window
 
         internal Task ImportAsync(CancellationToken ct)
         {
-            return ModList.Window.runtime.ImportModAsync(ModList.profile, source!, ct);
+            return ModList.Window.runtime.ImportLocalModAsync(ModList.profile, source!, ct);
         }
     }
 

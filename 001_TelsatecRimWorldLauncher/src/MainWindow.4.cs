@@ -4,6 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = System.IO.Path;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -182,7 +183,7 @@ sealed partial class MainWindow : Window
                     "Sitzungswiederaufnahme: " + string.Join(" · ", sessionErrors.Select(x => $"{x.Code}: {x.Message}")));
             }
             catch (Exception ex) { SetNotice($"Sitzungen konnten nicht vollständig wieder aufgenommen werden: {ex.Message}"); }
-            await CheckLauncherUpdate(silent: true);
+            await CheckLauncherUpdate(automatic: true);
         };
         refreshTimer.Tick += async (_, _) => await RefreshCatalog();
         refreshTimer.Start();
@@ -194,7 +195,7 @@ sealed partial class MainWindow : Window
             // Until startup update allows background work, only job, banner and launcher-update
             // refreshes run on this timer.
             if (!startupUpdate.AllowsBackgroundWork) return;
-            await MaintainDownloadCache(notify: false);
+            await MaintainDownloadCache(false);
             ScheduleCompactMigration();
             // ToArray takes a snapshot, because RunJob may change the jobs list while the loop is
             // running.
@@ -367,7 +368,7 @@ sealed partial class MainWindow : Window
             caption.Children.Add(controls);
             appSurface.Children.Add(caption);
         }
-        Content = WindowChrome.Attach(this, appSurface);
+        Content = WindowChrome.Attach(this, appSurface, true);
     }
 
     void ShowPage(string name)

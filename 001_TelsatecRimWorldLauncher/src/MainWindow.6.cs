@@ -21,13 +21,6 @@ namespace Telsatec.RimWorld.Launcher;
 
 internal sealed partial class MainWindow : Window
 {
-    private readonly LauncherState state;
-    private readonly RuntimeService runtime;
-    private readonly ContentControl page = new();
-    private Profile? selectedProfile;
-    private Catalog? catalog;
-    private int installationTab;
-
     /// <summary>
     /// Drives the settings screens on a synthetic profile at two window sizes, checking global save
     /// and discard and then profile save and discard, and writes screenshots and a JSON report. It

@@ -58,13 +58,13 @@ internal sealed partial class MainWindow : Window
 
             // Reports with only a processed-file count have no total, so Percent must become null
             // and the bar indeterminate. The status must still show the latest count.
-            progress.Report(new OperationProgress("Dateien suchen", "Mods/Synthetic", ProcessedFiles: 12401));
-            progress.Report(new OperationProgress("Dateien suchen", "Mods/Synthetic/Last", ProcessedFiles: 12402));
+            progress.Report(new OperationProgress("Dateien suchen", "Mods/Synthetic", FilesCompleted: 12401));
+            progress.Report(new OperationProgress("Dateien suchen", "Mods/Synthetic/Last", FilesCompleted: 12402));
             await Task.Delay(350);
             var searchIndeterminate = job.Percent is null && job.Status.Contains("12.402", StringComparison.Ordinal);
             // Reports with only FileNumber and FileCount must still give a percent: 50 of 100
             // gives 50.
-            ApplyJobProgress(job, new OperationProgress("Basis vorbereiten", "Game/Synthetic.bin", FileNumber: 50, FileCount: 100));
+            ApplyJobProgress(job, new OperationProgress("Basis vorbereiten", "Game/Synthetic.bin", FilesCompleted: 50, TotalFiles: 100));
             var legacyCompatible = job.Percent == 50;
 
             // Moving the last progress 31 seconds into the past, with no new report, is what must
@@ -113,10 +113,10 @@ internal sealed partial class MainWindow : Window
             // installations and catalog are seeded.
             if (Environment.GetCommandLineArgs().Contains("--capture-profile-processes")) { await CaptureProfileProcesses(directory, library); return; }
             if (Environment.GetCommandLineArgs().Contains("--capture-diagnostics")) { await CaptureDiagnostics(directory, library); return; }
-            if (Environment.GetCommandLineArgs().Contains("--capture-cache-retention")) { await CaptureCacheRetention(directory); return; }
+            if (Environment.GetCommandLineArgs().Contains("--capture-cache-retention")) { await CaptureCacheRetentionAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--capture-launch-policy")) { await CaptureLaunchPolicy(directory, library); return; }
             if (Environment.GetCommandLineArgs().Contains("--capture-templates")) { await CaptureTemplates(directory, library); return; }
-            if (Environment.GetCommandLineArgs().Contains("--capture-profile-paths", StringComparer.Ordinal)) { await CaptureProfilePaths(directory, library); return; }
+            if (Environment.GetCommandLineArgs().Contains("--capture-profile-paths", StringComparer.Ordinal)) { await CaptureProfilePathsAsync(directory, library); return; }
             if (Environment.GetCommandLineArgs().Contains("--capture-game-settings-ui")) { await CaptureGameSettingsUi(directory, library); return; }
             if (Environment.GetCommandLineArgs().Contains("--capture-compact-ui")) { await CaptureCompactUi(directory, library); return; }
             var arcticArt = PreviewArtifact("colony-arctic");

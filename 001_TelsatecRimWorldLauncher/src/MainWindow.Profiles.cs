@@ -355,23 +355,6 @@ internal sealed partial class MainWindow
         return body;
     }
 
-    private sealed partial class DiagnosticOutputPicker
-    {
-        public string output="";
-        public string existing="";
-        public int pick;
-        public Task<bool> shown=null!;
-        public Button action=null!;
-        public string? uncOutput;
-
-        /// <summary>
-        /// The first call returns output and every later call returns existing, because pick is
-        /// incremented on each call.
-        /// </summary>
-        public Task<string> NextOutputPath()=>Task.FromResult(pick++==0?output:existing);
-        public Task<string?> GetUncOutputPath()=>Task.FromResult(uncOutput);
-    }
-
     private sealed partial class GameSettingsEditorBuilder
     {
         public MainWindow Window=null!;

@@ -163,7 +163,7 @@ sealed partial class MainWindow
             bold: true));
         panel.Children.Add(Ui.Row(
             Ui.Badge(TemplateKindName(info.Kind)),
-            Ui.Badge(info.Kind == TemplateKind.RimWorldIdeo ? "RimWorld-Ideologie" : "Prepare Carefully · Format " + info.FormatVersion)));
+            Ui.Badge(info.Kind == TemplateKind.Ideology ? "RimWorld-Ideologie" : "Prepare Carefully · Format " + info.FormatVersion)));
         panel.Children.Add(Ui.Text($"{entry.SourceName} · {info.OriginalFilename}", 12, false));
         panel.Children.Add(Ui.Text(
             info.GameVersion is null ? "Gespeicherte Spielversion: unbekannt" : $"Gespeicherte Spielversion: {info.GameVersion}",
@@ -288,7 +288,7 @@ sealed partial class MainWindow
             throw new InvalidOperationException("Bitte mindestens eine Vorlage auswählen.");
     }
     static string TemplateKindName(TemplateKind kind) =>
-        kind switch { TemplateKind.Pawn => "Kolonist", TemplateKind.Group => "Gruppe", _ => "Ideologie" };
+        kind switch { TemplateKind.Colonist => "Kolonist", TemplateKind.Group => "Gruppe", _ => "Ideologie" };
 
     async Task PickTemplateImport(Profile? target)
     {

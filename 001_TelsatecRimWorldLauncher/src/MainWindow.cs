@@ -38,7 +38,7 @@ internal sealed partial class MainWindow : Window
     private DateTimeOffset lastActivityClock;
     private ComboBox? activityFilterChoice;
     private readonly Dictionary<string, Bitmap> artworkCache = [];
-    private CacheCleanupResult cacheCleanup = new(0, 0, 0, 0, 0, 0);
+    private CacheCleanupResult cacheCleanup = new(0, 0, 0, false);
     private bool cacheMaintenanceRunning;
     private DateTimeOffset nextCacheMaintenance = DateTimeOffset.UtcNow + TimeSpan.FromMinutes(30);
     private TextBlock? cacheCleanupLabel;
@@ -65,8 +65,8 @@ internal sealed partial class MainWindow : Window
     private readonly bool designPreview;
     private readonly Dictionary<string, string> previewArtwork = new(StringComparer.OrdinalIgnoreCase);
     private string noticeDetails = "";
-    private CatalogClient distribution;
-    private readonly HttpClient http;
+    private CatalogClient? distribution;
+    private readonly HttpClient http = DownloadCache.CreateHttpClient();
     private int installationTab;
     private readonly Dictionary<string, DownloadProgress> transfers = new(StringComparer.Ordinal);
     private DateTimeOffset? lastUpdateCheck;
@@ -76,7 +76,7 @@ internal sealed partial class MainWindow : Window
     private readonly HashSet<string> pendingProfileLaunches = new(StringComparer.OrdinalIgnoreCase);
     private int originalPlatformTab;
     private readonly ContentControl updateBanner = new();
-    private readonly LauncherUpdateStartup startupUpdate;
+    private readonly LauncherUpdateStartup startupUpdate = new();
     private bool startupBackgroundReleased;
     private bool automaticLauncherContinuation;
     private LauncherUpdate? availableLauncherUpdate;

@@ -183,7 +183,7 @@ internal sealed partial class MainWindow : Window
         File.WriteAllText(Path.Combine(presets, "Gruppe.pcp"), "<preset><version>5</version><pawns><li><firstName>Teammitglied</firstName></li></pawns><relationships/></preset>");
         Directory.CreateDirectory(Path.Combine(root, "UserData/Ideos"));
         File.WriteAllText(Path.Combine(root, "UserData/Ideos/Ideologie.rid"), "<savedideo><meta><gameVersion>1.6.4871</gameVersion></meta><ideo><name>Die Gemeinschaft der langen Nächte</name><description>Eine isolierte Ideologie zur Prüfung der strukturierten Detailansicht.</description><memes><li>HumanPrimacy</li></memes><precepts><li Class='Precept_Role'><def>IdeoRole_Leader</def></li></precepts></ideo></savedideo>");
-        var firstPawn = runtime.ListTemplates(profile).Entries.First(e => e.Info.Kind == TemplateKind.Pawn);
+        var firstPawn = runtime.ListTemplates(profile).Entries.First(e => e.Info.Kind == TemplateKind.Colonist);
         var stored = runtime.SaveTemplateToCollection(firstPawn.Reference);
         runtime.SaveTemplateAnnotations(stored, new("Ada · Expertin", "Eine persönliche Notiz, unabhängig von den Spielwerten.", ["Expertin", "Favorit"]));
         var results = new List<object>();
