@@ -129,7 +129,7 @@ public sealed partial class RuntimeService {
   public TemplateInfo ResolveTemplateDetails(TemplateReference reference, Profile? referenceProfile, CancellationToken cancellationToken = default) {
     TemplateInfo info = ReadTemplate(reference).Info;
     if (referenceProfile is null)
-      return info with { Sections = [.. info.Sections.Select(section => section with { Assignments = [fallbackEffect], Dormant = false })] };
+      return info with { Sections = [.. info.Sections.Select(MarkUnknownLabels)] };
     TemplateDefinitionContext context = TemplateDefinitionsFor(referenceProfile, cancellationToken);
     return info with { Sections = [.. info.Sections.Select(section => TemplateModel(section, context))] };
   }

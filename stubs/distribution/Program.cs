@@ -102,7 +102,7 @@ static byte[]? Decode(string? parameter)
 
 static string? Resolve(string root, string? requestPath)
 {
-    var relative = Uri.UnescapeDataString(requestPath ?? "").TrimStart('/');
+    var relative = (requestPath ?? "").TrimStart('/');
     if (relative.Length == 0 || relative.Contains('\\') || relative.Contains('\0')) return null;
     var full = Path.GetFullPath(Path.Combine(root, relative));
     return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(full) ? full : null;
