@@ -14,20 +14,27 @@ public sealed partial class RuntimeService
     public Func<ActivationBlockInfo,CancellationToken,Task>? ActivationBlockedAsync { get; set; }
     async Task MoveFirstForActivationAsync(Profile profile,string source,string target,CancellationToken token,IProgress<P1>? progress)
     {
-        // Only a locked source directory or a transient failure is turned into a user prompt.
-        // Every other failure propagates unchanged.
-        try{ await FileTransaction.MoveWithProgressAsync(source,target,"Standardprofil starten",null,token,progress); return; }catch(FileTransactionException ex)when(ex.Code=="DirectorySourceLocked" || ex.IsTransient)
+        // A bare denial is retried every second within ActivationRetryWindow, since a scanner may
+        // hold the folder briefly. Locked source files, or a denial that outlasts the window, are
+        // shown to the user, and the move is tried again after every retry. A cancel propagates
+        // OperationCanceledException, so ReplaceAsync rolls back. Every other failure propagates
+        // unchanged.
+        var label=Path.GetFileName(source)=="Game"?"Alten Spielordner verschieben":"Vorbereiteten Spielordner aktivieren";
+        for(var retryUntil=DateTime.UtcNow+ActivationRetryWindow;;)
         {
-            var info=new ActivationBlockInfo(profile.Name,source,ex.Code,
-                ex.Code=="DirectorySourceLocked"?
-                "Hinderndes Inhalts- oder Priorisierungsprogramm: "+(ex.Culprits.Count==0?"unbekannt":string.Join(", ",ex.Culprits.Select(c=>c.Name+" ("+c.Argument+", PID "+c.ProcessId+", "+(c.Elevation==null?"Rechte unbekannt":c.Elevation.Value?"Administrator":"nicht Administrator")+")"))):
-                "Zielbereich ist noch nicht bereinigt oder weiterhin gesperrt. Ausstehender Ordner: "+(ex.Items.OrderByDescending(i=>string.Equals(i.Kind,"directory",StringComparison.OrdinalIgnoreCase)).ThenByDescending(i=>i.Path.Length).FirstOrDefault()?.Path??"unbekannt"),
-                ex.Items.Select(i=>new ActivationProgressInfo(i.Kind,i.Path,i.BytesCopied,i.BytesTotal,i.ProcessedEntries,i.TotalEntries,i.Complete)).ToArray(),ex.Culprits);
-            // Waits until the blocked notice has been handled. Nothing is retried afterwards, and
-            // the activation simply returns.
-            var request=ActivationBlocked(info,token);await request.Task;request.Result!.Dispose();
+            try{ await FileTransaction.MoveWithProgressAsync(source,target,label,token,progress); return; }
+            catch(FileTransactionException ex)
+            {
+                if(ex.IsTransient && DateTime.UtcNow<retryUntil){ await Task.Delay(1000,token); continue; }
+                await ActivationBlocked(new(profile.Id,source,target,ex.HResult&0xffff,ex.Message){Items=ex.Items},token);
+            }
         }
     }
+    /// <summary>
+    /// Completes when the launcher's user retries and throws OperationCanceledException on a
+    /// cancel. Without a launcher hook the block is raised as an error.
+    /// </summary>
+    Task ActivationBlocked(ActivationBlockInfo info,CancellationToken token)=>ActivationBlockedAsync?.Invoke(info,token)??throw new RuntimeException("ActivationBlocked",info.Details);
     /// <summary>
     /// A root is valid only as "Profiles/&lt;suffix&gt;", where the suffix is either the profile id
     /// itself or a valid 4-character compact name.
@@ -246,6 +253,42 @@ public sealed partial class RuntimeService
     public async Task RemoveLibraryAsync(string id,bool deleteFiles,string? confirmedName=null,CancellationToken token=default)
     {
         await Task.Run(()=>RemoveLibrary(id,deleteFiles,confirmedName,token),token);
+    }
+    private void RemoveLibrary(string id,bool deleteFiles,string? confirmedName,CancellationToken token)
+    {
+        var library=Libraries.List().SingleOrDefault(l=>l.Id==id)??throw new RuntimeException("LibraryNotRegistered","Bibliothek ist nicht registriert.");
+        var journalPath=RemovalJournal(id);
+        if(deleteFiles)
+        {
+            if(confirmedName!=library.Name) throw new RuntimeException("ConfirmationRequired","Zur Löschung muss der vollständige Bibliotheksname eingegeben werden.");
+            using(Libraries.AcquireUse(id,true))
+            {
+                // A new removal checks the tree and journals every file and directory below the root
+                // before anything is deleted; an interrupted one resumes from its journal. The
+                // library marker and the use lock stay until the end, so a resume can still take
+                // the exclusive use.
+                var journal=File.Exists(journalPath)?AtomicJson.Read<LibraryRemovalJournal>(journalPath,8*1024*1024):null;
+                if(journal==null)
+                {
+                    ValidateLibraryTree(library);
+                    journal=new(){Library=library,Files=SafeFiles.EnumerateFiles(library.RootPath).Select(f=>Path.GetRelativePath(library.RootPath,f)).Where(f=>f is not (".telsatec-library-use.lock" or ".telsatec-library.json")).ToArray(),
+                        Directories=Directory.EnumerateDirectories(library.RootPath,"*",SearchOption.AllDirectories).Select(d=>Path.GetRelativePath(library.RootPath,d)).OrderByDescending(d=>d.Length).ToArray()};
+                    AtomicJson.Write(journalPath,journal);
+                }
+                // Directories are removed without recursion, deepest first, so content that is not
+                // in the journal stops the removal instead of being deleted.
+                foreach(var file in journal.Files){ token.ThrowIfCancellationRequested(); var path=SafeFiles.Resolve(library.RootPath,file); if(File.Exists(path)) File.Delete(path); }
+                foreach(var directory in journal.Directories){ var path=SafeFiles.Resolve(library.RootPath,directory); if(Directory.Exists(path)) Directory.Delete(path); }
+            }
+        }
+        // Without deleteFiles only the registration and the profile index entries go; the files
+        // and a pending removal's journal stay. A finished removal then drops its journal, the
+        // marker, the use lock and the now empty root.
+        Libraries.Unregister(id);
+        lock(ProfileIndexGates.GetOrAdd(stateRoot,_=>new object())){ var index=Path.Combine(stateRoot,"profiles-index.json"); if(File.Exists(index)) AtomicJson.Write(index,AtomicJson.Read<List<Profile>>(index).Where(p=>p.LibraryId!=id).ToList()); }
+        if(!deleteFiles) return;
+        File.Delete(journalPath);
+        File.Delete(Path.Combine(library.RootPath,".telsatec-library-use.lock")); File.Delete(Path.Combine(library.RootPath,".telsatec-library.json")); Directory.Delete(library.RootPath);
     }
     private void ValidateLibraryTree(Library library)
     {
