@@ -208,6 +208,11 @@ public sealed partial class RuntimeService
 
     // --- Diagnostics ----------------------------------------------------------
 
+    // The byte budget is the 500 MiB of the session history and the evidence scan; the entry limit
+    // matches the 1024-entry limit of the template ZIPs.
+    const int MaximumDiagnosticsEntries = 1024;
+    const long MaximumDiagnosticsArchiveBytes = 500L * 1024 * 1024;
+
     public async Task<string> ExportDiagnosticsAsync(Profile profile, string outputZip, IReadOnlyList<string>? sessionIds = null, IReadOnlyList<string>? configRelativePaths = null, bool includeDesync = false, CancellationToken cancellationToken = default)
     {
         var root = RequireRoot(profile);
@@ -235,8 +240,12 @@ public sealed partial class RuntimeService
                 var unassignedDesyncs = new Dictionary<string, string>(StringComparer.Ordinal);
                 async Task AddFileAsync(string path, string destination, byte[]? preserved = null)
                 {
-                        var expanded = preserved is null && System.IO.Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase);
-                        var length = preserved?.LongLength ?? SafeFiles.Size(path);
+                        var extension = System.IO.Path.GetExtension(path).ToLowerInvariant();
+                        var expanded = preserved is null && extension == ".zip";
+                        // Text files get the secrets, known fields and user paths masked; the budget
+                        // still counts their original length.
+                        var textual = extension is ".txt" or ".log" or ".xml" or ".json" or ".jsonl";
+                        var length = preserved?.LongLength ?? new FileInfo(path).Length;
                         // The entry count and byte limits apply across all selected sessions
                         // together. Going over either one aborts the whole export instead of
                         // producing a truncated package.
@@ -261,10 +270,11 @@ public sealed partial class RuntimeService
                                 Mode = FileMode.Open, Access = FileAccess.Read, Share = FileShare.None,
                                 Options = FileOptions.Asynchronous | FileOptions.SequentialScan
                             });
-                            await stream.CopyToAsync(destinationStream, cancellationToken);
+                            if (!textual) await stream.CopyToAsync(destinationStream, cancellationToken);
+                            else { using var buffer = new MemoryStream(); await stream.CopyToAsync(buffer, cancellationToken); preserved = buffer.ToArray(); }
                         }
-                        else await destinationStream.WriteAsync(preserved, cancellationToken);
-                        entries.Add(new { path = destination, status = "included" });
+                        if (preserved is not null) await destinationStream.WriteAsync(textual ? System.Text.Encoding.UTF8.GetBytes(DiagnosticRedaction.Redact(System.Text.Encoding.UTF8.GetString(preserved), extension, root, DiagnosticSecrets)) : preserved, cancellationToken);
+                        entries.Add(new { path = destination, status = textual ? "included-known-fields-and-user-paths-redacted" : "included" });
                 }
                 foreach (var id in ids)
                 {
@@ -278,7 +288,7 @@ public sealed partial class RuntimeService
                         else if (!Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase) || includeDesync) await AddFileAsync(path, "sessions/" + id + "/" + relative);
                     }
                     var session = sessions.Single(value => value.Id == id);
-                    await foreach (var o in ReadSessionDiagnostics(profile, session, cancellationToken))
+                    await foreach (var o in ScanDiagnosticsAsync(profile, session, cancellationToken))
                     {
                         // Files already copied from the session directory are not added again from
                         // the UserData fallback.

@@ -1,6 +1,5 @@
 using Telsatec.RimWorld.Shared;
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace Telsatec.RimWorld.Runtime;
@@ -19,50 +18,6 @@ public sealed partial class RuntimeService
         if (session.Completeness == "running") return timestamp <= now;
         var next = sessions.Where(other => other.Id != session.Id && other.StartedUtc > session.StartedUtc).Select(other => (DateTimeOffset?)other.StartedUtc).Min();
         return next == null ? timestamp <= now : timestamp < next.Value;
-    }
-
-    async IAsyncEnumerable<DiagnosticSnapshot> ReadSessionDiagnostics(Profile profile, Session session, [EnumeratorCancellation] CancellationToken token)
-    {
-        var root = Path.Combine(profile.RootPath!, "UserData"); var logs = Path.Combine(root, "Logs"); var users = Path.Combine(root, "Config", "Users");
-        // Every session folder is read so evidence can be assigned to the session whose window or
-        // user hash fits, not only the one being collected.
-        var now = DateTimeOffset.UtcNow; var all = Directory.EnumerateDirectories(Path.Combine(profile.RootPath!, "Sessions")).Select(p => SafeFiles.ValidateRelative(Path.GetFileName(p))).Select(id => AtomicJson.Read<Session>(Path.Combine(profile.RootPath!, "Sessions", id, "session.json"))).ToList();
-        Session? activeUser = null; Session? users_window = null;
-        foreach (var candidate in new[] { Path.Combine(logs, "Player.log"), Path.Combine(logs, "Player-prev.log") }.Where(File.Exists)) if (await ReadStableDiagnostic(candidate, token) is { Length: > 0 } bytes && LogMetadata.FromText(System.Text.Encoding.UTF8.GetString(bytes), DateTimeOffset.MinValue).Log.Timestamps.Last is { } last) users_window = all.FirstOrDefault(s => s.StartedUtc <= last && last <= s.EndedUtc);
-        // A user folder is considered when it is the only one, or when its hashed name matches the
-        // user of the session covering the last log timestamp. The first matching crash-user file
-        // wins.
-        foreach (var candidateUser in Directory.EnumerateDirectories(users).Where(Directory.Exists)) if (Directory.EnumerateDirectories(users).Count(Directory.Exists) == 1 || users_window?.Log.UserIdHash == LogMetadata.Hash(Path.GetFileName(candidateUser))) { var a = Path.Combine(candidateUser, "ActiveCrashReportingUserData.txt"); if (activeUser == null && File.Exists(a) && LogMetadata.TryReadActiveCrashUser(await ReadStableDiagnostic(a, token) ?? [], out var id)) activeUser = all.FirstOrDefault(s => s.Log.UserIdHash == LogMetadata.Hash(id)); }
-        activeUser ??= users_window;
-        foreach (var log in new[] { Path.Combine(logs, "Player.log"), Path.Combine(logs, "Player-prev.log") })
-            if (await ReadStableDiagnostic(log, token) is { Length: > 0 } bytes)
-            {
-                var text = System.Text.Encoding.UTF8.GetString(bytes); var csharp = text.Contains("RunnerClassAssociationTest") ? "lastPlayerRun" : "uncertainMultiplePlayerRuns"; var metadata = LogMetadata.FromText(text, DateTimeOffset.MinValue); var maxTime = metadata.Log.Timestamps.LastOrDefault(DateTimeOffset.MinValue); var inferred = DiagnosticWindowContains(session, all, maxTime, now);
-                yield return new(session, $"UserData/Logs/{Path.GetFileName(log)}", bytes, Log: metadata.Log with { SelectionEvidence = csharp }, Runner: metadata.Runner, Thread: metadata.Thread);
-            }
-        foreach (var path in Directory.EnumerateFiles(users, "ActiveCrashReportingUserData.txt", SearchOption.AllDirectories))
-            if (await ReadStableDiagnostic(path, token) is { } document && LogMetadata.TryReadActiveCrashUser(document, out var userHash))
-            {
-                var selected = all.FirstOrDefault(s => s.Log.UserIdHash == LogMetadata.Hash(userHash));
-                yield return new(session, $"UserData/Config/Users/{Path.GetFileName(Path.GetDirectoryName(path)!)}/ActiveCrashReportingUserData.txt", document, "user-config-evidence", new(false, LogMetadata.Hash(userHash), "user-name-unavailable", [$"Sitzung/{selected?.Id ?? "ohne-eindeutige-Benutzerzuordnung"}"]));
-            }
-        foreach (var path in new[] {
-            Path.Combine(profile.RootPath!, "Game", "Config", "DevConfig.xml"),
-            Path.Combine(profile.RootPath!, "Game", "Config", "DevSettings.xml"),
-            Path.Combine(profile.RootPath!, "Game", "Config", "KeyboardPrefs.xml"),
-            Path.Combine(profile.RootPath!, "Game", "Config", "Preferences.xml"),
-            Path.Combine(root, "Prefs.xml"),
-            Path.Combine(root, "Config", "globalprefs.xml"),
-        }.Where(File.Exists))
-        {
-            var bytes = await ReadStableDiagnostic(path, token); if (bytes is null) continue; var sanitized = DiagnosticSanitizer.SanitizeXml(bytes);
-            // Reads a trailing 9-byte value only when the file is at least 10 bytes and everything
-            // before the tail decodes to the "RUNIDZ01" marker; otherwise the count stays unset
-            // for globalprefs.xml and null for all other files.
-            int? preferredBundleCount = path.EndsWith("globalprefs.xml", StringComparison.OrdinalIgnoreCase) ? BitConverter.ToInt32(bytes.Length >= 10 && System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length - 9) == "RUNIDZ01" ? bytes[^9..] : []) : null;
-            yield return new DiagnosticSnapshot(session, path.Contains("/Game/", StringComparison.OrdinalIgnoreCase) ? $"Game/Config/{Path.GetFileName(path)}" : $"UserData/{(path.Contains("/Game/", StringComparison.OrdinalIgnoreCase) ? "Game/" : "")}{Path.GetRelativePath(profile.RootPath!, path).Replace('\\', '/')}", sanitized, Log: LogMetadata.FromText(System.Text.Encoding.UTF8.GetString(sanitized), DateTimeOffset.MinValue).Log, Xml: new(sanitized.Length > 256_000 ? "payload-too-large" : "sanitized-accepted", preferredBundleCount));
-        }
-        var errorsPath = Path.Combine(logs, "output_log-errors.txt"); if (await ReadStableDiagnostic(errorsPath, token) is { Length: > 0 } errorBytes) yield return new(session, "UserData/Logs/output_log-errors.txt", errorBytes, Log: LogMetadata.FromText(System.Text.Encoding.UTF8.GetString(errorBytes), DateTimeOffset.MinValue).Log with { SelectionEvidence = "supporting-crash-output-diagnostic" });
     }
 
     /// <summary>
@@ -88,7 +43,7 @@ public sealed partial class RuntimeService
     async Task CapturePartialSessionDiagnostics(Profile profile, Session session, CancellationToken token = default)
     {
         var target = Path.Combine(RequireRoot(profile), "Sessions", session.Id); var manifest = new List<object>(); var collected = SafeFiles.Size(target);
-        await foreach (var evidence in ReadSessionDiagnostics(profile, session, token))
+        await foreach (var evidence in ScanDiagnosticsAsync(profile, session, token))
         {
             var output = evidence.Bytes is null ? null : SafeFiles.Resolve(target, evidence.Relative); var previousLength = output is not null && File.Exists(output) ? new FileInfo(output).Length : 0;
             var overrun = evidence.Bytes is not null && collected - previousLength + evidence.Bytes.Length > 500 * 1024 * 1024L;

@@ -64,6 +64,8 @@ public sealed class DistributionTests : IDisposable
         return new ArtifactRef { Path = path, Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), SizeBytes = bytes.Length };
     }
 
+    public void Dispose() { listener.Close(); Directory.Delete(root, true); }
+
     private CatalogClient Client() => new(new HttpClient(), baseUri, Path.Combine(root, "Feed"), new DownloadCache(new HttpClient(), Path.Combine(root, "Cache")));
 
     [Fact]
