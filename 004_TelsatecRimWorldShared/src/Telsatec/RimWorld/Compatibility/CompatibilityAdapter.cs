@@ -13,7 +13,7 @@ namespace Telsatec.RimWorld.Compatibility
     {
         public const string RelativePath = "Config/TelsatecMPCompatibility.xml";
 
-        public int SchemaVersion { get; set; } = 1;
+        public int SchemaVersion { get; set; }
         public string PackageVersion { get; set; } = "";
         public string PackageHash { get; set; } = "";
         public List<CompatibilityModuleSelection> Modules { get; set; } = new List<CompatibilityModuleSelection>();
