@@ -77,6 +77,12 @@ sealed class LauncherJob
     internal Func<Task>? RetryOverride { get; set; }
     internal string PreviousErrors { get; set; }
     internal string Counters { get; set; }
+    // A group averages its children: each counts as one unit, measured by its step progress.
+    internal int CounterTotal => 1;
+    internal double MeasuredFraction => Succeeded ? 1 : (Percent ?? 0) / 100;
+    internal bool Succeeded => Finished && Status == "Abgeschlossen";
+    // Child operations are shown inside their group's card, not as cards of their own.
+    internal bool ShowsOverview => Parent is null;
     // Derived from the state fields above, so it is always in sync.
     internal string ActivityState => Finished
         ? Status == "Abgeschlossen" ? "Abgeschlossen" : Status == "Abgebrochen" ? "Abgebrochen" : "Fehlgeschlagen"

@@ -33,6 +33,7 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial record LauncherUpdateSource
     {
+        private DistributionConfiguration config = Config;
         public DistributionConfiguration Config
         {
             get => config;

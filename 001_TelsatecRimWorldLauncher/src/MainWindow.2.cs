@@ -35,7 +35,7 @@ sealed partial class MainWindow : Window
             group.Counters = $"{children.Count(c => c.Finished)} von {children.Count} Unteraufträgen abgeschlossen";
         }
         var overview = jobs.Where(j => j.ShowsOverview).ToArray();
-        var ordered = overview.OrderBy(j => j.Finished ? 1 : 0).ThenByDescending(j => j.LastProgressUtc ?? j.CreatedUtc).ToArray();
+        var ordered = overview.OrderBy(j => j.Finished ? 1 : 0).ThenByDescending(j => j.LastProgressUtc).ToArray();
         int active = 0;
         int completed = 0;
         foreach (var job in ordered)

@@ -191,7 +191,7 @@ sealed partial class MainWindow : Window
         if (!File.Exists(partialPath) || !File.Exists(string.Concat(partialPath, ".etag")) || !File.Exists(userArchivePath))
             throw new InvalidOperationException("Bereinigung veränderte unvollständige oder fremde Dateien.");
         await SavePreview(this, directory, "cache-complete.png", 1);
-        AtomicJson.Write(Path.Combine(directory, "cache-retention-ui.json"), new CacheRetentionSettings<bool, bool, bool, bool, bool, long, string[]>(true, false, true, true, true, cacheCleanup.TotalRemovedBytes, new string[] { "960x600", "1100x720", "1536x900" }));
+        AtomicJson.Write(Path.Combine(directory, "cache-retention-ui.json"), new { LockedPackagePending = true, LegacyCompleteWhileLocked = false, FeedbackVisible = true, CleanupResumed = true, ForeignFilesKept = true, cacheCleanup.TotalRemovedBytes, Viewports = new string[] { "960x600", "1100x720", "1536x900" } });
         File.WriteAllText(Path.Combine(directory, "capture-complete.txt"), "Native cache settings, pending cleanup and retry verified using owned synthetic cache files.");
     }
 }

@@ -85,7 +85,7 @@ internal sealed partial class MainWindow : Window
         Runtime.AtomicJson.Write(Path.Combine(directory, "profile-path-verification.json"), visual);
         File.WriteAllText(Path.Combine(directory, "capture-complete.txt"), "Compact path display, native selection/copy/input handlers, library change, conflict reconfirmation and actual target verified.");
     }
-    private async Task RefreshFromFeedAsync()
+    private async Task RefreshCatalog()
     {
         // The busy flag prevents overlapping refreshes; the finally block always resets it, even
         // after an early return.
@@ -145,6 +145,51 @@ internal sealed partial class MainWindow : Window
             connection.Text = "Offline · lokal spielbar"; SetNotice("Katalog konnte nicht geprüft werden: " + exception.Message);
         }
         finally { catalogBusy = false; }
+    }
+}
+
+internal sealed partial class MainWindow
+{
+    /// <summary>
+    /// Reads the published launcher build from the deployment's LauncherUpdateUri. Credentials go
+    /// only to the origin of BaseUri, as for the catalog.
+    /// </summary>
+    private async Task<LauncherUpdateSource> ReadLauncherUpdateSource()
+    {
+        using var resource = typeof(MainWindow).Assembly.GetManifestResourceStream("Telsatec.Launcher.Deployment.json") ?? throw new InvalidOperationException("Dieser Launcher-Build enthält keine Verteilungskonfiguration.");
+        var config = await JsonSerializer.DeserializeAsync<DistributionConfiguration>(resource, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new InvalidOperationException("Verteilungskonfiguration fehlt.");
+        if (!Uri.TryCreate(config.LauncherUpdateUri, UriKind.Absolute, out var address) || address.Scheme != "https" || address.UserInfo.Length > 0) throw new InvalidOperationException("Die Updatequelle muss eine gültige HTTPS-Adresse sein.");
+        using var request = new HttpRequestMessage(HttpMethod.Get, address);
+        var authenticatedHost = Uri.TryCreate(config.BaseUri, UriKind.Absolute, out var configured) && configured.Scheme == address.Scheme && configured.Authority == address.Authority;
+        request.Headers.Authorization = string.IsNullOrEmpty(config.DownloadUser) || !authenticatedHost ? null : new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(config.DownloadUser + ":" + config.DownloadPassword)));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        using var response = await http.SendAsync(request, timeout.Token);
+        response.EnsureSuccessStatusCode();
+        var update = JsonSerializer.Deserialize<LauncherUpdate>(await response.Content.ReadAsStringAsync(timeout.Token), AtomicJson.Options) ?? throw new InvalidDataException("Launcherupdate fehlt.");
+        ContractValidation.Validate(update);
+        return new LauncherUpdateSource(update, address, config);
+    }
+    /// <summary>
+    /// Stages the new build beside the running launcher, hands it to the update helper and closes
+    /// the launcher so the helper can swap the executable and restart it.
+    /// </summary>
+    private async Task InstallLauncherUpdate(LauncherUpdateSource source, LauncherUpdateAttemptStore attempts, long currentBuild)
+    {
+        startupUpdate.Updating();
+        selfUpdateBusy = true;
+        var job = selfUpdateActivity = new LauncherJob("Launcher " + source.Update.Version + " installieren", _ => Task.CompletedTask) { CanRetry = false, RetryOverride = () => CheckLauncherUpdate() };
+        jobs.Add(job);
+        RefreshUpdateBanner(); RefreshJobs();
+        var cache = new DownloadCache(http, state.Preferences.CachePath);
+        // The restarted launcher keeps an explicitly chosen state folder.
+        string[]? restart = Environment.GetCommandLineArgs().Contains("--state-root") ? ["--state-root", state.Root] : null;
+        var requestFile = await LauncherSelfUpdate.PrepareAsync(source.Update, currentBuild, cache, new Uri(source.Uri, "."), Environment.ProcessPath ?? throw new InvalidOperationException("Launcherpfad unbekannt."), job.Cancellation.Token, new OperationProgressAdapter(snapshot => ApplyJobProgress(job, snapshot)), restart);
+        attempts.Record(source.Update, AtomicJson.Read<LauncherUpdateRequest>(requestFile).OperationId, cache.Root);
+        await LauncherSelfUpdate.StartHelperAsync(Path.Combine(AppContext.BaseDirectory, "Telsatec.RimWorld.Launcher.Updater.exe"), requestFile, job.Cancellation.Token);
+        startupUpdate.Restarting();
+        job.Status = "Abgeschlossen"; job.Finished = true; job.FinishedUtc = DateTimeOffset.UtcNow;
+        RefreshUpdateBanner();
+        Close();
     }
 }
 

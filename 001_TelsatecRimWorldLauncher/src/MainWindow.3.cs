@@ -33,11 +33,17 @@ internal sealed partial class MainWindow:Window
         var image=(Image)imageGrid.Children[1];
         LoadArtwork(image,artwork.Banner??artwork.Cover);
     }
+    private void LoadArtwork(Image image,ArtifactRef? artifact)
+    {
+        if(artifact is null)return;
+        _=new ArtifactPreviewState{Owner=this,artifact=artifact,image=image,feed=distribution!}.LoadArtworkAsync();
+    }
     private Control ProfileGallery(Profile profile)
     {
         // Catalog artwork is the default; an installed-modpack.json in the profile root overrides
         // it with the installed release's artwork.
-        Artwork? artwork=catalog?.Modpacks.FirstOrDefault(x=>x.Id==profile.ModpackId)?.Artwork;
+        var gallery=new GalleryState{Owner=this,profile=profile};
+        Artwork? artwork=catalog?.Modpacks.FirstOrDefault(gallery.MatchesPack)?.Artwork;
         var installed=Path.Combine(runtime.GetProfileRoot(profile),"installed-modpack.json");
         if(File.Exists(installed))artwork=AtomicJson.Read<ModpackRelease>(installed).Artwork;
         // Up to 8 screenshots are shown; with none, the cover alone is used, and with no cover the
@@ -45,23 +51,15 @@ internal sealed partial class MainWindow:Window
         List<ArtifactRef> references=artwork?.Screenshots.Count>0?artwork.Screenshots.Take(8).ToList():(artwork?.Cover is null?[]:[artwork.Cover]);
         var hero=Ui.Hero("","",246,ProfileFallback(profile));
         var image=(Image)((Grid)hero.Child!).Children[1];
-        static string title(ArtifactRef source,int index)=>string.IsNullOrWhiteSpace(source.Title)?"Screenshot "+(index+1):source.Title!;
         var stack=Ui.Stack(hero);stack.Spacing=10;
         if(references.Count==0){stack.Children.Add(Ui.Text("Neutrale Profilansicht",11,false));return stack;}
-        var caption=Ui.Text("",11,false); int selected=0;
-        void show(int index)
-        {
-            // Double modulo keeps the index in range for negative steps: with 5 references,
-            // show(-1) gives ((-1%5)+5)%5 = 4, so "previous" on the first shot wraps to the last.
-            selected=((index%references.Count)+references.Count)%references.Count;
-            caption.Text=title(references[selected],selected);
-            LoadArtwork(image,references[selected]);
-        }
-        show(0);
+        var caption=Ui.Text("",11,false);
+        gallery.references=references;gallery.image=image;gallery.caption=caption;
+        gallery.ShowAt(0);
         if(references.Count>1)
         {
-            var previous=Ui.Button(Ui.Icon("back"),()=>show(selected-1));
-            var next=Ui.Button("›",()=>show(selected+1));
+            var previous=Ui.Button(Ui.Icon("back"),gallery.ShowPrevious);
+            var next=Ui.Button("›",gallery.ShowNext);
             var arrows=Ui.Split(previous,next);arrows.VerticalAlignment=VerticalAlignment.Center;arrows.Margin=new Thickness(10,0);
             ((Grid)hero.Child!).Children.Add(arrows);
         }
@@ -73,7 +71,7 @@ internal sealed partial class MainWindow:Window
             int index=i;
             var g=Ui.Hero("","",80,ProfileFallback(profile)); 
             LoadArtwork((Image)((Grid)g.Child!).Children[1],references[index]);
-            var button=Ui.Button(g,()=>show(index),"thumbnail");Grid.SetColumn(button,i);grid.Children.Add(button);}
+            var button=Ui.Button(g,new GalleryStepState{index=index,Gallery=gallery}.Show,"thumbnail");Grid.SetColumn(button,i);grid.Children.Add(button);}
         stack.Children.Add(grid);
         stack.Children.Add(caption);
         return stack;
@@ -105,21 +103,13 @@ internal sealed partial class MainWindow:Window
                 var type=Ui.Text(item.Backup.Automatic?"Automatische Sicherung":"Manuelle Sicherung",13,false);Grid.SetColumn(type,2);grid.Children.Add(type);
                 var size=Ui.Text(Ui.Bytes(item.Backup.SizeBytes),12,false);Grid.SetColumn(size,3);grid.Children.Add(size);
                 var menu=new ContextMenu();
-                async Task select(Func<Task> action)
-                {
-                    // The menu is closed and the profile selected before the action; Task.Yield
-                    // lets the UI process that selection before the action runs.
-                    if(menu.IsOpen)menu.Close();
-                    SelectProfile(item.Profile);
-                    await Task.Yield();
-                    await action();
-                }
-                var openBackupCatalog=Ui.MenuItem("Sicherungen des Profils öffnen",()=>select(()=>{OpenBackupCatalog(item.Profile);return Task.CompletedTask;}));
-                var restoreMenuItem=Ui.MenuItem("Diese Sicherung wiederherstellen …",()=>select(async()=>await Restore(item.Profile,item.Backup)));
-                menu.ItemsSource=new[]{openBackupCatalog,restoreMenuItem,Ui.MenuItem("Sicherung löschen …",()=>select(()=>RemoveBackup(item.Profile,item.Backup)))};
-                // A left click opens the context menu under the button; marking it handled stops
-                // the button's own empty click action.
-                var more=Ui.Button(Ui.Icon("more"),()=>{},"ghost");more.ContextMenu=menu;more.Click+=(_,e)=>{more.ContextMenu.PlacementTarget=more;more.ContextMenu.Open();e.Handled=true;};ToolTip.SetTip(more,"Sicherung verwalten");
+                var more=Ui.Button(Ui.Icon("more"),()=>{},"ghost");
+                var actions=new BackupMenuState{menu=menu,profile=item.Profile,backup=item.Backup,more=more,Owner=this};
+                actions.AddMenuItem("Sicherungen des Profils öffnen",actions.ShowBackupsAsync);
+                actions.AddMenuItem("Diese Sicherung wiederherstellen …",actions.RestoreBackupAsync);
+                actions.AddMenuItem("Sicherung löschen …",actions.DeleteBackupAsync);
+                // A left click opens the menu under the button.
+                more.Click+=actions.OpenMenu;ToolTip.SetTip(more,"Sicherung verwalten");
                 Grid.SetColumn(more,4);grid.Children.Add(more);
                 var panel=Ui.Panel(grid);panel.Padding=new Thickness(14,10);
                 list.Children.Add(panel);
@@ -179,9 +169,8 @@ internal sealed partial class MainWindow:Window
         // its revision cached by manifest hash.
         if(release.ProjectRevision==0&&distribution is not null)
         {
-            // Fetch failures are swallowed and leave the text as "Release unbekannt"; the result
-            // is posted back because the label must be changed on the UI thread.
-            if(catalogRevisionCache.TryGetValue(release.Manifest.Sha256,out var revision))show(revision);else _=Task.Run(async()=>{try{using var manifest=await distribution.GetReleaseManifestAsync(pack.Id,release.Manifest,release.ModIndex,default);var revision=manifest.Root.TryGetProperty("project_revision",out var value)?value.GetInt64():0;catalogRevisionCache[release.Manifest.Sha256]=revision;Dispatcher.UIThread.Post(()=>show(revision),DispatcherPriority.Normal);}catch(Exception ex) when(ex is OperationCanceledException or IOException or UriFormatException or JsonException or InvalidOperationException){}});
+            // A failed fetch leaves the text as it is and explains it in the tooltip.
+            if(catalogRevisionCache.TryGetValue(release.Manifest.Sha256,out var revision))show(revision);else _=new CatalogRevisionState{text=text,release=release,Owner=this,pack=pack}.LoadRevisionAsync();
         }
         return text;
     }
