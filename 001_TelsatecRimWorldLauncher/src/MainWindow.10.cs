@@ -91,7 +91,7 @@ sealed partial class MainWindow:Window {
     /// A profile with the same name is reused, so running the preview again updates the fixtures
     /// instead of piling up duplicates.
     /// </summary>
-    private async Task<Profile> SeedPreviewProfile(Library library,string name,string type,string packId,string releaseId,string asset,ArtifactRef cover,List<ArtifactRef> screenshots,int minutes,bool multiplayer=false) {
+    private async Task<Profile> SeedPreviewProfile(Library library,string name,string type,string packId,string releaseId,string asset,ArtifactRef cover,List<ArtifactRef> screenshots,int minutes=0,bool multiplayer=false) {
         var profile=runtime.ListProfiles().FirstOrDefault(p=>p.Name==name)??runtime.CreateProfile(library,name,type,"1.6","win-x64",null,null);
         var root=runtime.GetProfileRoot(profile);Directory.CreateDirectory(Path.Combine(root,"Game","Mods"));
         profile.InstallationState="installed";profile.InstalledGameBuild=4633;profile.InstalledGameReleaseId="preview-game-1.6-4633";

@@ -138,7 +138,8 @@ internal sealed partial class MainWindow : Window
         ShowProfile(profile,0);
         await SavePreview(this,directory,"launch-policy-profile.png");
         await Play(profile);
-        await ProbeLaunchAsync("play");
+        var probe=new LaunchProbe{Owner=this,profile=profile,root=root};
+        await probe.ProbeLaunchAsync("play");
         // Each wait is capped at 400 × 50 ms, which is 20 seconds. Past that point the probe
         // continues even if the process is still running.
         for(var i=0;i<400&&runtime.IsProfileRunning(profile);i++)await Task.Delay(50);
@@ -152,7 +153,7 @@ internal sealed partial class MainWindow : Window
         dialog.GetVisualDescendants().OfType<MpButton>().Single(b=>ButtonText(b)=="Spiel starten – im Spiel verbinden")
             .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MpButton.ClickEvent));
         await dialogTask.WaitAsync(TimeSpan.FromSeconds(20));
-        await ProbeLaunchAsync("manual-join");
+        await probe.ProbeLaunchAsync("manual-join");
         AtomicJson.Write(Path.Combine(directory,"launch-policy-verification.json"),new{
             managerApprovedPlayWorks=true,unapprovedPlayRejected=false,launchCount=2,
             noGuideAttemptAfterTimeout=true,ownedModsConfigPermittedByPolicy=true,

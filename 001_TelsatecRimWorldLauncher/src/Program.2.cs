@@ -102,12 +102,12 @@ internal sealed partial class MainWindow : Window
 
         pendingCheck.SetResult(source);
         await first;
-        RequireValid(installs == 1 && released == 0 && startupUpdate.State == LauncherStartupState.WaitingForOperation, "Launcher hat keinen Vorrang");
+        RequireValid(installs == 1 && released == 0 && startupUpdate.State == LauncherStartupState.Waiting, "Launcher hat keinen Vorrang");
 
         launcherUpdateSourcePreview = () => Task.FromResult(source);
         launcherUpdateBlockPreview = () => "Wartet auf das Ende aller Spielsitzungen.";
         await CheckLauncherUpdate(true);
-        RequireValid(startupUpdate.State == LauncherStartupState.WaitingForGames && installs == 1 && !startupUpdate.AllowsGameStart, "Spiel wurde nicht berücksichtigt");
+        RequireValid(startupUpdate.State == LauncherStartupState.Waiting && installs == 1 && !startupUpdate.AllowsGameStart, "Spiel wurde nicht berücksichtigt");
         await ResumeWaitingLauncherUpdate();
         RequireValid(installs == 1, "Installation während aktiver Sitzung");
         await SavePreview(this, directory, "startup-waiting.png");

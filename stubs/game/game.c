@@ -103,7 +103,8 @@ int main(int argc, char **argv)
     sigaction(SIGINT, &sa, NULL);
 
     if (strcmp(base, "UnityCrashHandler64.exe") == 0) {
-        for (;;) pause(); /* sleep until killed */
+        while (!stop_requested) pause(); /* sleep until killed */
+        return 0;
     }
 
     const char *savedata = getenv("TELSATEC_RIMWORLD_SAVEDATA");
