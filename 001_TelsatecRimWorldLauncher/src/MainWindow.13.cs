@@ -29,44 +29,19 @@ internal sealed partial class MainWindow : Window
         Profile[] targets = runtime.ListProfiles().Where(p => p.InstallationState is not "unavailable" and not "migrating" and not "removing").ToArray();
         if (targets.Length == 0) throw new InvalidOperationException("Es ist kein erreichbares Zielprofil vorhanden.");
         var choices = targets.Select(p => new TemplateTargetChoice(p)).ToArray();
-        // The preferred profile is preselected by Id when it is among the targets, otherwise the
-        // first target is used.
-        var target = new ComboBox { ItemsSource = choices, SelectedItem = choices.FirstOrDefault(c => c.Profile.Id == preferred?.Id) ?? choices[0], MinWidth = 280 };
         var overwrite = new CheckBox { Content = "Vorhandene Dateien überschreiben und vorher sichern", IsChecked = false };
         var warnings = Ui.Text("Kompatibilität wird geprüft …", 13); var destinations = Ui.Text("", 12);
         var acknowledged = new CheckBox { Content = "Ich habe die Kompatibilitätswarnungen gelesen und möchte die Vorlagen trotzdem übernehmen.", IsChecked = false };
+        var preview = new TemplateCopyPreview { Window = this, references = references, preferred = preferred, overwrite = overwrite, warnings = warnings, destinations = destinations, acknowledged = acknowledged };
+        // The preferred profile is preselected when it is among the targets, otherwise the first
+        // target is used.
+        var target = preview.target = new ComboBox { ItemsSource = choices, SelectedItem = choices.FirstOrDefault(preview.MatchesPreferred) ?? choices[0], MinWidth = 280 };
         LauncherDialog dialog = new("Vorlagen in Profil übernehmen", 820);
         dialog.Body.Children.Add(Ui.Stack(Ui.Text("Zielprofil", 14), target, Ui.Text("Standard: Beide behalten. Bei gleichem Namen wird ein zusätzlicher Dateiname verwendet.", 12), overwrite, destinations, warnings, acknowledged));
-        dialog.AddCancel("Abbrechen"); TemplateImportPlan? plan = null; Profile? selectedTarget = null; int generation = 0;
-        async Task Update()
-        {
-            // Each run takes a fresh ticket from the shared counter before any await, so only the
-            // most recently started run may publish its result.
-            int run = Interlocked.Increment(ref generation); Profile tgt = ((TemplateTargetChoice)target.SelectedItem!).Profile;
-            // Switching to another profile clears the acknowledgement, since warnings read for one
-            // profile say nothing about the next; toggling overwrite alone keeps it.
-            if (tgt.Id != selectedTarget?.Id) { selectedTarget = tgt; acknowledged.IsChecked = false; }
-            warnings.Text = "Kompatibilität wird geprüft …"; destinations.Text = "Zieldateien werden geprüft …";
-            TemplateImportPlan result = await Task.Run(() => runtime.PlanTemplateImport(references, tgt, overwrite.IsChecked == true));
-            // A later Update call bumps generation, so a slower earlier plan is dropped here
-            // instead of overwriting the newer plan or its warnings.
-            if (run != generation) return; plan = result;
-            // Only the first eight destinations are listed, joined with " · ", to keep the dialog
-            // short; skipped files show as skipped instead of a path.
-            destinations.Text = result.Plans.SelectMany(p => p.Decisions.Select(d => $"{p.Reference.Path} → {(d.Action == "skip" ? "wird übersprungen" : $"Profil/Vorlagen/{d.Folder}/{d.LogicalPath}")}")).Take(8).Join(" · ", "");
-            // Only potential conflicts and unknown compatibility count as warnings; identical
-            // reasons from several templates are shown once, at most four of them.
-            string[] issues = result.Plans.SelectMany(p => p.CompatibilityResults).Where(c => c.IssueKind is "potentialConflict" or "unknownCompatibility").Select(c => c.Reason).Distinct().ToArray();
-            // With no issues the acknowledgement box becomes indeterminate (null), so
-            // ImportTemplates receives false; with issues it is reset to unchecked and the primary
-            // action starts disabled.
-            warnings.Text = issues.Length == 0 ? "Keine Namenskonflikte und keine unbekannten Kompatibilitätshinweise erkannt." : issues.Take(4).Join("\n"); acknowledged.IsChecked = issues.Length == 0 ? null : false; dialog.SetPrimaryEnabled(issues.Length == 0);
-        }
-        target.SelectionChanged += async (_, _) => await Update(); overwrite.IsCheckedChanged += async (_, _) => await Update();
-        // Does nothing until the first plan has arrived. Failures keep the dialog open and only
-        // report the message, so the user can change the target or overwrite setting and retry.
-        dialog.AddAction("In Profil übernehmen", async () => { if (plan is null) return; try { Profile imported = await Task.Run(() => runtime.ImportTemplates(plan, acknowledged.IsChecked == true)); selectedProfile = imported; await state.SaveAsync(); ShowProfile(imported, 9); SetNotice($"In {imported.Name} übernommen."); dialog.Close(); } catch (Exception ex) { SetNotice("Übernahme nicht möglich: " + ex.Message); } }, "blue");
-        await Update(); await dialog.ShowDialog<bool>(this);
+        dialog.AddCancel("Abbrechen");
+        target.SelectionChanged += preview.OnTargetChanged; overwrite.IsCheckedChanged += preview.OnOverwriteToggled;
+        dialog.AddAction("In Profil übernehmen", preview.ConfirmCopyAsync, "blue");
+        await preview.RefreshPreviewAsync(); await dialog.ShowDialog<bool>(this);
     }
     private void EnableTemplateDrop()
     {

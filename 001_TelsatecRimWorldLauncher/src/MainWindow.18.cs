@@ -187,7 +187,7 @@ internal sealed partial class MainWindow : Window
         {
             // ??= stores the default launch delegate on first use, so later launches pass the same
             // instance. A preset PendingLaunchAction is kept.
-            await Window.WithPendingLaunch(PendingLaunchAction ??= PendingLaunchAsync, profile);
+            await Window.WithPendingLaunch(PendingLaunchAction ??= JoinSelectedAsync, profile);
         }
         internal MultiplayerCapability ProbeMultiplayer() => Window.runtime.InspectMultiplayer(profile);
     }

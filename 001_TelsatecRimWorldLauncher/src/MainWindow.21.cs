@@ -71,7 +71,7 @@ internal sealed partial class MainWindow : Window
 
         internal async Task RefreshSelectionAsync()
         {
-            await RefreshListAsync();
+            await ShowSelectedDetailsAsync();
         }
 
         internal IReadOnlyList<TemplateReference> GetSelectedReferences() => list.SelectedItems?.OfType<TemplateRow>().Select(r => r.Entry.Reference).ToArray() ?? Array.Empty<TemplateReference>();
@@ -156,7 +156,7 @@ internal sealed partial class MainWindow : Window
 
         internal async void OnTemplateTapped(object? sender, TappedEventArgs args)
         {
-            await RefreshListAsync();
+            await ShowSelectedDetailsAsync();
         }
 
         internal async void OnListKeyDown(object? sender, KeyEventArgs e)
@@ -164,7 +164,7 @@ internal sealed partial class MainWindow : Window
             if (e.Key == Key.Enter)
             {
                 e.Handled = true;
-                await RefreshListAsync();
+                await ShowSelectedDetailsAsync();
             }
         }
 

@@ -252,7 +252,7 @@ var host = new InstallPackHost { Owner = this, pack = pack };
 var hero = Ui.Hero(pack.Name, $"RimWorld {pack.GameLine} · {pack.Releases.Count} verfügbare Releases", 150, "planet-fallback");
 var revision = Owner.CatalogRevisionText(pack);
 Owner.ApplyCatalogArtwork(hero, pack.Artwork);
-results.Children.Add(Ui.Panel(Ui.Stack(new Control[] { hero, revision, Ui.Text(pack.Description, 14, false), Ui.Button("Release auswählen", host.SelectReleaseAsync, "blue", true) })));
+results.Children.Add(Ui.Panel(Ui.Stack(new Control[] { hero, revision, Ui.Text(pack.Description, 14, false), Ui.Button("Release auswählen", host.InstallPackAsync, "blue", true) })));
 }
 }
 

@@ -131,13 +131,13 @@ internal sealed partial class MainWindow : Window
         var filter=new ComboBox{ItemsSource=new[]{"Alle","Offiziell","Persönlich","Vanilla","Lokal"},SelectedItem=profileFilter,MinWidth=150};
         // The results panel is recreated on each visit, so Refresh always fills the panel that is
         // currently shown.
-        results=Ui.Stack();
-        // Every keystroke stores the query and rebuilds the results list.
-        search.TextChanged+=(_,_)=>{query=search.Text??"";Refresh();};
-        // A cleared selection falls back to "Alle".
-        filter.SelectionChanged+=(_,_)=>{profileFilter=filter.SelectedItem?.ToString()??"Alle";Refresh();};
-        stack.Children.Add(Ui.Split(Ui.Row(search,filter),Ui.Button("Vanilla-Profil erstellen",CreateVanillaAsync)));
-        stack.Children.Add(results);Refresh();return Ui.Scroll(stack);
+        var view=new CatalogSearchState{Owner=this,search=search,filter=filter,results=Ui.Stack()};
+        // Every keystroke stores the query and rebuilds the results list; a cleared filter
+        // selection falls back to "Alle".
+        search.TextChanged+=view.OnSearchChanged;
+        filter.SelectionChanged+=view.OnFilterChanged;
+        stack.Children.Add(Ui.Split(Ui.Row(search,filter),Ui.Button("Vanilla-Profil erstellen",view.CreateVanillaAsync)));
+        stack.Children.Add(view.results);view.Refresh();return Ui.Scroll(stack);
     }
     private void ShowProfile(Profile profile,int selectedTab=0)
     {

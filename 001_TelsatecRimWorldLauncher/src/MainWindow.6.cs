@@ -168,26 +168,23 @@ internal sealed partial class MainWindow : Window
             preview.CornerRadius = new CornerRadius(5);
             var size = Ui.Text("Wird ermittelt …", 12);
             size.HorizontalAlignment = HorizontalAlignment.Right;
-            // Size is computed off the UI thread and posted back, so the card appears at once with
-            // a placeholder; a failed or thrown computation shows "Größe nicht verfügbar".
-            Task.Run(() => runtime.GetInstallationSizeBytes(install)).ContinueWith(result =>
-            {
-                var value = result.IsCompletedSuccessfully ? MainWindow.FormatBytes(result.Result) : "Größe nicht verfügbar";
-                Dispatcher.UIThread.Post(() => size.Text = value);
-            });
             var status = Ui.Row(
                 new Ellipse { Width = 8, Height = 8, Fill = Brush.Parse("#48B272") },
                 Ui.Text("Installiert", 12));
             var menu = new ContextMenu();
             var vanillaExists = !runtime.NeedsVanillaPreparation(install);
-            AddInstallationAction(menu, vanillaExists ? "Weiteres Vanilla-Profil erstellen" : "Vanilla-Profil vorbereiten …", () => CreateVanilla(install));
-            AddInstallationAction(menu, "Ordner öffnen", () => OpenPath(install.Root));
-            AddInstallationAction(menu, "Basis entfernen …", () => RemoveBase(install));
             // The button's own action does nothing; the menu is opened by the Click handler below
             // so a left click shows it.
             var more = Ui.Button(Ui.Icon("more"), () => { }, "ghost");
+            var row = new InstallationRowMenu { Actions = new InstallationActions { Window = this, install = install }, size = size, menu = menu, more = more, vanillaExists = vanillaExists };
+            // Size is computed off the UI thread and posted back, so the card appears at once with
+            // a placeholder; a failed or thrown computation shows "Nicht verbunden".
+            Task.Run(row.Actions.GetSize).ContinueWith(row.OnSizeComputed);
+            row.AddMenuItem(vanillaExists ? "Weiteres Vanilla-Profil erstellen" : "Vanilla-Profil vorbereiten …", row.EnsureVanillaAsync);
+            row.AddMenuItem("Ordner öffnen", row.Actions.OpenInstallFolder);
+            row.AddMenuItem("Basis entfernen …", row.Actions.RemoveAsync);
             more.ContextMenu = menu;
-            more.Click += (_, e) => more.ContextMenu.Open(more);
+            more.Click += row.OpenMenu;
             ToolTip.SetTip(more, "Installation verwalten");
             var path = Ui.PathText(install.Root);
             path.MaxWidth = 540;
@@ -206,7 +203,7 @@ internal sealed partial class MainWindow : Window
             info.Spacing = 7;
             info.VerticalAlignment = VerticalAlignment.Center;
             if (!vanillaExists)
-                info.Children.Add(Ui.Button("Vanilla ergänzen", () => CreateVanilla(install), "ghost"));
+                info.Children.Add(Ui.Button("Vanilla ergänzen", row.Actions.OfferVanillaAsync, "ghost"));
             Grid.SetColumn(info, 2); grid.Children.Add(info);
             Grid.SetColumn(more, 3); grid.Children.Add(more);
             var card = Ui.Panel(grid);
@@ -222,7 +219,7 @@ internal sealed partial class MainWindow : Window
                 {
                     // Checked before the process starts, so if EnsureCanQueue throws, the external
                     // game is not launched.
-                    EnsureCanQueue();
+                    EnsureCanQueue(null);
                     Process.Start(new ProcessStartInfo(external.Target) { UseShellExecute = true });
                 }, "primary"), Ui.Button("Verknüpfung entfernen", () =>
                 {
@@ -307,39 +304,13 @@ internal sealed partial class MainWindow : Window
         return display;
     }
 
-    private SelectableTextBlock PlannedProfilePath(LauncherDialog dialog, ComboBox library, string? profileId)
+    private SelectableTextBlock PlannedProfilePath(LauncherDialog dialog, ComboBox library, string profileId)
     {
-        var selectedLibrary = library;
-        var path = PlannedPath(dialog, "Geplanter Profilordner");
-
-        // A new profile gets a fresh GUID on every library change, so the preview differs each
-        // time; an existing id gives its fixed root under the chosen library.
-        void UpdatePathPreview()
-        {
-            // With no library selected, the previous text and confirm state are left as they are.
-            if (selectedLibrary.SelectedItem is not Library selected) return;
-            try
-            {
-                path.Text = profileId is null
-                    ? SafeFiles.Under(selected.RootPath, "profiles", Guid.NewGuid().ToString("D"), "profile.json")
-                    : runtime.GetProfileRoot(new Profile
-                        {
-                            Id = profileId, LibraryId = selected.Id, Name = "Profil",
-                            Kind = "personal", GameLine = "1.6", Rid = GameRid,
-                        });
-                dialog.CanConfirm = true;
-            }
-            catch
-            {
-                path.Text = String.Empty;
-                dialog.CanConfirm = false;
-            }
-        }
-
-        selectedLibrary.SelectionChanged += (_, _) => UpdatePathPreview();
+        var preview = new PathPreview { Window = this, dialog = dialog, library = library, profileId = profileId, path = PlannedPath(dialog, "Geplanter Profilordner") };
+        library.SelectionChanged += preview.OnLibraryChanged;
         // Run once at once so the dialog opens with a preview for the default library.
-        UpdatePathPreview();
-        return path;
+        preview.UpdatePathPreview();
+        return preview.path;
     }
 
     /// <summary>

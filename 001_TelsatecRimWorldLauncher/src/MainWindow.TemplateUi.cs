@@ -43,16 +43,15 @@ sealed partial class MainWindow
         Grid.SetColumn(details, 1);
         split.Children.Add(details);
 
-        var rows = Array.Empty<TemplateRow>();
-        var catalogEntries = Array.Empty<TemplateEntry>();
-        var cancellation = new CancellationTokenSource();
-        var detailGeneration = 0;
-
-        var detailButton = Ui.Button("Details anzeigen", async () =>
+        var actions = new TemplateActions
         {
-            if (list.SelectedItem is TemplateRow row)
-                await ShowTemplateDetails(row.Entry);
-        });
+            Owner = this, profile = profile, list = list, details = details, split = split,
+            query = query, kind = kind, source = source, status = status,
+            rows = Array.Empty<TemplateRow>(), catalogEntries = Array.Empty<TemplateEntry>(),
+            cancellation = new CancellationTokenSource()
+        };
+
+        var detailButton = Ui.Button("Details anzeigen", actions.ShowSelectedDetailsAsync);
 
         list.ItemTemplate = new FuncDataTemplate<TemplateRow>((row, _) =>
         {
@@ -77,63 +76,51 @@ sealed partial class MainWindow
             : $"{profile.Name} · Vorlagen dieses Profils";
         root.Children.Add(Ui.Header("Vorlagen", scopeTitle));
         root.Children.Add(Ui.Row(query, kind, source,
-            Ui.IconButton("refresh", "Vorlagen und Bezeichnungen neu einlesen", () => _ = LoadLibrary())));
+            Ui.IconButton("refresh", "Vorlagen und Bezeichnungen neu einlesen", actions.ReloadCatalogAsync)));
         root.Children.Add(Ui.Row(
-            Ui.Button("Importieren …", async () => await PickTemplateImport(profile)),
-            Ui.Button("In Sammlung sichern", async () => await SaveTemplateSelection(list, null)),
-            Ui.Button("In Profil übernehmen", async () => await SaveTemplateSelection(list, profile), "blue"),
-            Ui.Button("ZIP exportieren", async () => await ExportTemplateSelection(SelectedTemplateReferences(list))),
+            Ui.Button("Importieren …", actions.PickImportAsync),
+            Ui.Button("In Sammlung sichern", actions.SaveSelectedAsync),
+            Ui.Button("In Profil übernehmen", actions.CopySelectionAsync, "blue"),
+            Ui.Button("ZIP exportieren", actions.ExportSelectionAsync),
             detailButton));
         root.Children.Add(status);
         root.Children.Add(split);
 
-        // Every change to the search text, type or source filter starts a new library load; the
-        // result of the load is discarded.
-        query.TextChanged += (_, _) => _ = LoadLibrary();
-        kind.SelectionChanged += (_, _) => _ = LoadLibrary();
-        source.SelectionChanged += (_, _) => _ = LoadLibrary();
-        list.SelectionChanged += (_, _) =>
+        // The search text, type and source filters work on the loaded catalogue without reading
+        // it again.
+        query.TextChanged += actions.OnSearchTextChanged;
+        kind.SelectionChanged += actions.OnKindChanged;
+        source.SelectionChanged += actions.OnSourceChanged;
+        list.SelectionChanged += (sender, eventArgs) =>
         {
-            // With several rows selected, bumping detailGeneration and cancelling the shared token
-            // lets any detail load still in flight be ignored or stopped, so a late single-item
-            // result cannot replace the selection count shown here.
+            // With several rows selected, bumping detailGeneration lets any detail load still in
+            // flight be ignored, so a late single-item result cannot replace the selection count
+            // shown here.
             if (list.SelectedItems?.Count > 1)
             {
-                ++detailGeneration;
-                cancellation.Cancel();
+                ++actions.detailGeneration;
                 details.Content = Ui.Text($"{list.SelectedItems.Count} Vorlagen ausgewählt.");
             }
-            else if (list.SelectedItem is TemplateRow row)
-                _ = ShowTemplateDetails(row.Entry);
+            else actions.OnDetailsSelectionChanged(sender, eventArgs);
         };
-        list.DoubleTapped += async (_, _) =>
-        {
-            if (list.SelectedItem is TemplateRow row) await ShowTemplateDetails(row.Entry);
-        };
-        list.KeyDown += async (_, eventArgs) =>
-        {
-            // Only activation keys open details; other keys fall through to the ListBox's normal
-            // navigation.
-            if (!eventArgs.Key.IsActivation()) return;
-            if (list.SelectedItem is TemplateRow row) await ShowTemplateDetails(row.Entry);
-        };
-        void OnLayoutChanged(object? sender, SizeChangedEventArgs? eventArgs) =>
-            list.Height = Math.Max(200, Height - (profile is null ? 280 : 440));
+        // Double-click and Enter open the details like "Details anzeigen".
+        list.DoubleTapped += actions.OnTemplateTapped;
+        list.KeyDown += actions.OnListKeyDown;
         // The list height follows window resizes; calling the handler once applies the initial
         // height at once.
-        SizeChanged += OnLayoutChanged;
-        OnLayoutChanged(null, null);
+        SizeChanged += actions.OnLayoutChanged;
+        actions.OnLayoutChanged(null, null!);
         // Leaving the visual tree cancels pending detail loads so they do not update controls that
         // are no longer shown.
         root.DetachedFromVisualTree += (_, _) =>
         {
-            cancellation.Cancel();
+            actions.cancellation.Cancel();
         };
-        _ = LoadLibrary();
+        _ = actions.LoadCatalogAsync();
         return root;
     }
 
-    async Task<TemplateInfo?> ReadTemplateForDisplay(
+    async Task<TemplateInfo> ReadTemplateForDisplay(
         TemplateReference reference,
         Profile? preferred,
         CancellationToken token)
@@ -172,11 +159,13 @@ sealed partial class MainWindow
             panel.Children.Add(Ui.Text(entry.Annotations.Notes, 13, false));
         if (entry.Annotations.Tags is { Length: > 0 })
             panel.Children.Add(Ui.Text(string.Join(" · ", entry.Annotations.Tags), 12, false));
+        // Compatibility is checked in the copy preview, against the target profile chosen there.
+        var actions = new TemplateDetailsContext { Window = this, entry = entry, reload = reload };
         panel.Children.Add(Ui.Row(
-            Ui.Button("Titel, Notiz und Tags", () => EditTemplateAnnotations(entry)),
-            Ui.Button("Kompatibilität prüfen", async () => await CheckTemplateCompatibility(entry)),
+            Ui.Button("Titel, Notiz und Tags", actions.EditAnnotationsAsync),
+            Ui.Button("Kompatibilität prüfen", actions.CopyEntryAsync),
             entry.Reference.Source == "collection"
-                ? Ui.IconButton("trash", "Aus Sammlung entfernen", async () => await DeleteTemplate(entry))
+                ? Ui.IconButton("trash", "Aus Sammlung entfernen", actions.RemoveFromCollectionAsync)
                 : Ui.Text("Profilvorlage · Original bleibt erhalten", 12, false)));
 
         // The header rows built so far are taken out and put back wrapped in one Ui.Panel, so the
@@ -305,7 +294,8 @@ sealed partial class MainWindow
 
     async Task ShowTemplateImport(string path, Profile? target = null)
     {
-        var preview = await Task.Run(() => runtime.AnalyzeTemplateImport(path));
+        var import = new TemplateImportActions { Window = this, path = path };
+        var preview = import.preview = await Task.Run(import.PreviewImport);
         var dialog = new LauncherDialog("Vorlagenimport prüfen", 760);
         dialog.Body.Children.Add(Ui.Text(
             $"{preview.Entries.Count} geprüfte Vorlagen · Ziel: unabhängige Sammlung", 17, true));
@@ -330,22 +320,14 @@ sealed partial class MainWindow
         };
         dialog.Body.Children.Add(copy);
         dialog.AddCancel();
-        TemplateReference? imported = null;
-        var copyAfter = false;
-        dialog.AddAction("In Sammlung importieren", async () =>
-        {
-            imported = await RunBlocking("Vorlagen werden in Sammlung importiert …",
-                () => runtime.ImportTemplates(path));
-            // The checkbox is read inside the action, when the import has succeeded, and kept in
-            // copyAfter because the dialog is closed by the time the copy step runs.
-            copyAfter = copy.IsChecked == true;
-        }, "blue");
+        import.copy = copy;
+        dialog.AddAction("In Sammlung importieren", import.ImportAsync, "blue");
         // The import runs inside the dialog action, so imported is set only if that action
         // finished; cancelling or a failed import leaves it null and nothing after the dialog
         // runs.
-        if (await dialog.ShowDialog<bool>(this) && imported is not null)
+        if (await dialog.ShowDialog<bool>(this) && import.imported is not null)
         {
-            if (copyAfter) await ShowTemplateCopy(imported, target);
+            if (import.copyAfter) await ShowTemplateCopy(import.imported, target);
             // Reopening the selected profile or the template page rebuilds the browser so the
             // newly imported entries appear.
             if (selectedProfile is { } selected) ShowProfile(selected);

@@ -29,67 +29,18 @@ internal sealed partial class MainWindow : Window
         }
         GameRelease manifest = await distribution.GetManifestAsync<GameRelease>(offer.Manifest, "gameRelease");
         var dialog = new LauncherDialog("RimWorld " + offer.Line + " installieren");
-        var library = LibraryChoice();
-        var budget = Ui.Text("", 13);
+        var plan = new BaseInstallDialogState { Window = this, offer = offer, manifest = manifest, dialog = dialog, library = LibraryChoice(), budget = Ui.Text("", 13) };
         dialog.Body.Children.Add(Ui.Text($"Build {manifest.Build}\nDownload: {Ui.Bytes(manifest.Components.Sum(x => x.Archive.SizeBytes))}\nEntpackt: {Ui.Bytes(manifest.UnpackedSizeBytes)}\nTemporärer Platz wird vor dem Installieren je Laufwerk geprüft."));
         dialog.Body.Children.Add(Ui.Text("Zielbibliothek"));
-        dialog.Body.Children.Add(library);
-        var basePath = PlannedPath(dialog, "Geplanter Spielbasis-Ordner");
-        var vanillaPath = PlannedPath(dialog, "Vanilla-Profil in dieser Bibliothek");
-        dialog.Body.Children.Add(budget);
-        void UpdatePlanPreview()
-        {
-            if (library.SelectedItem is not Library selectedLibrary)
-            {
-                budget.Text = "Bitte eine Bibliothek wählen.";
-                return;
-            }
-            try
-            {
-                BaseInstallationPlan plan = runtime.PlanBaseInstallation(selectedLibrary, manifest);
-                basePath.Text = plan.BasePath;
-                vanillaPath.Text = plan.VanillaPath;
-                // The required space is the unpacked game plus the offer's extra volume plus one
-                // vanilla copy, because installing the base also prepares the vanilla profile in
-                // the same library.
-                long required = manifest.UnpackedSizeBytes + offer.ExtraVolumeBytes + Telsatec.RimWorld.Runtime.RuntimeService.VanillaCopyBytes;
-                // A shortfall throws here and the catch below shows the message in place of the
-                // budget line, so the preview never blocks the dialog by itself.
-                runtime.CheckFreeSpace(selectedLibrary.FullPath, required);
-                budget.Text = $"Freier Platz ausreichend. Benötigt am Ziel: {Ui.Bytes(required)}.";
-            }
-            catch (Exception ex)
-            {
-                budget.Text = ex.Message;
-            }
-        }
-        library.SelectionChanged += (_, _) => UpdatePlanPreview();
-        UpdatePlanPreview();
+        dialog.Body.Children.Add(plan.library);
+        plan.basePath = PlannedPath(dialog, "Geplanter Spielbasis-Ordner");
+        plan.vanillaPath = PlannedPath(dialog, "Vanilla-Profil in dieser Bibliothek");
+        dialog.Body.Children.Add(plan.budget);
+        plan.library.SelectionChanged += plan.OnPlanLibraryChanged;
+        plan.UpdatePlanPreview();
         dialog.Body.Children.Add(Ui.Text("Komponenten: " + string.Join(", ", manifest.Components.Select(x => x.Id)), 13));
         dialog.AddCancel();
-        dialog.AddAction("Installation starten", async () =>
-        {
-            if (library.SelectedItem is not Library selectedLibrary) throw new InvalidOperationException("Bitte eine Bibliothek auswählen.");
-            // The plan is computed again at confirm time and checked against the path the user
-            // saw, so a library or layout change after the preview cannot silently install
-            // somewhere else. Both expected paths are handed to the job for the runtime to check
-            // once more.
-            string expectedBase = ConfirmPlannedPath(basePath, runtime.PlanBaseInstallation(selectedLibrary, manifest).BasePath);
-            string expectedVanilla = ConfirmPlannedPath(vanillaPath, runtime.PlanBaseInstallation(selectedLibrary, manifest).VanillaPath);
-            QueueJob("RimWorld " + offer.Line, async (ct, progress) =>
-            {
-                BaseInstallationResult result = await runtime.InstallBaseAsync(distribution, offer.Manifest, offer.Sha256, selectedLibrary, offer.Line, ct, progress);
-                progress.Report(new OperationProgress(OperationStage.CreatingCopy, 0, 0, true, "Vanilla-Profil wird vorbereitet"));
-                // Cancellation is checked between the base install and the vanilla copy, so a job
-                // cancelled during the base install does not go on to start the copy.
-                ct.ThrowIfCancellationRequested();
-                // The vanilla profile is only created against the confirmed base and profile
-                // paths; default settings are applied only when the profile is new, so an existing
-                // vanilla profile keeps its settings.
-                VanillaProvisionResult vanilla = await runtime.EnsureVanillaFromBaseAsync(result.Installation, ct, expectedBasePath: expectedBase, expectedProfilePath: expectedVanilla);
-                if (vanilla.Created) await ApplyDefaultProfileSettings(vanilla.Profile);
-            });
-        }, primary: true);
+        dialog.AddAction("Installation starten", plan.StartBaseInstall, "primary");
         await dialog.ShowDialog<bool>(this);
     }
 
@@ -111,7 +62,7 @@ internal sealed partial class MainWindow : Window
         var path = PlannedPath(dialog, "Geplanter Profilordner");
         path.Text = plan.VanillaPath;
         dialog.AddCancel();
-        dialog.AddAction("Vanilla-Profil vorbereiten", () => { string expected = ConfirmPlannedPath(path, runtime.PlanBaseInstallation(library, release).VanillaPath); QueueJob("RimWorld " + installation.GameLine + " · Vanilla vorbereiten", async (ct, p) => { VanillaProvisionResult vanilla = await runtime.EnsureVanillaFromBaseAsync(installation, ct, p, expected); if (vanilla.Created) await ApplyDefaultProfileSettings(vanilla.Profile); }); return Task.CompletedTask; }, primary: true);
+        dialog.AddAction("Vanilla-Profil vorbereiten", () => { string expected = ConfirmPlannedPath(path, runtime.PlanBaseInstallation(library, release).VanillaPath); QueueJob("RimWorld " + installation.GameLine + " · Vanilla vorbereiten", async (ct, p) => { VanillaProvisionResult vanilla = await runtime.EnsureVanillaFromBaseAsync(installation, ct, p, expected); if (vanilla.Created) await ApplyDefaultProfileSettings(vanilla.Profile); }); return Task.CompletedTask; }, "primary");
         await dialog.ShowDialog<bool>(this);
     }
 
@@ -123,77 +74,41 @@ internal sealed partial class MainWindow : Window
             await ShowSetup();
             if (runtime.Libraries.List().Count == 0) return;
         }
-        CatalogGame game = catalog.Games.FirstOrDefault(x => x.Platform == HostPlatform)
-            ?? throw new InvalidOperationException("Keine passende Spielbasis für diese Plattform veröffentlicht.");
         var dialog = new LauncherDialog("Modpack installieren", 700);
         // Releases are sorted newest sequence first, so index 0, selected by default, is the
         // latest release.
         var releases = pack.Releases.OrderByDescending(x => x.Sequence).ToList();
-        var releaseChoice = new ComboBox { ItemsSource = releases, DisplayMemberBinding = new Avalonia.Data.Binding("Label"), SelectedIndex = 0 };
-        var pin = new CheckBox { Content = "Dieses Modpack-Release festhalten (zusätzliches historisches Profil)" };
-        var name = new TextBox { Text = pack.Name };
-        var library = LibraryChoice();
-        var info = Ui.Text("Release auswählen, um den Installationsumfang zu prüfen.", 13);
-        // The profile id is fixed once per dialog, so the previewed profile path and the path
-        // confirmed and installed to belong to the same id.
-        string plannedProfileId = Guid.NewGuid().ToString("N");
-        Task RefreshReleaseInfo()
+        var install = new InstallPanel
         {
-            if (releaseChoice.SelectedItem is not CatalogPackRelease release) return Task.CompletedTask;
-            // Non-pinnable releases cannot be toggled, and the checkbox state follows the
-            // release's pinnable flag each time the selection changes.
-            pin.IsHitTestVisible = release.Pinnable;
-            pin.IsChecked = release.Pinnable;
-            long installedModsBytes = runtime.GetInstallation(game.Id).Bytes;
-            // An installed size of 0 means the base is not yet installed, so the figure then also
-            // covers the base; the text below labels the two cases.
-            long required = release.Manifest.UnpackedSizeBytes + installedModsBytes + pack.ExtraVolumeBytes + RuntimeService.VanillaCopyBytes;
-            info.Text = $"RimWorld {game.Line} · Installiert: {Ui.Bytes(installedModsBytes)}\nDownload: {Ui.Bytes(release.Manifest.Components.Sum(x => x.Archive.SizeBytes))} · Entpackt: {Ui.Bytes(release.Manifest.UnpackedSizeBytes)}\nZiel frei erforderlich: {(installedModsBytes == 0 ? Ui.Bytes(required) + " (enthält Spielbasis)" : Ui.Bytes(required) + " (ohne Spielbasis)")}";
-            // The free-space check throws when space is short. From the library handler that
-            // exception becomes the info text; from the initial call before the dialog opens it
-            // propagates out of InstallPack.
-            if (library.SelectedItem is Library selectedLibrary) runtime.CheckFreeSpace(selectedLibrary.FullPath, required);
-            return Task.CompletedTask;
-        }
-        releaseChoice.SelectionChanged += async (_, _) => await RefreshReleaseInfo();
+            Window = this, pack = pack, dialog = dialog,
+            releaseChoice = new ComboBox { ItemsSource = releases, DisplayMemberBinding = new Avalonia.Data.Binding("Label"), SelectedIndex = 0 },
+            pin = new CheckBox { Content = "Dieses Modpack-Release festhalten (zusätzliches historisches Profil)" },
+            name = new TextBox { Text = pack.Name },
+            library = LibraryChoice(),
+            info = Ui.Text("Release auswählen, um den Installationsumfang zu prüfen.", 13),
+            // The profile id is fixed once per dialog, so the previewed profile path and the path
+            // confirmed and installed to belong to the same id.
+            plannedProfileId = Guid.NewGuid().ToString("N"),
+        };
+        install.game = catalog.Games.FirstOrDefault(install.MatchesGame)
+            ?? throw new InvalidOperationException("Keine passende Spielbasis für diese Plattform veröffentlicht.");
+        install.releaseChoice.SelectionChanged += install.OnReleaseChoiceChangedSafe;
         dialog.Body.Children.Add(Ui.Text(pack.Name, 22, true));
         dialog.Body.Children.Add(Ui.Text(pack.Description));
         dialog.Body.Children.Add(Ui.Text("Profilname"));
-        dialog.Body.Children.Add(name);
+        dialog.Body.Children.Add(install.name);
         dialog.Body.Children.Add(Ui.Text("Release"));
-        dialog.Body.Children.Add(releaseChoice);
-        dialog.Body.Children.Add(pin);
+        dialog.Body.Children.Add(install.releaseChoice);
+        dialog.Body.Children.Add(install.pin);
         dialog.Body.Children.Add(Ui.Text("Bibliothek"));
-        dialog.Body.Children.Add(library);
-        dialog.Body.Children.Add(info);
-        var profilePath = PlannedProfilePath(dialog, library, plannedProfileId);
-        library.SelectionChanged += async (_, _) =>
-        {
-            try { await RefreshReleaseInfo(); }
-            catch (Exception ex) { info.Text = ex.Message; }
-        };
+        dialog.Body.Children.Add(install.library);
+        dialog.Body.Children.Add(install.info);
+        install.profilePath = PlannedProfilePath(dialog, install.library, install.plannedProfileId);
+        install.library.SelectionChanged += install.OnReleaseChoiceChangedSafe;
         dialog.AddCancel();
-        dialog.AddAction("Spiel und Modpack installieren", async () =>
-        {
-            if (releaseChoice.SelectedItem is not CatalogPackRelease release || library.SelectedItem is not Library selectedLibrary)
-                throw new InvalidOperationException("Bitte Release und Bibliothek auswählen.");
-            string profileName = RequireName(name.Text);
-            string expectedProfile = ConfirmPlannedPath(profilePath, runtime.PlanProfilePath(selectedLibrary, plannedProfileId));
-            QueueJob(profileName, async (ct, progress) =>
-            {
-                BaseInstallationResult baseInstall = await runtime.InstallBaseAsync(distribution, game.Manifest, game.Sha256, selectedLibrary, game.Line, ct, progress);
-                progress.Report(new OperationProgress(OperationStage.CreatingCopy, 0, 0, true, "Vanilla-Profil wird vorbereitet"));
-                ct.ThrowIfCancellationRequested();
-                // The vanilla profile is ensured before the pack is installed, bound only to the
-                // base root of this install; unlike InstallBase, no vanilla path preview is
-                // confirmed here.
-                await runtime.EnsureVanillaFromBaseAsync(baseInstall.Installation, ct, expectedBasePath: baseInstall.Installation.Root);
-                // Each run stages into its own fresh folder under .installations/.staging in the
-                // target library.
-                await runtime.InstallPackAsync(distribution, selectedLibrary, baseInstall.Installation, release.Manifest, release.ExtraVolumeBytes, release.Sequence, pin.IsChecked == true, profileName, ct, progress, plannedProfileId, expectedProfile, Path.Combine(selectedLibrary.FullPath, ".installations", ".staging", Guid.NewGuid().ToString("N")));
-            });
-        }, primary: true);
-        await RefreshReleaseInfo();
+        dialog.AddAction("Spiel und Modpack installieren", install.StartInstall, "primary");
+        // A failure of this first refresh, before the dialog opens, propagates out of InstallPack.
+        await install.RefreshReleaseInfo();
         await dialog.ShowDialog<bool>(this);
     }
 
@@ -226,7 +141,7 @@ internal sealed partial class MainWindow : Window
             string expectedProfile = ConfirmPlannedPath(profilePath, runtime.PlanProfilePath(lib, plannedProfileId));
             QueueJob(profileName + " · Kopie erstellen", async ct => { var profile = await runtime.CreateVanillaFromBaseAsync(lib, profileName, basis, ct, plannedProfileId, expectedProfile); await ApplyDefaultProfileSettings(profile); });
             return Task.CompletedTask;
-        }, primary: true);
+        }, "primary");
         await dialog.ShowDialog<bool>(this);
     }
 
@@ -241,7 +156,7 @@ internal sealed partial class MainWindow : Window
         dialog.AddCancel();
         // The Steam run URL is accepted as is; any other target must exist as a file or directory,
         // since .app bundles on macOS are directories.
-        dialog.AddAction("Verknüpfen", () => { string value = target.Text?.Trim() ?? ""; if (value != "steam://rungameid/294100" && !File.Exists(value) && !Directory.Exists(value)) throw new InvalidOperationException("Die ausgewählte Installation ist nicht vorhanden."); state.Preferences.ExternalInstallations.Add(new ExternalInstallation { Name = RequireName(name.Text), Target = value }); state.Save(); return Task.CompletedTask; }, primary: true);
+        dialog.AddAction("Verknüpfen", () => { string value = target.Text?.Trim() ?? ""; if (value != "steam://rungameid/294100" && !File.Exists(value) && !Directory.Exists(value)) throw new InvalidOperationException("Die ausgewählte Installation ist nicht vorhanden."); state.Preferences.ExternalInstallations.Add(new ExternalInstallation { Name = RequireName(name.Text), Target = value }); state.Save(); return Task.CompletedTask; }, "primary");
         await dialog.ShowDialog<bool>(this);
         // The installations page is shown again after the dialog closes, whether or not a link was
         // added.
@@ -260,34 +175,34 @@ internal sealed partial class MainWindow : Window
 
     internal async Task<LauncherDialog> BuildJoinDialog(Profile profile)
     {
+        var join = new JoinDialogState { Window = this, profile = profile };
         // Evaluating join capability runs off the UI thread, since it inspects the profile.
-        MultiplayerCapability capability = await Task.Run(() => runtime.EvaluateMultiplayerJoin(profile));
+        MultiplayerCapability capability = join.capability = await Task.Run(join.CheckMultiplayer);
         // The dialog is at least 460 high and otherwise leaves 40 pixels of the window free; the
         // server list below keeps at least 150.
-        var dialog = new LauncherDialog("Multiplayer beitreten", 700) { MaxHeight = Math.Max(460, Height - 40) };
-        var name = new TextBox { Text = state.Preferences.PlayerName, Watermark = "Dein Multiplayername" };
+        var dialog = join.dialog = new LauncherDialog("Multiplayer beitreten", 700) { MaxHeight = Math.Max(460, Height - 40) };
+        join.name = new TextBox { Text = state.Preferences.PlayerName, Watermark = "Dein Multiplayername" };
         dialog.Body.Children.Add(Ui.Text("Spielername"));
-        dialog.Body.Children.Add(name);
+        dialog.Body.Children.Add(join.name);
         if (capability.AutoJoinSupported) dialog.Body.Children.Add(Ui.Text("Spielername: 3–15 Zeichen, nur A–Z, a–z, 0–9 und Unterstrich.", 12));
         dialog.Body.Children.Add(Ui.Text(capability.Reason, 13));
         dialog.Body.Children.Add(Ui.Text("Server auswählen", 18, true));
         Server[] servers = state.Preferences.Servers.ToArray();
         // The first server is preselected; with no servers nothing is selected and the join action
         // is not added.
-        Server? selected = servers.FirstOrDefault();
-        if (selected == null) dialog.Body.Children.Add(Ui.Text("Noch keine Server vorhanden. Ergänze die globale Serverliste unter Einstellungen → Multiplayer."));
+        join.selected = servers.FirstOrDefault();
+        if (join.selected == null) dialog.Body.Children.Add(Ui.Text("Noch keine Server vorhanden. Ergänze die globale Serverliste unter Einstellungen → Multiplayer."));
         var list = Ui.Stack();
         foreach (var target in servers)
         {
-            var choice = new RadioButton { Content = target.Name, GroupName = "JoinServer", IsChecked = target == selected };
+            var server = new ServerChoice { Owner = join, target = target, address = ServerAddress(target), choice = new RadioButton { Content = target.Name, GroupName = "JoinServer", IsChecked = target == join.selected } };
             // Only the check event updates the selection, so the last radio button checked decides
             // the server joined.
-            choice.IsCheckedChanged += (_, _) => { if (choice.IsChecked == true) selected = target; };
-            string address = ServerAddress(target);
-            var row = Ui.Row(Ui.Button("Adresse kopieren", async () => await TopLevel.GetTopLevel(this)!.Clipboard!.SetTextAsync(address), fill: true));
+            server.choice.IsCheckedChanged += server.OnChoiceChecked;
+            var row = Ui.Row(Ui.Button("Adresse kopieren", server.CopyAddressAsync, fill: true));
             // The password copy button exists only for servers that have a password.
-            if (!string.IsNullOrEmpty(target.Password)) row.Children.Add(Ui.Button("Passwort kopieren", async () => await TopLevel.GetTopLevel(this)!.Clipboard!.SetTextAsync(target.Password), fill: true));
-            list.Children.Add(Ui.Panel(Ui.Stack(choice, Ui.Text(address), Ui.Badge(target.Transport == "vpn" ? "VPN erforderlich" : "Direkt"), row)));
+            if (!string.IsNullOrEmpty(target.Password)) row.Children.Add(Ui.Button("Passwort kopieren", server.CopyPasswordAsync, fill: true));
+            list.Children.Add(Ui.Panel(Ui.Stack(server.choice, Ui.Text(server.address), Ui.Badge(target.Transport == "vpn" ? "VPN erforderlich" : "Direkt"), row)));
         }
         var scroll = Ui.Scroll(list); scroll.MaxHeight = Math.Max(150, Height - 390);
         dialog.Body.Children.Add(scroll);
@@ -295,18 +210,7 @@ internal sealed partial class MainWindow : Window
         dialog.AddCancel();
         // The join action needs both a selected server and an active capability; when auto-join is
         // unsupported it only starts the game and the user connects manually.
-        if (selected != null && capability.Active) dialog.AddAction(capability.AutoJoinSupported ? "Beitreten" : "Spiel starten – im Spiel verbinden", async () =>
-        {
-            if (selected == null) return;
-            // The selection is captured before awaiting, so later radio changes cannot alter which
-            // server the notice names.
-            Server target = selected;
-            LaunchResult launched = await runtime.JoinProfileAsync(profile, target, name.Text ?? "", capability);
-            // The name returned by the launch is the one saved as the preferred player name.
-            state.Preferences.PlayerName = launched.PlayerName;
-            state.Save();
-            SetNotice(launched.AutoJoinSupported ? "Multiplayer wird gestartet: " + target.Name : "Spiel gestartet. Verbinde dich im Spiel mit: " + launched.ServerAddress + (launched.Password is { Length: > 0 } ? " · Passwort: " + launched.Password : "") + ". In Spielkopien kann die Wiederholung über Optionen → Verbindung erneut aufrufen.");
-        }, "primary", primary: true);
+        if (join.selected != null && capability.Active) dialog.AddAction(capability.AutoJoinSupported ? "Beitreten" : "Spiel starten – im Spiel verbinden", join.LaunchAsync, "primary");
         return dialog;
     }
 
