@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text.Json;
 using System.Xml;
 using System.Xml.Linq;
@@ -39,6 +40,7 @@ internal sealed partial class MainWindow : Window
         // Points the profile at the probe executable instead of the real game binary, so Play and
         // Join start only the owned sentinel.
         AtomicJson.Write(Path.Combine(root,"game-release.json"),new GameRelease{ExecutableRelativePath="ProcessProbe27.exe",GameLine="1.6",Rid="win-x64"});
+        CaptureContext capture=new(){Window=this,profile=profile};
         String activeMod=Path.Combine(gameDirectory,"Mods","mp","About");Directory.CreateDirectory(activeMod);File.WriteAllText(Path.Combine(activeMod,"About.xml"),"<ModMetaData><packageId>rwmt.multiplayer</packageId></ModMetaData>");
         String configDirectory=Path.Combine(root,"UserData","Config");Directory.CreateDirectory(configDirectory);File.WriteAllText(Path.Combine(configDirectory,"ModsConfig.xml"),"<ModsConfigData><activeMods><li>rwmt.multiplayer</li></activeMods></ModsConfigData>");
         // Clears distribution and catalog data and resets preferences so Play runs without
@@ -88,14 +90,14 @@ internal sealed partial class MainWindow : Window
             }
             // A rejected start must not queue an update job either.
             if(jobs.Count!=jobCount)throw new InvalidOperationException("Aktives Spiel erzeugte einen zusätzlichen Updateauftrag.");
-            await WaitForSessionEnd();
+            await capture.WaitForSessionEnd();
             LauncherDialog joinDialog=await BuildJoinDialog(profile);
             Task<Boolean> joinResult=joinDialog.ShowDialog<Boolean>(this);
             // Clicks the join button programmatically; Single throws if the label is missing or
             // appears twice.
             joinDialog.GetVisualDescendants().OfType<Button>().Single(b=>ButtonText(b)=="Spiel starten – im Spiel verbinden").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             await joinResult.WaitAsync(TimeSpan.FromSeconds(20));
-            await WaitForSessionEnd();
+            await capture.WaitForSessionEnd();
             // One sentinel for Play and one for Join; any other count means a start was lost or
             // duplicated.
             if(Directory.GetFiles(Path.Combine(root,"UserData"),"started-*.txt").Length!=2)throw new InvalidOperationException("Spielen und Beitreten starteten nicht genau zwei eigene Sentinelprozesse.");
@@ -116,62 +118,24 @@ internal sealed partial class MainWindow : Window
         // stays at 180.
         ListBox list=new() { Height=Math.Max(180,Height-440),Background=LauncherTheme.Surface};
         Style rowStyle=new(selector=>selector.OfType<ListBoxItem>());rowStyle.Setters.Add(new Setter(Avalonia.Controls.Primitives.TemplatedControl.PaddingProperty,new Thickness(6,3)));rowStyle.Setters.Add(new Setter(Layoutable.MinHeightProperty,32d));list.Styles.Add(rowStyle);
-        ModRow[]rows=[];
-        Button filterButton=Ui.IconButton("filter","Modliste filtern",ToggleSearch);
+        ModListView view=new(){Window=this,profile=profile,personal=personal,search=search,rows=[],list=list,count=count,empty=empty};
+        Button filterButton=Ui.IconButton("filter","Modliste filtern",view.ToggleSearch);
         WrappingRow tools=Ui.Row(filterButton,search,count);
-        if(personal){tools.Children.Add(Ui.Button("Modordner hinzufügen",ImportFolderAsync));tools.Children.Add(Ui.Button("ZIP hinzufügen",ImportFileAsync));}
-        list.ItemTemplate=new FuncDataTemplate<ModRow>(BuildModRow);
-        search.TextChanged+=OnSearchTextChanged;
-        void ToggleSearch(){search.IsVisible=!search.IsVisible;if(!search.IsVisible)search.Text=string.Empty;}
-        Task ImportFolderAsync()=>AddModFolder(profile);
-        Task ImportFileAsync()=>AddModZip(profile);
-        Control BuildModRow(ModRow mod,INameScope scope)
-        {
-            Grid grid=new(){ColumnDefinitions=new("30,1.2*,1.4*,1.5*"),Margin=new(4)};
-            Ui.InGrid(grid,Ui.Text(mod.Position.ToString(),12,color:LauncherTheme.SecondaryText),0);
-            Ui.InGrid(grid,Ui.Text(mod.Name,14,true),1);
-            Ui.InGrid(grid,Ui.Copyable(mod.PackageId),2);
-            Button remove=Ui.Button("Entfernen",()=>RemovePersonalMod(profile,mod),"danger");Ui.InGrid(grid,remove,3);
-            return grid;
-        }
-        void OnSearchTextChanged(Object? sender,TextChangedEventArgs args)=>UpdateRows();
-        void UpdateRows()
-        {
-            String filter=search.Text?.Trim()??"";
-            IEnumerable<ModRow>visibleRows=rows;
-            // Matches name, package ID or folder name, ignoring case; an empty filter after
-            // trimming shows every row.
-            if(filter.Length!=0)visibleRows=rows.Where(mod=>mod.Name.Contains(filter,StringComparison.OrdinalIgnoreCase)||mod.PackageId.Contains(filter,StringComparison.OrdinalIgnoreCase)||mod.Folder.Contains(filter,StringComparison.OrdinalIgnoreCase));
-            List<ModRow>filtered=visibleRows.ToList();
-            list.ItemsSource=filtered;
-            empty.IsVisible=filtered.Count==0;
-            // Counts entries in mods.txt only when an active list exists and the mod manager
-            // applies; otherwise every folder counts as active.
-            Int32 activeCount=(personal||state.Preferences.ShowProfileModManager)&&HasActiveList(profile)?Read(DataDirectory,"mods.txt").Count:rows.Length;
-            count.Text=rows.Length==0?$"Keine sichtbaren Mods · {Ui.ProfileStat(personal?"mods.txt":"ModsConfig.xml",$"{activeCount} aktiv")}":$"{filtered.Count} von {rows.Length} sichtbar · {Ui.ProfileStat(personal?"mods.txt":"ModsConfig.xml",$"{activeCount} aktiv")}";
-        }
-        async Task LoadModsAsync()
-        {
-            // Directory scan and XML parsing run off the UI thread; folders sort
-            // case-insensitively so the order does not depend on the file system.
-            rows=await Task.Run(()=>Directory.Exists(DataDirectory)
-                ?Directory.EnumerateDirectories(DataDirectory).OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).Select(path=>ReadModRow(path)).ToArray()
-                :Array.Empty<ModRow>());
-            UpdateRows();
-        }
-        void OnListSizeChanged(Object? sender,SizeChangedEventArgs args)=>ApplyAdaptiveLayout();
+        if(personal){tools.Children.Add(Ui.Button("Modordner hinzufügen",view.ImportFolderAsync));tools.Children.Add(Ui.Button("ZIP hinzufügen",view.ImportFileAsync));}
+        list.ItemTemplate=new FuncDataTemplate<ModRow>(view.BuildModRow);
+        search.TextChanged+=view.OnSearchTextChanged;
         // Unsubscribes from the window's SizeChanged when the panel leaves the tree, so the window
         // stops holding the panel.
         void OnDetached(Object? sender,Avalonia.VisualTreeAttachmentEventArgs args)
         {
             ((Control)sender!).DetachedFromVisualTree-=OnDetached;
-            SizeChanged-=OnListSizeChanged;
+            SizeChanged-=view.OnListSizeChanged;
         }
-        SizeChanged+=OnListSizeChanged;
+        SizeChanged+=view.OnListSizeChanged;
         panel.DetachedFromVisualTree+=OnDetached;
         panel.Children.Add(Ui.Text(personal?"Aktivierung und Ladereihenfolge verwaltest du im RimWorld-Modmenü.":"Offizieller Modbestand · Änderungen sind in einer eigenen Kopie möglich.",12));
         // Not awaited: the panel shows immediately and fills in when loading finishes.
-        panel.Children.Add(tools);panel.Children.Add(empty);panel.Children.Add(list);LoadModsAsync();
+        panel.Children.Add(tools);panel.Children.Add(empty);panel.Children.Add(list);_=view.LoadModsAsync();
         return panel;
     }
     private static ModRow ReadModRow(String directory)
@@ -232,30 +196,69 @@ internal sealed partial class MainWindow : Window
     private LauncherDialog BuildBackupsDialog(Profile profile)
     {
         LauncherDialog dialog=new($"Sicherungen · {profile.Name}",800);
-        StackPanel rows=Ui.Stack();
-        void RebuildRows()
+        BackupListPanel backups=new(){rows=Ui.Stack(),Window=this,profile=profile,dialog=dialog};
+        // Creating a backup rebuilds the rows so the new entry appears.
+        dialog.Body.Children.Add(Ui.Split(Ui.Text("Deine Spielstände und Einstellungen.\nManuelle Sicherungen bleiben erhalten.",13),Ui.Button(Ui.Row(Ui.Icon("plus"),Ui.Text("Sicherung erstellen",13)),backups.CreateBackupAsync,"blue")));
+        dialog.Body.Children.Add(backups.rows);backups.RebuildRows();dialog.AddClose();return dialog;
+    }
+    /// <summary>
+    /// "Inhalt prüfen": what restoring would put back, read from the backup's backup.json and
+    /// files.json. Nothing is changed.
+    /// </summary>
+    private async Task ShowRestorePreview(Profile profile,String backupPath)
+    {
+        BackupInfo backup=AtomicJson.Read<BackupInfo>(Path.Combine(backupPath,"backup.json"));
+        List<QFile> files=AtomicJson.Read<List<QFile>>(Path.Combine(backupPath,"files.json"));
+        String owner=backup.ProfileId==profile.Id?$"Wiederherstellen ersetzt UserData von „{profile.Name}“ durch diese Dateien. Der aktuelle Zustand wird vorher gesichert.":"Diese Sicherung gehört zu einem anderen Profil und kann hier nicht eingespielt werden.";
+        String report=$"{(backup.Automatic?"Automatische":"Manuelle")} Sicherung vom {backup.CreatedUtc.ToLocalTime():g}\nSpielrelease: {backup.GameReleaseId??"–"} · Modpack-Release: {backup.ModpackReleaseId??"–"}\n{files.Count} Dateien · {Ui.Bytes(files.Sum(f=>f.Length))}\n{owner}\n\n"
+            +String.Join("\n",files.OrderBy(f=>f.Path,StringComparer.OrdinalIgnoreCase).Select(f=>$"UserData/{f.Path} · {Ui.Bytes(f.Length)}"));
+        await ShowPathReportText(report,"Inhalt prüfen");
+    }
+    /// <summary>
+    /// "Diagnose prüfen …": MultiplayerDiagnostics reads a diagnostic ZIP, so the backup's logs and
+    /// MP desync archives are packed into a temporary one, analysed and the ZIP removed again.
+    /// </summary>
+    private async Task ShowBackupDiagnostics(String backupPath)
+    {
+        String bundle=Path.Combine(Path.GetTempPath(),$"rwm-sicherungsdiagnose-{Guid.NewGuid():N}.zip");
+        try
         {
-            rows.Children.Clear();
-            var backups=runtime.ListBackups(profile);
-            rows.Children.Add(Ui.ProfileStat("BTarchiv",$"{backups.Count} Sicherungen · {Ui.Bytes(backups.Sum(x=>x.Size))} vorhanden"));
-            if(backups.Count==0)rows.Children.Add(Ui.Empty("Noch keine Sicherungen vorhanden."));
-            foreach(var item in backups)
+            DesyncAnalysis analysis=await Task.Run(()=>
             {
-                JsonDocument? metadata=Ui.InspectBackup(item);
-                Button preview=Ui.Button("Inhalt prüfen",()=>ShowRestorePreview(profile,item.Path),"blue",true);
-                Button restore=Ui.Button("Sicherung einspielen",()=>RestoreBackup(profile,item.Path),"danger");
-                Button diagnostics=Ui.Button("Diagnose prüfen …",()=>ShowBackupDiagnostics(item.Path),"blue",true);
-                Button export=Ui.Button("Lokal exportieren …",()=>ExportBackup(profile,item.Path),"blue",true);
-                WrappingRow actions=Ui.RightActions(preview,restore,diagnostics,export);
-                // Sizes show in MiB with at most one decimal; 1572864 bytes displays as 1.5.
-                StackPanel backupPanel=Ui.Stack(Ui.Split(Ui.Text(metadata is null?item.Name:$"{Ui.Value(metadata.RootElement,"profile","name",fallback:item.Name)}",16,true,wrap:true),Ui.Text($"{(item.Automatic?"automatisch":"manuell")} · {item.Size/1048576m:0.#} MiB",13,color:LauncherTheme.SecondaryText,wrap:true)),Ui.Text(item.Path,11,color:LauncherTheme.SecondaryText,monospace:true,wrap:true),Ui.ScrollArea(actions));
-                rows.Children.Add(Ui.Panel(backupPanel));
-            }
+                using(ZipArchive zip=ZipFile.Open(bundle,ZipArchiveMode.Create))
+                    foreach(String file in Directory.EnumerateFiles(backupPath,"*",SearchOption.AllDirectories))
+                    {
+                        String entry=Path.GetRelativePath(backupPath,file).Replace('\\','/');
+                        if(entry.EndsWith(".log",StringComparison.OrdinalIgnoreCase)||Path.GetFileName(entry)=="local_logs.txt"||entry.Contains("/MpDesyncs/",StringComparison.OrdinalIgnoreCase)&&entry.EndsWith(".zip",StringComparison.OrdinalIgnoreCase))zip.CreateEntryFromFile(file,entry);
+                    }
+                return MultiplayerDiagnostics.Analyze(bundle);
+            });
+            String report=$"Auswertung: {(analysis.Omissions.Count==0?"vollständig":"unvollständig")} · {analysis.Events.Count} Desyncs in den Logs · {analysis.Archives.Count} Desync-Archive\n"
+                +String.Concat(analysis.Events.Select(e=>$"\nDesync bei Tick {e.DetectionTick} · letzter gültiger Tick {e.LastValidTick?.ToString()??"unbekannt"}"))
+                +String.Concat(analysis.Archives.Select(a=>$"\n{a.Path}: Host-Trace {(a.HasHostTrace?"vorhanden":"fehlt")} · lokaler Trace {(a.HasLocalTrace?"vorhanden":"fehlt")} · letzter gültiger Tick {a.LastValidTick?.ToString()??"unbekannt"} · erste Abweichung {a.FirstAvailableDivergenceTick?.ToString()??"keine gefunden"}"))
+                +(analysis.Omissions.Count==0?"":"\n\nNicht ausgewertet:\n"+String.Join("\n",analysis.Omissions));
+            await ShowPathReportText(report,"Diagnose prüfen");
         }
-        // Rebuilds after the queued backup so the new entry and totals appear.
-        async Task CreateBackupAsync(){await QueueBackup(profile);RebuildRows();}
-        dialog.Body.Children.Add(Ui.Split(Ui.Text("Deine Spielstände und Einstellungen.\nManuelle Sicherungen bleiben erhalten.",13),Ui.Button(Ui.Row(Ui.Icon("plus"),Ui.Text("Sicherung erstellen",13)),CreateBackupAsync,"blue")));
-        dialog.Body.Children.Add(rows);RebuildRows();dialog.AddClose();return dialog;
+        finally{File.Delete(bundle);}
+    }
+    /// <summary>
+    /// "Lokal exportieren …": the whole backup folder (backup.json, files.json, UserData) as a ZIP
+    /// at a place the user picks. Existing files are not overwritten.
+    /// </summary>
+    private async Task ExportBackup(Profile profile,String backupPath)
+    {
+        IStorageFile? file=await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title="Sicherung exportieren",
+            SuggestedFileName=$"RimWorld-Sicherung-{DateTime.Now:yyyyMMdd-HHmm}.zip",
+            DefaultExtension="zip",
+            FileTypeChoices=[new FilePickerFileType("ZIP-Archiv"){Patterns=["*.zip"]}]
+        });
+        // A cancelled picker, or a location with no local path, ends the export silently.
+        if(file?.TryGetLocalPath() is not String destination)return;
+        if(File.Exists(destination)||Directory.Exists(destination))throw new InvalidOperationException("Die Zieldatei existiert bereits. Bitte einen anderen Dateinamen wählen; vorhandene Dateien werden nicht überschrieben.");
+        await Task.Run(()=>ZipFile.CreateFromDirectory(backupPath,destination));
+        SetNotice($"Sicherung von „{profile.Name}“ lokal exportiert: {destination}");
     }
     private Task ShowDiagnostics(Profile profile,String? selectedSession=null) => BuildDiagnosticsDialog(profile,selectedSession).ShowDialog<Boolean>(this);
 }

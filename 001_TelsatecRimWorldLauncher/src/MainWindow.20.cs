@@ -291,7 +291,12 @@ internal sealed partial class MainWindow : Window
                 actions.Spacing = 4;
                 Grid.SetColumn(actions, 3);
                 row.Children.Add(actions);
-                Border panel = Ui.Panel(row);
+                // Checking, diagnosing and exporting only read the backup; they sit on a second line
+                // that scrolls sideways in a narrow dialog.
+                Button preview = Ui.Button("Inhalt prüfen", () => Window.ShowRestorePreview(profile, item.Path), "blue", true);
+                Button diagnostics = Ui.Button("Diagnose prüfen …", () => Window.ShowBackupDiagnostics(item.Path), "blue", true);
+                Button export = Ui.Button("Lokal exportieren …", () => Window.ExportBackup(profile, item.Path), "blue", true);
+                Border panel = Ui.Panel(Ui.Stack(8, row, Ui.ScrollArea(Ui.RightActions(preview, diagnostics, export))));
                 panel.Padding = new(12, 10);
                 rows.Children.Add(panel);
             }
@@ -317,6 +322,7 @@ internal sealed partial class MainWindow : Window
             // is first saved as a rescue copy.
             await Panel.Window.runtime.RestoreAsync(Panel.profile, item.Path, true);
             Panel.dialog.Error.Text = "Sicherung wiederhergestellt. Der vorherige UserData-Stand wurde gesichert.";
+            Panel.dialog.Error.IsVisible = true;
             Panel.RebuildRows();
         }
 

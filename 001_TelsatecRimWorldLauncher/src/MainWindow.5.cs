@@ -143,38 +143,38 @@ internal sealed partial class MainWindow : Window
     {
         // The profile page counts as part of Modpacks, so that navigation entry stays highlighted.
         selectedProfile=profile;selectedPage="Modpacks";
-        // Personal settings are observed for every tab except index 5, the Einstellungen tab.
+        // Personal settings are observed for every tab except index 5, the Spieleinstellungen tab,
+        // which reads them itself.
         if(selectedTab!=5)ObservePersonalSettings(profile);
         foreach(var (key,button)in navigation)button.Classes.Set("selected",key==selectedPage);
         var content=Ui.Stack();content.Spacing=0;
         var hero=Ui.Hero("","",234,ProfileFallback(profile));ApplyProfileArtwork(hero,profile,true);
         var menu=new ContextMenu();
-        // The handler awaits the action so that errors surface in the click handler.
-        void AddMenuItem(string label,Func<Task>action){var item=new MenuItem{Header=label};item.Click+=async(_,_)=>await action();menu.Items.Add(item);}
-        AddMenuItem("Profilordner öffnen",OpenProfileFolder);AddMenuItem("Sicherungen verwalten",ShowBackupsAsync);AddMenuItem("Diagnosepaket erstellen",ShowDiagnosticsAsync);AddMenuItem("Pfadlängen prüfen",ShowPathCheckAsync);AddMenuItem("Deinstallieren · UserData behalten",RemoveProfileAsync);AddMenuItem("Vollständig löschen …",RemoveProfileWithFilesAsync);
         // The button's own click handler does nothing. A left click opens the menu anchored at the
         // button, and the attached ContextMenu keeps right-click working.
-        var more=Ui.Button(Ui.Icon("more"),()=>{});ToolTip.SetTip(more,"Weitere Profilaktionen");more.ContextMenu=menu;more.Click+=(_,_)=>{menu.PlacementTarget=more;menu.Open(more);};
+        var more=Ui.Button(Ui.Icon("more"),()=>{});ToolTip.SetTip(more,"Weitere Profilaktionen");more.ContextMenu=menu;
+        var details=new ProfileDetailState{window=this,menu=menu,profile=profile,more=more};more.Click+=details.OpenMenu;
+        // Menu actions run through Guard, so a failure becomes a notice.
+        details.AddMenuItem("Profilordner öffnen",details.OpenProfileFolder);details.AddMenuItem("Sicherungen verwalten",details.ShowBackupsAsync);details.AddMenuItem("Diagnosepaket erstellen",details.ShowDiagnosticsAsync);details.AddMenuItem("Pfadlängen prüfen",details.ShowPathCheckAsync);details.AddMenuItem("Deinstallieren · UserData behalten",details.RemoveProfileAsync);details.AddMenuItem("Vollständig löschen …",details.RemoveProfileWithFilesAsync);
         var copy=new Grid{RowDefinitions=new RowDefinitions("Auto,*,Auto"),Margin=new Thickness(24,14,24,22)};
-        // Back returns to the Modpacks list. The second argument to ShowPage is passed as false
-        // here.
-        var back=Ui.Button(Ui.Row(Ui.Icon("back"),Ui.Text("Modpacks",12,false)),()=>ShowPage("Modpacks",false),"ghost");back.HorizontalAlignment=HorizontalAlignment.Left;back.Padding=new Thickness(0,3);copy.Children.Add(back);
+        // Back clears the selected profile and returns to the Modpacks list.
+        var back=Ui.Button(Ui.Row(Ui.Icon("back"),Ui.Text("Modpacks",12,false)),details.ShowModpacksPage,"ghost");back.HorizontalAlignment=HorizontalAlignment.Left;back.Padding=new Thickness(0,3);copy.Children.Add(back);
         var heroIcon=Ui.Icon(HasMultiplayer(profile)?"people":ProfileFallback(profile)=="colony-arctic"?"snow":"shield");heroIcon.Width=48;heroIcon.Height=48;
         var heading=Ui.Stack(Ui.Text(profile.Name,33,true),Ui.Row(Ui.Badge(ProfileRelease(profile)),Ui.Badge(ProfileType(profile)),Ui.Badge("RimWorld "+profile.GameLine)));heading.Spacing=9;
         var heroRow=Ui.Row(heroIcon,heading);heroRow.Spacing=16;Grid.SetRow(heroRow,1);copy.Children.Add(heroRow);
-        var actions=Ui.Row(PlayControls(profile),Ui.Button("Eigene Kopie erstellen",CloneProfileAsync),more);Grid.SetRow(actions,2);copy.Children.Add(actions);
+        var actions=Ui.Row(PlayControls(profile),Ui.Button("Eigene Kopie erstellen",details.CloneProfileAsync),more);Grid.SetRow(actions,2);copy.Children.Add(actions);
         ((Grid)hero.Child!).Children.Add(copy);content.Children.Add(hero);
         // The tab order fixes the indexes that callers pass as selectedTab. 1 is Mods, used by
-        // "Mods anzeigen", and 5 is Einstellungen, checked above. Inserting or reordering tabs
-        // shifts both.
+        // "Mods anzeigen", 2 is Vorlagen, and 5 is Spieleinstellungen, checked above. Inserting or
+        // reordering tabs shifts them.
         var tabs=Ui.Tabs([
-            ("Übersicht",CreateProfileOverviewPage),
-            ($"Mods ({ProfileModCount(profile)})",CreateProfileModsPage),
-            ("Vorlagen",CreateTemplateBrowserPage),
-            ("Spielstände",CreateProfileSavesPage),
-            ("Sitzungen",CreateProfileSessionsPage),
-            ("Einstellungen",CreateProfileSettingsPage),
-            ("Spieleinstellungen",CreateProfileGameSettingsPage)],selectedTab,null);
+            ("Übersicht",details.CreateProfileOverviewPage),
+            ($"Mods ({ProfileModCount(profile)})",details.CreateProfileModsPage),
+            ("Vorlagen",details.CreateTemplateBrowserPage),
+            ("Spielstände",details.CreateProfileSavesPage),
+            ("Sitzungen",details.CreateProfileSessionsPage),
+            ("Spieleinstellungen",details.CreateProfileGameSettingsPage),
+            ("Einstellungen",details.CreateProfileSettingsPage)],selectedTab,null);
         content.Children.Add(tabs);
         page.Content=Ui.Scroll(content);
     }

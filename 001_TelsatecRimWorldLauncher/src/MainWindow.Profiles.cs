@@ -297,51 +297,17 @@ internal sealed partial class MainWindow
     private Control GlobalGameSettings()
     {
         var host=Ui.Stack(Ui.Text("Verfügbare Sprachen werden ermittelt …",14,false));
-        _=LoadSettingsPanelAsync();
+        // LoadSettingsAsync fills settingsHost, replacing the placeholder once the languages are known.
+        settingsHost=host;
+        _=LoadSettingsAsync();
         return host;
-
-        Task LoadSettingsPanelAsync()=>Guard(async()=>
-        {
-            var languages=await runtime.ListLanguagesAsync();
-            // The placeholder text is removed once the languages are known.
-            host.Children.Clear();
-            var saved=await runtime.LoadPreferencesAsync();
-            state.Preferences.GameSettings=PersonalGameSettings.Copy(saved.GameSettings);
-            host.Children.Add(GameSettingsEditor(state.Preferences.GameSettings,languages,false,async settings=>
-            {
-                state.Preferences.GameSettings=PersonalGameSettings.Copy(settings);
-                // Preferences are read again before saving, so only the game settings are replaced
-                // and other stored fields keep their current values.
-                var value=await runtime.LoadPreferencesAsync();
-                value.GameSettings=PersonalGameSettings.Copy(settings);
-                await runtime.SavePreferencesAsync(value);
-            }));
-        });
     }
     private Control ProfileGameSettings(Profile profile)
     {
         var host=Ui.Stack(Ui.Text("Spieleinstellungen werden abgeglichen …",14,false));
-        _=LoadProfileSettingsAsync();
+        // Not awaited: the placeholder shows until the profile's settings are read into the host.
+        _=LoadProfileSettingsAsync(profile,host);
         return host;
-
-        Task LoadProfileSettingsAsync()=>Guard(async()=>
-        {
-            var languages=await runtime.ListLanguagesAsync();
-            host.Children.Clear();
-            // English is always offered. The list is de-duplicated without regard to case and then
-            // sorted.
-            host.Children.Add(GameSettingsEditor(PersonalGameSettings.Copy(profile.GameSettings),languages.Concat(["English"]).Distinct(StringComparer.OrdinalIgnoreCase).Order().ToArray(),true,async settings=>
-            {
-                // The settings are normalised before they are copied, so the profile and the
-                // global preferences receive the same values.
-                PersonalGameSettings.Normalise(settings);
-                profile.GameSettings=PersonalGameSettings.Copy(settings);
-                state.Preferences.GameSettings=PersonalGameSettings.Copy(settings);
-                // The profile is saved before its personal settings file is written.
-                runtime.SaveProfile(profile);
-                await runtime.WritePersonalSettingsAsync(profile);
-            },()=>runtime.GetPersonalSettingsLog(profile)));
-        });
     }
     private Control GameSettingsEditor(GameSettingsValues original,IReadOnlyList<string> languages,bool profile,Func<GameSettingsValues,Task> save,Func<PersonalGameSettingsState>? observed=null)
     {

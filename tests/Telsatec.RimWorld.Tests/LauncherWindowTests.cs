@@ -1,0 +1,41 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Telsatec.RimWorld.Launcher;
+
+[assembly: AvaloniaTestApplication(typeof(Telsatec.RimWorld.Tests.HeadlessLauncher))]
+
+namespace Telsatec.RimWorld.Tests;
+
+/// <summary>The launcher's own App and theme on Avalonia's headless platform.</summary>
+public static class HeadlessLauncher
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>The launcher window as the program starts it, with its state in a folder of the test.</summary>
+public sealed class LauncherWindowTests : IDisposable
+{
+    private readonly string root = Directory.CreateTempSubdirectory("rw-window-").FullName;
+
+    public void Dispose() => Directory.Delete(root, true);
+
+    private static IEnumerable<string> Texts(Visual visual) => visual.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
+
+    [AvaloniaFact]
+    public void OpensWithItsNavigationAndShowsEveryPage()
+    {
+        var window = new MainWindow(["--state-root", root]);
+        window.Show();
+        var pages = new[] { "Übersicht", "Installationen", "Originalarchive", "Modpacks", "Vorlagen", "Aktivitäten", "Backups", "Einstellungen" };
+        Assert.Subset(Texts(window).ToHashSet(), pages.ToHashSet());
+        foreach (var button in window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("nav")).ToArray())
+        {
+            button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Assert.True(window.IsVisible);
+        }
+        window.Close();
+    }
+}
