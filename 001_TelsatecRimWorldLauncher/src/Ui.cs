@@ -335,31 +335,6 @@ internal static class Ui
         VerticalAlignment = VerticalAlignment.Center
     };
 
-    /// <summary>The backup's backup.json, or null when it cannot be read.</summary>
-    internal static JsonDocument? InspectBackup(BackupInfo backup)
-    {
-        try
-        {
-            var file = Path.Combine(backup.Path, "backup.json");
-            return File.Exists(file) ? JsonDocument.Parse(File.ReadAllText(file)) : null;
-        }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or ArgumentException) { return null; }
-    }
-
-    /// <summary>root.a.b as text; fallback when missing, empty or not a scalar.</summary>
-    internal static string Value(JsonElement root, string a, string b, string fallback = "")
-    {
-        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(a, out var first)
-            || first.ValueKind != JsonValueKind.Object || !first.TryGetProperty(b, out var second)) return fallback;
-        var text = second.ValueKind switch
-        {
-            JsonValueKind.String => second.GetString(),
-            JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => second.GetRawText(),
-            _ => null
-        };
-        return string.IsNullOrEmpty(text) ? fallback : text;
-    }
-
     /// <summary>Binary units with a German decimal comma: 12 B, 512 KB, 1,5 GB.</summary>
     internal static string Bytes(long bytes)
     {
