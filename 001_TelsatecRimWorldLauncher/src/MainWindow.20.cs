@@ -27,12 +27,10 @@ internal sealed partial class MainWindow : Window
             Window.SetNotice("Multiplayername gespeichert.");
         }
 
-        internal async Task SaveNameAsync()
+        internal Task SaveNameAsync()
         {
-            // The manifest and profile are null-forgiven, so this assumes both are already loaded.
-            // The release is picked for the current OS and architecture.
-            await Window.runtime.ImportModpackAsync(Window.state.Profile!, Window.state.UpdateManifest!, GameData.PlatformRelease(Window.state.UpdateManifest!, AppPlatform.CurrentOs, AppPlatform.CurrentArchitecture), awk: true, default);
-            Window.state.Current = Window.runtime.GetCurrent(Window.state.Profile!);
+            SaveName();
+            return Task.CompletedTask;
         }
     }
 

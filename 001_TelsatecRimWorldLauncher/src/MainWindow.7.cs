@@ -166,14 +166,15 @@ internal sealed partial class MainWindow : Window
         var removalPending=runtime.IsLibraryRemovalPending(library.Id);
         var status=Ui.Text(removalPending?"Löschung unterbrochen · ausdrücklich fortsetzen":"Bibliotheksinformationen werden ermittelt …",12);
         var path=new SelectableTextBlock{Text=library.RootPath,TextWrapping=TextWrapping.Wrap,FontSize=12};
-        var actions=Ui.Row(Ui.IconButton("folder","Bibliotheksordner öffnen",()=>OpenFolder(library.RootPath)),
-            Ui.IconButton("copy","Bibliothekspfad kopieren",()=>CopyPath(library.RootPath)),
-            Ui.Button("Aus Launcher entfernen",()=>RemoveLibrary(library,false),null,true),Ui.Button(removalPending?"Löschung fortsetzen …":"Vollständig löschen …",()=>RemoveLibrary(library,true),"danger",true));
         var measure=Ui.Text("Speicherbelegung bei Bedarf ermitteln.",12);
-        var content=Ui.Stack(Ui.Text(library.Name,17,true),path,status,actions,Ui.Row(Ui.IconButton("refresh","Speicherbelegung ermitteln",()=>MeasureLibrary(library,measure)),measure));
+        var card=new LibraryCardContext{Owner=this,library=library,status=status,measure=measure};
+        var actions=Ui.Row(Ui.IconButton("folder","Bibliotheksordner öffnen",card.OpenLibraryFolder),
+            Ui.IconButton("copy","Bibliothekspfad kopieren",card.CopyPathAsync),
+            Ui.Button("Aus Launcher entfernen",card.RemoveLibraryAsync,null,true),Ui.Button(removalPending?"Löschung fortsetzen …":"Vollständig löschen …",card.PurgeLibraryAsync,"danger",true));
+        var content=Ui.Stack(Ui.Text(library.Name,17,true),path,status,actions,Ui.Row(Ui.IconButton("refresh","Speicherbelegung ermitteln",card.RefreshSizeAsync),measure));
         // When a removal is pending, the status keeps the interrupted-deletion text and no refresh
         // is started. The refresh is fire-and-forget.
-        if(!removalPending)_=RefreshStatusAsync(library,status);
+        if(!removalPending)_=card.RefreshStatusAsync();
         return Ui.Panel(content);
     }
     private async Task RemoveLibrary(Library library,bool delete)
