@@ -55,7 +55,7 @@ internal sealed partial class MainWindow : Window
     private readonly Dictionary<string, Button> navigation = [];
     private readonly List<LauncherJob> jobs = [];
     private readonly DispatcherTimer refreshTimer = new() { Interval = TimeSpan.FromHours(24) };
-    private readonly DispatcherTimer deferredTimer = new();
+    private readonly DispatcherTimer deferredTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private string selectedPage = "Catalog";
     private Profile? selectedProfile;
     private Catalog? catalog;
