@@ -206,7 +206,8 @@ internal sealed partial class MainWindow
                 currentOperation.Value = job;
                 try
                 {
-                    if (job.WaitForProfile is { } profile)
+                    // A profile that an install is still creating has no folder and no processes yet.
+                    if (job.WaitForProfile is { Paths.Root.Length: > 0 } profile)
                         await runtime.PrepareProfileProcessesAsync(profile, job.Cancellation.Token, progress);
                     if (job.ProgressAction is { } action)
                         await action(job.Cancellation.Token, progress);
