@@ -52,7 +52,8 @@ internal sealed partial class MainWindow : Window
             // A partial session whose recorded process is the live orphan, with its real PID and
             // start time, so cleanup can match it exactly and not a reused PID.
             Session abandoned=new(){Id="owned-orphan",ProfileId=profile.Id,StartedUtc=DateTimeOffset.UtcNow.AddMinutes(-1),Completeness="partial",Processes=[new(orphan.Id,new DateTimeOffset(orphan.StartTime.ToUniversalTime()),"UnityCrashHandler64.exe","SameProfileDuringSessionLease")]};
-            AtomicJson.Write(Path.Combine(root,"Sessions",abandoned.Id,"session.json"),abandoned);
+            String sessionDirectory=Path.Combine(root,"Sessions",abandoned.Id);Directory.CreateDirectory(sessionDirectory);
+            AtomicJson.Write(Path.Combine(sessionDirectory,"session.json"),abandoned);
             // The waiting job must run exactly once after cleanup, and its stale error text must
             // be cleared when it completes.
             Int32 waitingRuns=0;LauncherJob waitingJob=new(profile.Name+" · Wartendes Update",_=>{waitingRuns++;return Task.CompletedTask;}){WaitForProfile=profile,ErrorDetails="Überholter Fehler"};jobs.Add(waitingJob);

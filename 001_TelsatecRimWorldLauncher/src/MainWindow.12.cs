@@ -138,7 +138,13 @@ internal sealed partial class MainWindow : Window
             job.ErrorDetails = "Synthetischer Prüffehler: Phase Aktivierung, Windows 5, Ziel Game. Wiederherstellung erfolgreich.";
             RefreshJobs(); RefreshUpdateBanner();
             await SavePreview(this, directory, $"launcher-repair-error-{size.Item1}.png", 1);
-            bool copy = page.GetVisualDescendants().OfType<Button>().Any(b => ButtonText(b) == "Fehlerdetails kopieren");
+            // The card shows the error report in a dialog that offers the copy.
+            page.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => ButtonText(b) == "Fehlerdetails anzeigen" && b.IsVisible)?.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            await Task.Delay(100);
+            var details = OwnedWindows.OfType<LauncherDialog>().SingleOrDefault();
+            bool copy = details is not null && details.GetVisualDescendants().OfType<Button>().Any(b => ButtonText(b) == "Bericht kopieren")
+                && details.GetVisualDescendants().OfType<TextBox>().Any(t => t.Text?.Contains(job.ErrorDetails) == true);
+            details?.Close(true);
             results.Add(new { width = size.Item1, height = size.Item2, unavailable, available, blockedUntilIdle = blocked,
                 explicitAndStaleObservations = stale, cancelledTemporaryDirectory = cancelled, copiedReport = copy });
             // Any missed check at either window size stops the capture before the verification
@@ -212,9 +218,10 @@ internal sealed partial class MainWindow : Window
         var retry = Ui.Button(startupUpdate.State == LauncherStartupState.Failed ? "Erneut versuchen" : "Aktualisieren",
             async () => await CheckLauncherUpdate(), "blue");
         // The button is shown only when a check can be started, for Current or Failed, and
-        // disabled while a check or an install is running.
+        // disabled while a check or an install is running or while games, launches or other
+        // operations block the update.
         retry.IsVisible = startupUpdate.State is LauncherStartupState.Current or LauncherStartupState.Failed;
-        retry.IsEnabled = !checkingLauncherUpdate && !selfUpdateBusy;
+        retry.IsEnabled = !checkingLauncherUpdate && !selfUpdateBusy && UpdateBlockedReason() is null;
         var banner = Ui.Panel(Ui.Split(content, retry));
         banner.BorderBrush = Brush.Parse("#D5A754");
         updateBanner.Content = banner;

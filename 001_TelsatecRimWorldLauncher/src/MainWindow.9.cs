@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Window
             // Moving the last progress 31 seconds into the past, with no new report, is what must
             // bring up the waiting text after the refresh.
             job.LastProgressUtc = DateTimeOffset.UtcNow.AddSeconds(-31);
-            RefreshJobs();
+            FlushActivities();
             await Task.Delay(100);
             var waiting = page.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text?.Contains("Warte auf Dateisystem/Netzwerk", StringComparison.Ordinal) == true);
             // The cancel button is found by its text and clicked through a routed event, so the

@@ -21,7 +21,7 @@ internal sealed partial class MainWindow
             Width = size.Item1;
             Height = size.Item2;
             // Each size starts from a clean job list so the retry check below can expect exactly
-            // 20 finished jobs, one failure and one retry, which is 22.
+            // 20 finished jobs and the one failure, which a retry runs again in place.
             jobs.Clear();
             transfers.Clear();
             selectedProfile = null;
@@ -30,6 +30,9 @@ internal sealed partial class MainWindow
             var failed = new LauncherJob("Synthetischer Fehler", _ => throw new IOException(huge));
             jobs.Add(failed);
             ShowPage("Downloads");
+            // Finished jobs are collected in the "Verlauf" expander; it is opened so the listed
+            // history makes the page long enough to scroll.
+            activityHistory.IsExpanded = true;
             await RunJob(failed);
             await SavePreview(this, directory, $"error-{size.Item1}.png");
             var border = VisualExtensions.GetVisualDescendants(this).OfType<Border>().Single(b => b.Name == "OperationNotice");
@@ -74,7 +77,7 @@ internal sealed partial class MainWindow
             VisualExtensions.GetVisualDescendants(page).OfType<Button>().First(b => ButtonText(b) == "Erneut versuchen")
                 .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             await Task.Delay(100);
-            if (jobs.Count != 22)
+            if (jobs.Count != 21 || failed.PreviousErrors.Length < huge.Length)
                 throw new InvalidOperationException("Wiederholung nicht ausgelöst.");
             results.Add(new { width = size.Item1, height = size.Item2, notice = border.Bounds.Height, scrollPreserved = true, dismissed = true, retried = true, reportCharacters = report.Text.Length });
         }
@@ -148,6 +151,10 @@ internal sealed partial class MainWindow
         double bytesPerSecond = snapshot.Phase == job.LastPhase && bytes is { } current &&
             job.LastBytes is { } previous && current >= previous
                 ? (current - previous) / seconds : 0;
+        // Without planned steps the percent follows the overall bytes, else the file counter; with
+        // only a processed-file count it stays unknown and the bar runs indeterminate.
+        job.Percent ??= total is > 0 && bytes is { } done ? done * 100.0 / total.Value
+            : snapshot.TotalFiles is > 0 && snapshot.FilesCompleted is { } files ? files * 100.0 / snapshot.TotalFiles.Value : null;
         job.LastProgressUtc = now;
         job.LastBytes = bytes;
         job.LastPhase = snapshot.Phase;
@@ -155,7 +162,8 @@ internal sealed partial class MainWindow
         // After cancellation is requested the status set by the cancel action stays visible
         // instead of being replaced by the running phase.
         if (!job.Cancellation.IsCancellationRequested)
-            job.Status = snapshot.Phase;
+            job.Status = snapshot.Phase + (snapshot.FilesCompleted is { } count
+                ? $" · {count:N0}" + (snapshot.TotalFiles is { } all ? $" von {all:N0}" : "") + " Dateien" : "");
         job.Counters = (job.Work.TotalSteps > 0
             ? $"Schritt {Math.Min(job.Work.CompletedSteps + 1, job.Work.TotalSteps)} von {job.Work.TotalSteps}"
             : "Umfang wird ermittelt") +
@@ -165,7 +173,8 @@ internal sealed partial class MainWindow
             (snapshot.BytesCompleted is null ? "" : "\nDatei: " + Ui.Bytes(snapshot.BytesCompleted.Value) +
                 (snapshot.TotalBytes is null ? "" : " / " + Ui.Bytes(snapshot.TotalBytes.Value))) +
             (snapshot.FilesCompleted is null ? "" : $"\nDateien: {snapshot.FilesCompleted:N0}" +
-                (snapshot.TotalFiles is null ? "" : $" / {snapshot.TotalFiles:N0}"));
+                (snapshot.TotalFiles is null ? "" : $" / {snapshot.TotalFiles:N0}")) +
+            (bytesPerSecond > 0 ? "\nGeschwindigkeit: " + Ui.Bytes((long)bytesPerSecond) + "/s" : "");
         RefreshJobs();
     }
 

@@ -29,7 +29,7 @@ internal sealed partial class MainWindow : Window
     private readonly TextBlock globalActivityText = new() { FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Ui.Primary };
     private readonly ProgressBar globalActivityProgress = new() { Height = 5, Foreground = Ui.Accent, Background = Ui.Separator, CornerRadius = new(3) };
     private readonly StackPanel activityHistoryList = Ui.Stack(0);
-    private readonly Expander activityHistory = new() { Header = "Verlauf" };
+    private readonly Expander activityHistory = new() { Header = "Verlauf", HorizontalAlignment = HorizontalAlignment.Stretch };
     private ScrollViewer? activityScroll;
     private Button? globalActivityButton;
     private LauncherJob? globalActivityJob;
@@ -108,30 +108,19 @@ internal sealed partial class MainWindow : Window
         LauncherJob? job = currentOperation.Value ?? throw new RuntimeException("ActivationBlocked", block.Details);
         // RunContinuationsAsynchronously keeps the resumed activation from running inline on the
         // UI thread inside the button click that completes the source.
-        TaskCompletionSource retry = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        await Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            // Set on the UI thread because the activity cards read ActivationRetry there when they
-            // are rebuilt.
-            job.ActivationRetry = retry;
-            FlushActivities();
-        });
+        ActivationRetryHandler handler = new() { job = job, retry = new(TaskCreationOptions.RunContinuationsAsynchronously), BlockState = new() { token = token, Window = this, block = block } };
+        // Applied on the UI thread because the activity cards read ActivationRetry there when they
+        // are rebuilt.
+        await Dispatcher.UIThread.InvokeAsync(handler.ApplyBlock);
         try
         {
-            await retry.Task.WaitAsync(token);
+            await handler.retry.Task.WaitAsync(token);
         }
         finally
         {
             // Cleanup runs on success and on cancellation alike, so the retry button always
             // disappears once the wait ends.
-            await Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                // Clears the slot only if it still holds this wait's source, so a newer retry that
-                // replaced it stays in place.
-                if (job.ActivationRetry == retry)
-                    job.ActivationRetry = null;
-                FlushActivities();
-            });
+            await Dispatcher.UIThread.InvokeAsync(handler.ClearBlock);
         }
     }
 

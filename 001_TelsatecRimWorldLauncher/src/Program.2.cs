@@ -102,7 +102,7 @@ internal sealed partial class MainWindow : Window
 
         pendingCheck.SetResult(source);
         await first;
-        RequireValid(installs == 1 && released == 0 && startupUpdate.State == LauncherStartupState.Waiting, "Launcher hat keinen Vorrang");
+        RequireValid(installs == 1 && released == 0 && startupUpdate.State == LauncherStartupState.Restarting, "Launcher hat keinen Vorrang");
 
         launcherUpdateSourcePreview = () => Task.FromResult(source);
         launcherUpdateBlockPreview = () => "Wartet auf das Ende aller Spielsitzungen.";
