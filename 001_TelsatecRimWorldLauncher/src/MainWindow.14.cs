@@ -21,7 +21,8 @@ namespace Telsatec.RimWorld.Launcher;
 internal sealed partial class MainWindow : Window
 {
     // Restores position and size. An invalid saved position (the window would
-    // land on no attached screen) falls back to the primary screen.
+    // land on no attached screen) falls back to the primary screen, or to the
+    // first one where no screen is marked primary.
     private void RestoreWindowPlacement()
     {
         // A load warning means the preferences may not reflect saved values, so the default size
@@ -32,7 +33,7 @@ internal sealed partial class MainWindow : Window
         // applied only when both are saved.
         PixelPoint saved = new(p.WindowX.GetValueOrDefault(), p.WindowY.GetValueOrDefault());
         Screen? screen = Screens.All.FirstOrDefault(s => s.WorkingArea.Contains(saved))
-            ?? Screens.Primary;
+            ?? Screens.Primary ?? Screens.All.FirstOrDefault();
         if (screen is null) return;
         PixelRect area = screen.WorkingArea;
         double scaling = screen.Scaling;

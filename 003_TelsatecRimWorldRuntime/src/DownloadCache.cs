@@ -209,6 +209,9 @@ public sealed partial class DownloadCache
                 try
                 {
                     SafeFiles.RejectLinks(file.FullName); long length = file.Length;
+                    // A package someone holds open stays for a later pass: the exclusive open fails
+                    // then (on Linux through .NET's file lock), as the delete does on Windows.
+                    new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
                     // The size is subtracted only after a successful delete, so a failed delete
                     // keeps counting toward the limit.
                     File.Delete(file.FullName); removed += length; before -= length;
