@@ -136,7 +136,7 @@ internal sealed partial class MainWindow : Window
             job.Finished = true; job.FinishedUtc = DateTimeOffset.UtcNow;
             job.Status = "Fehler: Aktivierung nicht abgeschlossen";
             job.ErrorDetails = "Synthetischer Prüffehler: Phase Aktivierung, Windows 5, Ziel Game. Wiederherstellung erfolgreich.";
-            RefreshJobs(); RefreshUpdateBanner();
+            FlushActivities(); RefreshUpdateBanner();
             await SavePreview(this, directory, $"launcher-repair-error-{size.Item1}.png", 1);
             // The card shows the error report in a dialog that offers the copy.
             page.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => ButtonText(b) == "Fehlerdetails anzeigen" && b.IsVisible)?.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
