@@ -25,7 +25,7 @@ internal sealed class OperationProgressAdapter(Action<OperationProgress> apply) 
             if (scheduled) return;
             scheduled = true;
         }
-        Dispatcher.UIThread.Post(Deliver, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(Deliver);
     }
 
     static bool Replaceable(OperationProgress progress) =>
