@@ -61,7 +61,7 @@ internal sealed partial class MainWindow : Window
     private Catalog? catalog;
     private bool catalogBusy;
     private string query = "";
-    private string profileFilter = "active";
+    private string profileFilter = "Alle";
     private readonly bool designPreview;
     private readonly Dictionary<string, string> previewArtwork = new(StringComparer.OrdinalIgnoreCase);
     private string noticeDetails = "";
