@@ -6,6 +6,8 @@ using Avalonia.VisualTree;
 using Telsatec.RimWorld.Launcher;
 
 [assembly: AvaloniaTestApplication(typeof(Telsatec.RimWorld.Tests.HeadlessLauncher))]
+// Window tests share one headless dispatcher and the launcher's static error sink.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Telsatec.RimWorld.Tests;
 
