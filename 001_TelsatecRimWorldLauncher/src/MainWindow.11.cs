@@ -164,8 +164,8 @@ internal sealed partial class MainWindow : Window
         dialog.Body.Children.Add(Ui.Text($"„{mod.Name}“ aus dieser persönlichen Kopie entfernen? Andere Mods werden nicht umsortiert.",14));
         dialog.Body.Children.Add(config);dialog.AddCancel();
         // The checkbox is read when the action runs, not when the dialog is built; removal runs as
-        // a queued job.
-        dialog.AddAction("Mod entfernen",()=>{Boolean clean=config.IsChecked==true;QueueJob($"{profile.Name} · Mod entfernen",ct=>runtime.RemoveModAsync(profile,mod.Folder,clean,ct));return Task.CompletedTask;},"danger");
+        // a job bound to the profile, so it waits while the profile is busy and is then retried.
+        dialog.AddAction("Mod entfernen",()=>{Boolean clean=config.IsChecked==true;QueueJob($"{profile.Name} · Mod entfernen",ct=>runtime.RemoveModAsync(profile,mod.Folder,clean,ct),profile);return Task.CompletedTask;},"danger");
         await dialog.ShowDialog<Boolean>(this);
     }
     private Control ProfileSaves(Profile profile)

@@ -50,10 +50,15 @@ internal sealed partial class MainWindow : Window
         await Task.CompletedTask;
     }
 
+    private Task personalSettingsObservation = Task.CompletedTask;
+
     private async Task LoadProfileSettingsAsync(Profile profile, StackPanel host)
     {
         try
         {
+            // ObservePersonalSettings reports its own errors; it only has to be over, or this read
+            // finds the profile lock taken.
+            await personalSettingsObservation;
             // The global preferences are passed as a copy, so the read cannot change the shared
             // settings object.
             GameSettingsSnapshot snapshot = await runtime.ReadPersonalSettingsAsync(profile, default, PersonalGameSettings.Copy(state.Preferences.GameSettings));

@@ -138,7 +138,7 @@ internal sealed partial class MainWindow : Window
             import.source = await Window.PickFolder("Modordner auswählen");
             // A null source means the picker was cancelled, and no job is queued.
             if (import.source is not null)
-                Window.QueueJob(profile.Name + " · Mod importieren", import.ImportAsync);
+                Window.QueueJob(profile.Name + " · Mod importieren", import.ImportAsync, profile);
         }
 
         internal async Task ImportFileAsync()
@@ -146,7 +146,7 @@ internal sealed partial class MainWindow : Window
             ModFileImport import = new() { ModList = this };
             import.source = await Window.PickFile("Mod-ZIP auswählen", "*.zip");
             if (import.source is not null)
-                Window.QueueJob(profile.Name + " · Mod importieren", import.ImportAsync);
+                Window.QueueJob(profile.Name + " · Mod importieren", import.ImportAsync, profile);
         }
 
         internal Control BuildModRow(ModRow? mod, INameScope? scope)

@@ -144,8 +144,8 @@ internal sealed partial class MainWindow : Window
         // The profile page counts as part of Modpacks, so that navigation entry stays highlighted.
         selectedProfile=profile;selectedPage="Modpacks";
         // Personal settings are observed for every tab except index 5, the Spieleinstellungen tab,
-        // which reads them itself.
-        if(selectedTab!=5)ObservePersonalSettings(profile);
+        // which reads them itself. The tab waits for this read, as both take the profile lock.
+        if(selectedTab!=5)personalSettingsObservation=ObservePersonalSettings(profile);
         foreach(var (key,button)in navigation)button.Classes.Set("selected",key==selectedPage);
         var content=Ui.Stack();content.Spacing=0;
         var hero=Ui.Hero("","",234,ProfileFallback(profile));ApplyProfileArtwork(hero,profile,true);

@@ -63,9 +63,9 @@ public sealed partial class RuntimeService
             await SafeFiles.CopyTreeAsync(Path.Combine(root, "UserData"), Path.Combine(pending, "UserData"), null, token, progress);
             var backup = new BackupInfo(id, profile.Id, DateTimeOffset.UtcNow, automatic, profile.InstalledGameReleaseId, profile.ModBinding.ReleaseId, SafeFiles.Size(pending), final);
             AtomicJson.Write(Path.Combine(pending, "backup.json"), backup);
-            // files.json holds the relative path, SHA hash and length of every copied file;
-            // RestoreAsync checks the backup against exactly this list.
-            AtomicJson.Write(Path.Combine(pending, "files.json"), SafeFiles.EnumerateFiles(Path.Combine(pending, "UserData")).Select(p => new { Path = Path.GetRelativePath(Path.Combine(pending, "UserData"), p), ShaHex = SafeFiles.Hash(p), new FileInfo(p).Length }).ToList());
+            // files.json holds the relative path ('/'-separated on every system), SHA hash and
+            // length of every copied file; RestoreAsync checks the backup against exactly this list.
+            AtomicJson.Write(Path.Combine(pending, "files.json"), SafeFiles.EnumerateFiles(Path.Combine(pending, "UserData")).Select(p => new { Path = Path.GetRelativePath(Path.Combine(pending, "UserData"), p).Replace(Path.DirectorySeparatorChar, '/'), ShaHex = SafeFiles.Hash(p), new FileInfo(p).Length }).ToList());
             Directory.Move(pending, final);
             if (automatic)
             {
@@ -114,8 +114,11 @@ public sealed partial class RuntimeService
         var files = AtomicJson.Read<List<QFile>>(Path.Combine(backupPath, "files.json")); var userData = Path.Combine(backupPath, "UserData"); var actual = SafeFiles.EnumerateFiles(userData).Select(p => p.Replace(userData + Path.DirectorySeparatorChar, "", StringComparison.Ordinal).Replace(Path.DirectorySeparatorChar, '/')).ToHashSet(); if (!actual.SetEquals(files.Select(f => f.Path))) throw new RuntimeException("BackupInventoryMismatch", "Sicherungsinhalt entspricht nicht der Inventarliste."); foreach (var f in files) if (SafeFiles.Hash(SafeFiles.Resolve(userData, f.Path)) != f.ShaHex) throw new RuntimeException("BackupCorrupt", "Prüfsumme einer Sicherungsdatei ist fehlerhaft.");
         // A restore point is made before the live UserData is touched. A leftover
         // "UserData.restore.next" is the staging copy of an interrupted restore; the backup holds
-        // the same files, so it is removed and the copy starts afresh.
-        SafeFiles.RequireSpace(RequireRoot(profile), SafeFiles.Size(userData) + 1_048_576); await BackupLockedAsync(profile, false, cancellationToken); var target = Path.Combine(RequireRoot(profile), "UserData"); var staging = Path.Combine(Path.GetDirectoryName(target)!, "UserData.restore.next"); if (Directory.Exists(staging)) SafeFiles.DeleteTree(staging);
+        // the same files, so it is removed and the copy starts afresh. A restore stopped after the
+        // live UserData was deleted leaves none; the restore point it made holds that state, so
+        // an empty UserData stands in for the new restore point.
+        var target = Path.Combine(RequireRoot(profile), "UserData"); var staging = Path.Combine(Path.GetDirectoryName(target)!, "UserData.restore.next"); Directory.CreateDirectory(target);
+        SafeFiles.RequireSpace(RequireRoot(profile), SafeFiles.Size(userData) + 1_048_576); await BackupLockedAsync(profile, false, cancellationToken); if (Directory.Exists(staging)) SafeFiles.DeleteTree(staging);
         // The copy is re-verified in staging before the live UserData is deleted and replaced, so
         // a bad copy leaves the current data intact.
         try { await SafeFiles.CopyTreeAsync(userData, staging, null, cancellationToken); if (!SafeFiles.EnumerateFiles(staging).Select(p => p.Replace(staging + Path.DirectorySeparatorChar, "", StringComparison.Ordinal).Replace(Path.DirectorySeparatorChar, '/')).ToHashSet().SetEquals(files.Select(f => f.Path))) throw new RuntimeException("BackupInventoryMismatch", "Sicherungsinhalt entspricht nicht der Inventarliste."); foreach (var f in files) if (SafeFiles.Hash(SafeFiles.Resolve(staging, f.Path)) != f.ShaHex) throw new RuntimeException("BackupCorrupt", "Prüfsumme einer Sicherungsdatei ist fehlerhaft."); SafeFiles.DeleteTree(target); Directory.Move(staging, target); } catch { if (Directory.Exists(staging)) SafeFiles.DeleteTree(staging); throw; }
