@@ -12,11 +12,7 @@ public static class GameBasePreparation
     {
         // Saves, agent files and the top-level Mods folder are skipped, as in the plain copy of
         // ReplaceAsync when mods are supplied separately.
-        static bool Include(string relative)
-        {
-            var parts = relative.Replace('\\', '/').Split('/');
-            return !parts[0].Equals("Mods", StringComparison.OrdinalIgnoreCase) && !parts.Any(s => s.Equals("Saves", StringComparison.OrdinalIgnoreCase) || s.Equals("AGENTS.md", StringComparison.OrdinalIgnoreCase) || s.Equals("CLAUDE.md", StringComparison.OrdinalIgnoreCase) || s.Equals(".codex", StringComparison.OrdinalIgnoreCase));
-        }
+        static bool Include(string relative) => !RuntimeService.IsProtectedImport(relative) && !RuntimeService.IsModPath(relative);
         progress?.Report(new("Speicherbedarf prüfen", source));
         // Space for the copied base plus the caller's reserve (backup, local mods) plus one MiB
         // headroom is checked before anything is written; skipped top-level folders such as Mods

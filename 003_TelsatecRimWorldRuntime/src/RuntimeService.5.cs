@@ -184,7 +184,7 @@ public sealed partial class RuntimeService
     /// True if any path segment is Saves or one of the listed names, at any depth; such paths are
     /// never imported or targeted by config rules.
     /// </summary>
-    private static bool IsProtectedImport(string relative) =>
+    internal static bool IsProtectedImport(string relative) =>
         relative.Replace('\\', '/').Split('/').Any(s =>
             s.Equals("Saves", StringComparison.OrdinalIgnoreCase) || s.Equals("AGENTS.md", StringComparison.OrdinalIgnoreCase)
             || s.Equals("CLAUDE.md", StringComparison.OrdinalIgnoreCase) || s.Equals(".codex", StringComparison.OrdinalIgnoreCase));
@@ -193,7 +193,7 @@ public sealed partial class RuntimeService
     /// Only the first segment counts, so a nested folder named Mods is not treated as the mod
     /// folder.
     /// </summary>
-    private static bool IsModPath(string relative) =>
+    internal static bool IsModPath(string relative) =>
         relative.Replace('\\', '/').Split('/')[0].Equals("Mods", StringComparison.OrdinalIgnoreCase);
 
     private static async Task StageConfigAsync(string root, string transactionRoot, string template, IReadOnlyList<ConfigRule> rules, bool preserveSettings, TransactionState state, CancellationToken token)
