@@ -56,6 +56,8 @@ internal sealed class LauncherDriver : IDisposable
 
     internal static async Task Click(Button button)
     {
+        // Lets input raised just before, such as a TextBox's TextChanged, run first.
+        await Task.Delay(60);
         Assert.True(button.IsEffectivelyEnabled, Label(button));
         button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
         await Task.Delay(60);
