@@ -108,11 +108,10 @@ internal sealed partial class MainWindow : Window
             // Credentials go only to the origin of the configured BaseUri: scheme and authority
             // (host plus port) must both match the effective catalog URL, so a user-supplied
             // CatalogUrl on another host gets no Authorization header.
-            var authenticatedHost = Uri.TryCreate(source.BaseUri, UriKind.Absolute, out var configured) && configured.Scheme == catalogUrl.Scheme && configured.Authority == catalogUrl.Authority;
             // The header is set on the shared client each refresh, so it is cleared to null
             // whenever the user is empty or the origin differs; leaving it untouched would carry
             // an earlier header to the new host.
-            http.DefaultRequestHeaders.Authorization = string.IsNullOrEmpty(source.DownloadUser) || !authenticatedHost ? null : new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(source.DownloadUser + ":" + source.DownloadPassword)));
+            http.DefaultRequestHeaders.Authorization = source.AuthorizationFor(catalogUrl);
             distribution = new CatalogClient(http, catalogUrl, Path.Combine(state.Root, "Feed"), new DownloadCache(http, state.Preferences.CachePath));
             distribution.Cache.ProgressChanged += progress => Avalonia.Threading.Dispatcher.UIThread.Post(() => { transfers[progress.ArtifactPath] = progress; RefreshJobs(); });
             // The cached catalog is loaded off the UI thread first, so something is shown before
@@ -160,8 +159,7 @@ internal sealed partial class MainWindow
         var config = await JsonSerializer.DeserializeAsync<DistributionConfiguration>(resource, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new InvalidOperationException("Verteilungskonfiguration fehlt.");
         if (!Uri.TryCreate(config.LauncherUpdateUri, UriKind.Absolute, out var address) || address.Scheme != "https" || address.UserInfo.Length > 0) throw new InvalidOperationException("Die Updatequelle muss eine gültige HTTPS-Adresse sein.");
         using var request = new HttpRequestMessage(HttpMethod.Get, address);
-        var authenticatedHost = Uri.TryCreate(config.BaseUri, UriKind.Absolute, out var configured) && configured.Scheme == address.Scheme && configured.Authority == address.Authority;
-        request.Headers.Authorization = string.IsNullOrEmpty(config.DownloadUser) || !authenticatedHost ? null : new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(config.DownloadUser + ":" + config.DownloadPassword)));
+        request.Headers.Authorization = config.AuthorizationFor(address);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         using var response = await http.SendAsync(request, timeout.Token);
         response.EnsureSuccessStatusCode();
@@ -202,4 +200,11 @@ internal sealed class DistributionConfiguration
     public string LauncherUpdateUri { get; set; } = "";
     public string DownloadUser { get; set; } = "";
     public string DownloadPassword { get; set; } = "";
+
+    /// <summary>Basic credentials for an address whose scheme and authority (host plus port) equal BaseUri's; null otherwise.</summary>
+    internal AuthenticationHeaderValue? AuthorizationFor(Uri address)
+    {
+        var authenticatedHost = Uri.TryCreate(BaseUri, UriKind.Absolute, out var configured) && configured.Scheme == address.Scheme && configured.Authority == address.Authority;
+        return string.IsNullOrEmpty(DownloadUser) || !authenticatedHost ? null : new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(DownloadUser + ":" + DownloadPassword)));
+    }
 }
