@@ -211,7 +211,7 @@ sealed partial class MainWindow : Window
                 var run = new JobRunState { Context = this, child = child };
                 ct.ThrowIfCancellationRequested();
                 using CancellationTokenRegistration completionCancellation = ct.Register(run.Cancel);
-                await Dispatcher.UIThread.InvokeAsync(run.RunJobAsync);
+                await Dispatcher.UIThread.InvokeAsync(() => { _ = run.RunJobAsync(); });
                 // The child is started on the UI thread, then polled every 200 ms until it reports
                 // Finished; a cancelled token stops the wait and the registration above forwards
                 // the cancel to the running child.

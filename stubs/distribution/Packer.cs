@@ -17,10 +17,10 @@ namespace Telsatec.RimWorld.DistributionStandIn;
 internal sealed class Packer(string root, string? gameScript)
 {
     private const string Line = "1.6", Rid = "win-x64", PackId = "telsatec-testpaket";
-    private const string PackName = "Telsatec Testpaket", PackDescription = "Kleines Testmodpack des lokalen Verteilungsservers mit zwei Mods und einer Konfigurationsvorlage.";
+    private const string PackName = "Telsatec Testpaket", PackDescription = "Kleines Testmodpack des lokalen Verteilungsservers mit drei Mods und einer Konfigurationsvorlage.";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private static readonly (string Folder, string PackageId, string Name)[] ModDefinitions =
-        [("StandInAlpha", "telsatec.standin.alpha", "Stand-in Alpha"), ("StandInBeta", "telsatec.standin.beta", "Stand-in Beta")];
+        [("StandInAlpha", "telsatec.standin.alpha", "Stand-in Alpha"), ("StandInBeta", "telsatec.standin.beta", "Stand-in Beta"), ("Multiplayer", "rwmt.multiplayer", "Multiplayer (Stand-in)")];
 
     public List<int> PublishedReleases() => !Directory.Exists(P("packs"))
         ? []
@@ -51,7 +51,7 @@ internal sealed class Packer(string root, string? gameScript)
             VersionFileRelativePath = "Version.txt", PublishedUtc = now, Components = components, UnpackedSizeBytes = components.Sum(c => c.UnpackedSizeBytes),
         });
 
-        // Modpack release: Mods/<folder>/ for two mods and ConfigTemplate/Config/ModsConfig.xml.
+        // Modpack release: Mods/<folder>/ for three mods (one a Multiplayer-mod stand-in) and ConfigTemplate/Config/ModsConfig.xml.
         var releaseId = $"testpaket-r{n}";
         var packDir = $"packs/{PackId}/{releaseId}";
         var active = new List<string> { "ludeon.rimworld", "ludeon.rimworld.royalty" };

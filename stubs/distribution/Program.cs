@@ -1,6 +1,6 @@
 // Stand-in for the Telsatec distribution server (JOBS.md section B), for local runs of the launcher.
 // It packs a content folder from real files (stand-in game from stubs/game/build.sh, one DLC, one
-// modpack with two mods, artwork, original archives, server directory, update.json), writes
+// modpack with three mods, artwork, original archives, server directory, update.json), writes
 // catalog.json with sizes and SHA-256 computed from the bytes, and serves the folder over HTTPS on
 // localhost with Basic auth, ETag and Range support. The self-signed certificate is made at every
 // start and its PEM written to --cert-pem, for the launcher's SSL_CERT_FILE.

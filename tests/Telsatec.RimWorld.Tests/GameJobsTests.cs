@@ -188,6 +188,26 @@ public sealed class GameJobsTests : IClassFixture<StandInGame>, IDisposable
         Assert.Contains(runtime.ListInstallations(), i => i.Build == 4502);
     }
 
+    [AvaloniaFact]
+    public async Task AutomaticUpdate_CancelledWhileAProfileChildRunsEndsCancelledAndKeepsTheProfile()
+    {
+        var profile = await InstallPackAsync();
+        feed.PublishPack(2);
+        var download = feed.Hold("packs/testpaket-r2/package.zip");
+        await WithWindowAsync(async window =>
+        {
+            await GoOnlineAsync(window);
+            await (Task)typeof(MainWindow).GetMethod("QueueUpdates", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, null)!;
+            var group = (LauncherJob)WindowField("automaticUpdateJob").GetValue(window)!;
+            await download.WaitAsync(TimeSpan.FromSeconds(15));
+            await ClickAsync(window, "Aktivitäten");
+            await ClickAsync(window, "Abbrechen");
+            await UntilAsync(() => group.Finished && group.Children.All(c => c.Finished));
+            Assert.Equal(["Abgebrochen", "Abgebrochen"], group.Children.Select(c => c.Status).Prepend(group.Status));
+        });
+        Assert.Equal("testpaket-r1", runtime.ListProfiles().Single(p => p.Id == profile.Id).ModBinding.ReleaseId);
+    }
+
     // ---- the window on the headless platform ----------------------------------------------------
 
     /// <summary>The launcher window on the test's state folder, once its startup launcher check has settled; closed afterwards.</summary>

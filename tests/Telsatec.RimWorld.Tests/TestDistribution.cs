@@ -40,6 +40,7 @@ internal sealed class TestDistribution : IDisposable
     public const string Line = "1.6", Rid = "win-x64", PackId = "telsatec-testpaket";
     public static readonly string[] ActiveMods = ["ludeon.rimworld", "ludeon.rimworld.royalty", "telsatec.standin.alpha", "rwmt.multiplayer"];
     private readonly ConcurrentDictionary<string, byte[]> files = new();
+    private readonly ConcurrentDictionary<string, TaskCompletionSource> held = new();
     private readonly HttpListener listener = new();
     private readonly List<CatalogGame> games = [];
     private readonly List<CatalogPackRelease> packReleases = [];
@@ -58,6 +59,9 @@ internal sealed class TestDistribution : IDisposable
 
     public void Dispose() => listener.Close();
 
+    /// <summary>Leaves every request for <paramref name="path"/> unanswered; the task ends when the first one arrives.</summary>
+    public Task Hold(string path) => held.GetOrAdd(path, _ => new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously)).Task;
+
     private async Task ServeAsync()
     {
         while (listener.IsListening)
@@ -66,7 +70,9 @@ internal sealed class TestDistribution : IDisposable
             try { context = await listener.GetContextAsync(); } catch { return; }
             try
             {
-                if (files.TryGetValue(context.Request.Url!.AbsolutePath.TrimStart('/'), out var bytes)) { context.Response.ContentLength64 = bytes.Length; await context.Response.OutputStream.WriteAsync(bytes); }
+                var path = context.Request.Url!.AbsolutePath.TrimStart('/');
+                if (held.TryGetValue(path, out var request)) { request.TrySetResult(); continue; }
+                if (files.TryGetValue(path, out var bytes)) { context.Response.ContentLength64 = bytes.Length; await context.Response.OutputStream.WriteAsync(bytes); }
                 else context.Response.StatusCode = 404;
                 context.Response.Close();
             }
