@@ -113,16 +113,16 @@ internal sealed partial class MainWindow : Window
 
         internal async void OnDetailsSelectionChanged(object? sender, SelectionChangedEventArgs args)
         {
+            // Bumping the counter first means any in-flight read started for an earlier selection
+            // sees a different generation and drops its result, even when the new selection is
+            // empty, not a template row, or made in the narrow layout.
+            var generation = ++detailGeneration;
             // Details are only built in the wide layout; below 1200 pixels the details pane is
             // hidden by OnLayoutChanged, so reading template data would be wasted work.
             if (Owner.Width < 1200)
             {
                 return;
             }
-            // Bumping the counter first means any in-flight read started for an earlier selection
-            // sees a different generation and drops its result, even when the new selection is
-            // empty or not a template row.
-            var generation = ++detailGeneration;
             if (list.SelectedItem is not TemplateRow row)
             {
                 return;
@@ -206,9 +206,8 @@ internal sealed partial class MainWindow : Window
                 .Where(row => search.Length == 0 || row.Occurrences.Any(entry => (entry.Info.Name + " " + entry.Annotations.Title + " " + entry.Annotations.Notes + " " + string.Join(" ", entry.Annotations.Tags ?? Array.Empty<string>())).Contains(search, StringComparison.OrdinalIgnoreCase)))
                 .OrderBy(r => r.Title, StringComparer.CurrentCultureIgnoreCase).ToArray();
             list.ItemsSource = rows;
-            // The occurrence count enumerates the filtered entries again, so it counts all
-            // matching occurrences before grouping and before the search text is applied.
-            status.Text = rows.Length == 0 ? "Keine passenden Vorlagen. ZIP, .pcc, .pcp oder .rid zum Import auf das Fenster ziehen." : $"{rows.Length} Vorlagen · {entries.Count()} Vorkommen · Mehrfachauswahl mit Strg / Umschalt";
+            // The occurrence count sums the occurrences of the rows shown.
+            status.Text = rows.Length == 0 ? "Keine passenden Vorlagen. ZIP, .pcc, .pcp oder .rid zum Import auf das Fenster ziehen." : $"{rows.Length} Vorlagen · {rows.Sum(row => row.Occurrences.Count)} Vorkommen · Mehrfachauswahl mit Strg / Umschalt";
         }
 
         internal async Task LoadCatalogAsync()

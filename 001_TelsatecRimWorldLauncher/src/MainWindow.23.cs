@@ -46,9 +46,10 @@ Dispatcher.UIThread.Post(() =>
 // Runs on the UI thread, so the cache check and insert do not race; if another load already cached
 // this hash, that bitmap is reused and the new one disposed.
 if (Owner.artworkCache.TryGetValue(artifact.Sha256, out Bitmap? existing)) { bitmap.Dispose(); image.Source = existing; return; }
-// The cache holds at most 20 bitmaps; once full, new artwork is disposed and the image keeps its
-// previous source.
-if (Owner.artworkCache.Count < 20) { Owner.artworkCache[artifact.Sha256] = bitmap; image.Source = bitmap; } else bitmap.Dispose();
+// The cache holds at most 20 bitmaps; once full, its first entry leaves it to make room, undisposed,
+// since an image may still show it.
+if (Owner.artworkCache.Count >= 20) Owner.artworkCache.Remove(Owner.artworkCache.Keys.First());
+Owner.artworkCache[artifact.Sha256] = bitmap; image.Source = bitmap;
 });
 }
 catch (Exception ex) when (ex is IOException or HttpRequestException or System.ArgumentException or System.NotSupportedException or InvalidOperationException) { }

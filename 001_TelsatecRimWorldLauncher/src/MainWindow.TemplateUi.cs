@@ -111,10 +111,11 @@ sealed partial class MainWindow
         SizeChanged += actions.OnLayoutChanged;
         actions.OnLayoutChanged(null, null!);
         // Leaving the visual tree cancels pending detail loads so they do not update controls that
-        // are no longer shown.
+        // are no longer shown, and stops the list from following the window's size.
         root.DetachedFromVisualTree += (_, _) =>
         {
             actions.cancellation.Cancel();
+            SizeChanged -= actions.OnLayoutChanged;
         };
         _ = actions.LoadCatalogAsync();
         return root;

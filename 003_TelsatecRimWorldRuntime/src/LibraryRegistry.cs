@@ -53,7 +53,7 @@ public sealed class LibraryRegistry
             library = AtomicJson.Read<Library>(metadata, 8 * 1024 * 1024);
             // A marker recording a different root means the folder was moved; it is not adopted
             // silently.
-            if (library.RootPath != root) throw new RuntimeException("LibraryRootRejected", "Bibliothek wurde verschoben; explizite Migration erforderlich.");
+            if (!string.Equals(library.RootPath, root, SafeFiles.PathComparison)) throw new RuntimeException("LibraryRootRejected", "Bibliothek wurde verschoben; explizite Migration erforderlich.");
         }
         else
         {

@@ -91,14 +91,14 @@ public sealed partial class RuntimeService
         if(Directory.Exists(staged)||Directory.Exists(rescue))
             throw new RuntimeException("RecoveryRequired",
                 "Eine frühere Wiederherstellung muss zuerst geprüft werden.");
-        // A partly copied staging folder is removed so that the leftover check above does not
-        // block the next attempt.
-        try{await SafeFiles.CopyTreeAsync(Path.Combine(backupPath,"UserData"),staged,cancellationToken:cancellationToken);}
-        catch { if(Directory.Exists(staged))SafeFiles.DeleteTree(staged); throw; }
+        // Until the folders move, a failure removes the staging folder so that the leftover check
+        // above does not block the next attempt.
+        try{await SafeFiles.CopyTreeAsync(Path.Combine(backupPath,"UserData"),staged,cancellationToken:cancellationToken);
         // A fresh backup of the current UserData is taken only after staging succeeds, so a bad
         // backup never costs a snapshot.
         await BackupLockedAsync(profile,false,cancellationToken);
-        AtomicJson.Write(Path.Combine(root,"restore-journal.json"),new{profile=profile.Id,backup=info.Id});
+        AtomicJson.Write(Path.Combine(root,"restore-journal.json"),new{profile=profile.Id,backup=info.Id});}
+        catch { if(Directory.Exists(staged))SafeFiles.DeleteTree(staged); throw; }
         // Once UserData is moved to the rescue folder, a failure in the next move puts it back;
         // the journal written just before records which backup was being applied if the process
         // dies between the two moves.

@@ -114,7 +114,7 @@ public sealed partial class RuntimeService
     {
         // Single throws if the id is unknown or appears more than once.
         var item = ListExternalInstallations().Single(e => e.Id == id);
-        Process.Start(new ProcessStartInfo(item.ExecutablePath) { WorkingDirectory = Path.GetDirectoryName(item.ExecutablePath), UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(item.ExecutablePath) { WorkingDirectory = Path.GetDirectoryName(item.ExecutablePath), UseShellExecute = false })?.Dispose();
     }
     public static IReadOnlyList<Server> DefaultServers() => new[] { ("home-server", "Home Server", "home.example"), ("host-a", "HOST-A", "203.0.113.10"), ("host-b", "HOST-B", "203.0.113.11"), ("host-c", "HOST-C", "203.0.113.12"), ("host-d", "HOST-D", "203.0.113.13"), ("host-e", "HOST-E", "203.0.113.14") }.Select(s => new Server { Id = s.Item1, Name = s.Item2, Host = s.Item3, Port = 30502, Transport = s.Item1 == "home-server" ? "internet" : "vpn" }).ToList();
     public ProfileProcessStatus InspectProfileProcesses(Profile profile)

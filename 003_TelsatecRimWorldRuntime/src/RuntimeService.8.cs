@@ -245,9 +245,9 @@ public sealed partial class RuntimeService
                         string key = item.Name.LocalName;
                         int dot = key.IndexOf('.');
                         // Only keys like "X.label" or "X.title" with a nonempty prefix count. For
-                        // "Apple.label" the key becomes "Apple"; a key starting with a dot is
-                        // skipped.
-                        if (dot <= 0 || !(key.EndsWith(".label", StringComparison.Ordinal) || key.EndsWith(".title", StringComparison.Ordinal)))
+                        // "Apple.label" the key becomes "Apple"; a key starting with a dot, or a
+                        // nested one such as "Apple.stages.0.label", is skipped.
+                        if (dot <= 0 || dot != key.LastIndexOf('.') || !(key.EndsWith(".label", StringComparison.Ordinal) || key.EndsWith(".title", StringComparison.Ordinal)))
                         {
                             continue;
                         }

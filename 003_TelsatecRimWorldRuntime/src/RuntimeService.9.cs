@@ -215,13 +215,21 @@ public sealed partial class RuntimeService
                     else if (name == "mpcompat-settings.json")
                     {
                         // Settings must be structurally identical to the Settings array in the
-                        // verified runtime report, not just present.
-                        if (
-                            !JsonNode.DeepEquals(
+                        // verified runtime report, not just present; settings that do not parse
+                        // do not match.
+                        bool same;
+                        try
+                        {
+                            same = JsonNode.DeepEquals(
                                 JsonNode.Parse(System.Text.Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF')),
                                 runtime["Settings"]
-                            )
-                        )
+                            );
+                        }
+                        catch (System.Text.Json.JsonException)
+                        {
+                            same = false;
+                        }
+                        if (!same)
                         {
                             yield return new(relative, "settings-do-not-match-session-report", null, null, null);
                             continue;
@@ -230,14 +238,22 @@ public sealed partial class RuntimeService
                     }
                     else if (name.EndsWith(".jsonl", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Every line of a .jsonl file must parse as JSON; a malformed line throws
-                        // JsonException here, which this method does not catch, so the scan ends
-                        // for all remaining files.
-                        JsonNode?[] rows = System.Text.Encoding.UTF8.GetString(bytes)
-                            .TrimStart('\uFEFF')
-                            .Split('\n', StringSplitOptions.RemoveEmptyEntries)
-                            .Select(line => JsonNode.Parse(line))
-                            .ToArray();
+                        // Every line of a .jsonl file must parse as JSON; a malformed or
+                        // whitespace-only line stands as a row that is no object, so only this
+                        // file is reported invalid and the scan goes on.
+                        JsonNode?[] rows;
+                        try
+                        {
+                            rows = System.Text.Encoding.UTF8.GetString(bytes)
+                                .TrimStart('\uFEFF')
+                                .Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                                .Select(line => JsonNode.Parse(line))
+                                .ToArray();
+                        }
+                        catch (System.Text.Json.JsonException)
+                        {
+                            rows = [null];
+                        }
                         JsonObject[] objects = rows
                             .OfType<JsonObject>()
                             .Where(row => row["Session"] is JsonValue)

@@ -94,11 +94,12 @@ public sealed partial class RuntimeService {
       if (!string.IsNullOrWhiteSpace(label)) labels[defName] = label;
     }
     // German translations ("German (Deutsch)", or "German" in older mods) overwrite the labels of
-    // the definitions. Only keys like "Apple.label" or "Apple.title" count, keyed by "Apple".
+    // the definitions. Only keys like "Apple.label" or "Apple.title" count, keyed by "Apple"; nested
+    // keys such as "Apple.stages.0.label" do not.
     foreach (XElement item in folders.Select(f => Path.Combine(f, "Languages")).Where(Directory.Exists).SelectMany(l => Directory.EnumerateDirectories(l, "German*"))
         .SelectMany(XmlRoots).SelectMany(r => r.Elements())) {
       string key = item.Name.LocalName; int dot = key.IndexOf('.');
-      if (dot > 0 && (key.EndsWith(".label", StringComparison.Ordinal) || key.EndsWith(".title", StringComparison.Ordinal))) labels[key[..dot]] = item.Value;
+      if (dot > 0 && dot == key.LastIndexOf('.') && (key.EndsWith(".label", StringComparison.Ordinal) || key.EndsWith(".title", StringComparison.Ordinal))) labels[key[..dot]] = item.Value;
     }
     return new(labels, definitions, active, installed, incomplete);
   }

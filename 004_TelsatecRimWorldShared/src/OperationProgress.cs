@@ -37,7 +37,7 @@ public sealed class OperationWorkProgress
     public double? Percent { get; private set; }
 
     public IReadOnlyList<OperationStepView> Steps => fractions.Select(pair =>
-        new OperationStepView(pair.Key, StepLabel(pair.Key), pair.Value, pair.Value == 1.0, elapsed.GetValueOrDefault(pair.Key))).ToArray();
+        new OperationStepView(pair.Key, StepLabel(pair.Key), pair.Value, pair.Value == 1.0, elapsed.TryGetValue(pair.Key, out var milliseconds) ? milliseconds : null)).ToArray();
 
     /// <summary>
     /// The label comes from the last dot-separated segment of the id; unknown segments show the id

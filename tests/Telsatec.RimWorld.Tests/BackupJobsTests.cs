@@ -75,6 +75,20 @@ public sealed class BackupJobsTests : IDisposable
         Assert.Equal(("save", false), (File.ReadAllText(Save(p)), Directory.Exists(staging)));
     }
 
+    [Fact] // RestoreTemplateBackupAsync: a failure once the copy is staged leaves no staging folder behind
+    public async Task RestoreTemplateBackup_FailingAfterStagingDoesNotBlockTheNextAttempt()
+    {
+        var p = await f.Profile("A");
+        var backup = await f.Runtime.BackupAsync(p);
+        var files = Path.Combine(backup.Path, "files.json");
+        AtomicJson.Write(files, AtomicJson.Read<List<QFile>>(files).Select(q => new { q.Path, Sha256 = q.ShaHex, SizeBytes = q.Length }));
+        // The backup of the current UserData, taken after staging, has no UserData to copy.
+        Directory.Delete(Path.Combine(f.Root(p), "UserData"), true);
+        var first = await Assert.ThrowsAnyAsync<IOException>(() => f.Runtime.RestoreTemplateBackupAsync(p, backup.Path, true, default));
+        Assert.False(Directory.Exists(Path.Combine(f.Root(p), "UserData.restore-next")));
+        Assert.Equal(first.GetType(), (await Assert.ThrowsAnyAsync<IOException>(() => f.Runtime.RestoreTemplateBackupAsync(p, backup.Path, true, default))).GetType());
+    }
+
     [Fact] // 59: "Sicherung löschen …"
     public async Task DeleteBackup_NeedsConfirmationAndRemovesOnlyThatBackup()
     {

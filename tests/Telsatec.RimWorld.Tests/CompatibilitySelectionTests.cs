@@ -36,4 +36,16 @@ public sealed class CompatibilitySelectionTests : IDisposable
         File.WriteAllText(path, "<!DOCTYPE x [<!ENTITY v \"2.1\">]>" + File.ReadAllText(path));
         Assert.Throws<InvalidOperationException>(() => CompatibilityReleaseSelection.Read(path));
     }
+
+    [Fact]
+    public void SettingsOverlay_RestoresKeysThatALaterApplyCovers()
+    {
+        var settings = new Dictionary<string, object> { ["a"] = 1, ["b"] = 2 };
+        var overlay = new SettingsOverlayTransaction();
+        overlay.Apply(new Dictionary<string, object> { ["a"] = 10 }, key => settings[key], (key, value) => settings[key] = value);
+        overlay.Apply(new Dictionary<string, object> { ["a"] = 11, ["b"] = 20 }, key => settings[key], (key, value) => settings[key] = value);
+        Assert.Equal(2, overlay.LocalValue("b", key => settings[key]));
+        overlay.Restore(key => settings[key], (key, value) => settings[key] = value);
+        Assert.Equal((1, 2), (settings["a"], settings["b"]));
+    }
 }

@@ -40,4 +40,26 @@ public sealed class LauncherWindowTests : IDisposable
         }
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Artwork_BeyondTwentyDistinctImagesIsStillShown()
+    {
+        var cache = Path.Combine(root, "cache");
+        new LauncherState(root).UpdatePreferences(p => p.CachePath = cache);
+        var window = new MainWindow(["--state-root", root]);
+        window.Show();
+        var images = new List<Image>();
+        for (var i = 0; i < 21; i++)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes("artwork " + i);
+            var sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes));
+            Directory.CreateDirectory(cache); File.WriteAllBytes(Path.Combine(cache, sha + ".pkg"), bytes);
+            images.Add(new Image());
+            typeof(MainWindow).GetMethod("LoadArtwork", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(window, [images[^1], new Telsatec.RimWorld.Shared.ArtifactRef { Path = sha, Sha256 = sha, SizeBytes = bytes.Length }]);
+            for (var wait = 0; wait < 200 && images[^1].Source is null; wait++) await Task.Delay(10);
+        }
+        Assert.All(images, image => Assert.NotNull(image.Source));
+        window.Close();
+    }
 }

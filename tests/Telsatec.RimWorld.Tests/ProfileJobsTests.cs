@@ -151,6 +151,22 @@ public sealed class ProfileJobsTests : IDisposable
         Assert.Equal("OutputExists", await Code(() => f.Runtime.ExportDiagnosticsAsync(p, lean, ["s1"])));
     }
 
+    [Fact] // 40: compatibility files that do not parse are flagged each on its own, and the scan goes on
+    public async Task Diagnostics_FlagUnparsableCompatibilityFilesAndScanTheRest()
+    {
+        var p = await f.Profile("A");
+        f.AddSession(p, "s1", "");
+        var folder = Path.Combine(f.Root(p), "UserData", "TelsatecMPCompatibility");
+        Write(Path.Combine(folder, "mpcompat-runtime.json"), """{"SessionMarker":"s1","Settings":[]}""");
+        Write(Path.Combine(folder, "mpcompat-settings.json"), "{\"Settings\":");
+        Write(Path.Combine(folder, "mpcompat-power.jsonl"), "{\"Session\":\"s1\"}\r\n\r\n{\"Session\":\"s1\"}\r\n");
+        foreach (var file in Directory.GetFiles(folder)) File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(-90));
+        var status = new Dictionary<string, string>();
+        await foreach (var o in f.Runtime.ScanDiagnosticsAsync(p, f.Runtime.ListSessions(p).Single())) status[o.Relative] = o.Status;
+        Assert.Equal(("session-marker-verified", "settings-do-not-match-session-report", "invalid-session-metadata"),
+            (status["TelsatecMPCompatibility/mpcompat-runtime.json"], status["TelsatecMPCompatibility/mpcompat-settings.json"], status["TelsatecMPCompatibility/mpcompat-power.jsonl"]));
+    }
+
     [Fact] // 40: MaximumDiagnosticsEntries / MaximumDiagnosticsArchiveBytes and the choices it refuses
     public async Task Diagnostics_OverALimitOrOutsideTheChoicesLeavesNoPackage()
     {

@@ -31,7 +31,7 @@ public sealed class TemplateJobsTests : IDisposable
         profile = runtime.CreateProfile(library, "Kolonie", "personal", "1.6", "win-x64");
         Write(profile, "Game/Data/Core/About/About.xml", "<ModMetaData><packageId>Ludeon.RimWorld</packageId></ModMetaData>");
         Write(profile, "Game/Data/Core/Defs/Skills.xml", "<Defs><SkillDef><defName>Shooting</defName><label>shooting</label></SkillDef><BackstoryDef><defName>Urchin</defName><label>urchin</label></BackstoryDef></Defs>");
-        Write(profile, "Game/Data/Core/Languages/German (Deutsch)/DefInjected/SkillDef/Skills.xml", "<LanguageData><Shooting.label>Schießen</Shooting.label></LanguageData>");
+        Write(profile, "Game/Data/Core/Languages/German (Deutsch)/DefInjected/SkillDef/Skills.xml", "<LanguageData><Shooting.label>Schießen</Shooting.label><Shooting.stages.0.label>Stufe</Shooting.stages.0.label></LanguageData>");
         Write(profile, "Game/Data/Ideology/About/About.xml", "<ModMetaData><packageId>Ludeon.RimWorld.Ideology</packageId></ModMetaData>");
         Write(profile, "Game/Data/Ideology/Defs/Memes.xml", "<Defs><MemeDef><defName>Meme_Sun</defName><label>sun</label></MemeDef></Defs>");
         Write(profile, "Game/Mods/PrepareCarefully/About/About.xml", "<ModMetaData><packageId>EdB.PrepareCarefully</packageId></ModMetaData>");
@@ -128,6 +128,17 @@ public sealed class TemplateJobsTests : IDisposable
         var dialog = window.OwnedWindows.OfType<LauncherDialog>().Single();
         Assert.Contains("Bezeichnung: Schießen · Wert: 5 · Leidenschaft: Große Leidenschaft", Texts(dialog));
         dialog.Close(true);
+    });
+
+    [AvaloniaFact]
+    public Task Browser_LeftForAnotherPageNoLongerFollowsTheWindowSize() => OnTemplatePage(async (window, list) =>
+    {
+        var height = list.Height;
+        Click(window.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("nav") && Texts(b).Contains("Übersicht")));
+        window.Height += 100;
+        window.UpdateLayout();
+        await Task.Delay(50);
+        Assert.Equal(height, list.Height);
     });
 
     // --- Jobs 46–52 through the runtime calls of TemplateImportActions, TemplateActions, TemplateCopyPreview and TemplateDetailsContext

@@ -253,10 +253,15 @@ namespace Telsatec.RimWorld.Compatibility
             // fails.
             Dictionary<string, object> before = values.Keys.ToDictionary(key => key, read, StringComparer.Ordinal);
             try { WriteAtomically(values, before, write); }
-            catch (AggregateException) { if (original == null) original = before; throw; }
-            // Only the first Apply captures the original values; later Applys stack on top and
-            // Restore still returns to the state before the first one.
+            catch (AggregateException) { Capture(before); throw; }
+            // Each key keeps the value from before the first Apply that covered it; later Applys
+            // stack on top and Restore still returns every key to the state before the overlay.
+            Capture(before);
+        }
+        private void Capture(Dictionary<string, object> before)
+        {
             if (original == null) original = before;
+            else foreach (KeyValuePair<string, object> pair in before) if (!original.ContainsKey(pair.Key)) original[pair.Key] = pair.Value;
         }
         public void Restore(Func<string, object> read, Action<string, object> write)
         {
