@@ -61,9 +61,9 @@ internal sealed partial class MainWindow : Window
     private int ProfileModCount(Profile profile)
     {
         var packPath=Path.Combine(runtime.GetProfileRoot(profile),"installed-modpack.json");
-        // A recorded modpack install wins over the folder count. The JSON read is capped at
-        // 8388608 bytes (8 MiB).
-        if(File.Exists(packPath))return AtomicJson.Read<ModpackRelease>(packPath,8388608L).Mods.Count;
+        // A recorded modpack install wins over the folder count, unless it cannot be read. The JSON
+        // read is capped at 8388608 bytes (8 MiB).
+        if(File.Exists(packPath))try{return AtomicJson.Read<ModpackRelease>(packPath,8388608L).Mods.Count;}catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException){}
         // Without a pack file, each directory under Game/Mods counts as one mod. A missing Mods
         // folder gives 0.
         var modsRoot=Path.Combine(runtime.GetProfileRoot(profile),"Game","Mods");return Directory.Exists(modsRoot)?Directory.EnumerateDirectories(modsRoot).Count():0;

@@ -31,10 +31,13 @@ internal sealed partial class MainWindow
         // the changelog of the installed version are visible without
         // opening any folders.
         var modpackManifestPath = Path.Combine(runtime.GetProfileRoot(profile), "installed-modpack.json");
-        if (File.Exists(modpackManifestPath))
+        ModpackRelease? manifest = null;
+        // The read is capped at 8388608 bytes, which is 8 MiB; a manifest that cannot be read is
+        // left out like a missing one.
+        try { if (File.Exists(modpackManifestPath)) manifest = AtomicJson.Read<ModpackRelease>(modpackManifestPath, 8388608); }
+        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException) { }
+        if (manifest is not null)
         {
-            // The read is capped at 8388608 bytes, which is 8 MiB.
-            var manifest = AtomicJson.Read<ModpackRelease>(modpackManifestPath, 8388608);
             if (manifest.Mods.Count > 0)
             {
                 box.Children.Add(Ui.Text("Enthaltene Mods",16,true));
@@ -92,8 +95,9 @@ internal sealed partial class MainWindow
             return "Vanilla";
         }
         var manifestPath=Path.Combine(runtime.GetProfileRoot(profile),"installed-modpack.json");
-        // When there is no manifest, the revision is 0 and is shown as "unbekannt".
-        var revision=File.Exists(manifestPath)?AtomicJson.Read<ModpackRelease>(manifestPath,8388608).ProjectRevision:0;
+        // When there is no readable manifest, the revision is 0 and is shown as "unbekannt".
+        var revision=0L;
+        try{if(File.Exists(manifestPath))revision=AtomicJson.Read<ModpackRelease>(manifestPath,8388608).ProjectRevision;}catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException){}
         return $"Release {profile.ModBinding.Sequence} · Revision {(revision>0?revision.ToString():"unbekannt")}{(profile.ModBinding.Mode=="pinned"?" · festgehalten":"")}";
     }
     private string ProfileStatus(Profile p)
