@@ -40,12 +40,11 @@ internal sealed partial class MainWindow:Window
     }
     private Control ProfileGallery(Profile profile)
     {
-        // Catalog artwork is the default; an installed-modpack.json in the profile root overrides
+        // Catalog artwork is the default; a readable installed-modpack.json in the profile root overrides
         // it with the installed release's artwork.
         var gallery=new GalleryState{Owner=this,profile=profile};
         Artwork? artwork=catalog?.Modpacks.FirstOrDefault(gallery.MatchesPack)?.Artwork;
-        var installed=Path.Combine(runtime.GetProfileRoot(profile),"installed-modpack.json");
-        if(File.Exists(installed))try{artwork=AtomicJson.Read<ModpackRelease>(installed).Artwork;}catch(Exception ex) when(ex is IOException or JsonException){}
+        if(InstalledModpack(profile,AtomicJson.DefaultMaximumBytes) is {} installed)artwork=installed.Artwork;
         // Up to 8 screenshots are shown; with none, the cover alone is used, and with no cover the
         // list is empty.
         List<ArtifactRef> references=artwork?.Screenshots.Count>0?artwork.Screenshots.Take(8).ToList():(artwork?.Cover is null?[]:[artwork.Cover]);

@@ -58,12 +58,17 @@ internal sealed partial class MainWindow : Window
         return Ui.Scroll(content);
     }
     private string ProfileFallback(Profile profile)=>previewArtwork.GetValueOrDefault(profile.Id,"planet-fallback");
+    /// <summary>The profile's installed-modpack.json, read up to maximumBytes (8 MiB unless given); null when it is missing or cannot be read.</summary>
+    private ModpackRelease? InstalledModpack(Profile profile,long maximumBytes=8388608L)
+    {
+        var path=Path.Combine(runtime.GetProfileRoot(profile),"installed-modpack.json");
+        try{return File.Exists(path)?AtomicJson.Read<ModpackRelease>(path,maximumBytes):null;}
+        catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException){return null;}
+    }
     private int ProfileModCount(Profile profile)
     {
-        var packPath=Path.Combine(runtime.GetProfileRoot(profile),"installed-modpack.json");
-        // A recorded modpack install wins over the folder count, unless it cannot be read. The JSON
-        // read is capped at 8388608 bytes (8 MiB).
-        if(File.Exists(packPath))try{return AtomicJson.Read<ModpackRelease>(packPath,8388608L).Mods.Count;}catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException){}
+        // A readable recorded modpack install wins over the folder count.
+        if(InstalledModpack(profile) is {} pack)return pack.Mods.Count;
         // Without a pack file, each directory under Game/Mods counts as one mod. A missing Mods
         // folder gives 0.
         var modsRoot=Path.Combine(runtime.GetProfileRoot(profile),"Game","Mods");return Directory.Exists(modsRoot)?Directory.EnumerateDirectories(modsRoot).Count():0;

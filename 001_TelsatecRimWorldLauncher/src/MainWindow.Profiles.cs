@@ -30,13 +30,8 @@ internal sealed partial class MainWindow
         // Surface the installed modpack manifest so the included mods and
         // the changelog of the installed version are visible without
         // opening any folders.
-        var modpackManifestPath = Path.Combine(runtime.GetProfileRoot(profile), "installed-modpack.json");
-        ModpackRelease? manifest = null;
-        // The read is capped at 8388608 bytes, which is 8 MiB; a manifest that cannot be read is
-        // left out like a missing one.
-        try { if (File.Exists(modpackManifestPath)) manifest = AtomicJson.Read<ModpackRelease>(modpackManifestPath, 8388608); }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException) { }
-        if (manifest is not null)
+        // A manifest that cannot be read is left out like a missing one.
+        if (InstalledModpack(profile) is { } manifest)
         {
             if (manifest.Mods.Count > 0)
             {
@@ -94,10 +89,8 @@ internal sealed partial class MainWindow
         {
             return "Vanilla";
         }
-        var manifestPath=Path.Combine(runtime.GetProfileRoot(profile),"installed-modpack.json");
         // When there is no readable manifest, the revision is 0 and is shown as "unbekannt".
-        var revision=0L;
-        try{if(File.Exists(manifestPath))revision=AtomicJson.Read<ModpackRelease>(manifestPath,8388608).ProjectRevision;}catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException){}
+        var revision=InstalledModpack(profile)?.ProjectRevision??0;
         return $"Release {profile.ModBinding.Sequence} · Revision {(revision>0?revision.ToString():"unbekannt")}{(profile.ModBinding.Mode=="pinned"?" · festgehalten":"")}";
     }
     private string ProfileStatus(Profile p)
