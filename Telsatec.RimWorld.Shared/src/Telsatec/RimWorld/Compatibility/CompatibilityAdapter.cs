@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
@@ -182,7 +186,7 @@ namespace Telsatec.RimWorld.Compatibility
         {
             using (MemoryStream stream = new MemoryStream())
             {
-                new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
+                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
                 return stream.ToArray();
             }
         }
@@ -194,7 +198,7 @@ namespace Telsatec.RimWorld.Compatibility
             if (new FileInfo(path).Length > 8 * 1024 * 1024)
                 throw new InvalidDataException("Runtimebericht überschreitet 8 MiB.");
             using (FileStream stream = File.OpenRead(path))
-                return (T)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).ReadObject(stream);
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
         }
 
         public static string Fingerprint(IEnumerable<string> records)
@@ -203,18 +207,18 @@ namespace Telsatec.RimWorld.Compatibility
             {
                 foreach (string record in records)
                 {
-                    byte[] data = System.Text.Encoding.UTF8.GetBytes(record);
+                    byte[] data = Encoding.UTF8.GetBytes(record);
                     // Each record gets its UTF-8 byte length as a prefix, so the split between
                     // records is encoded. Example: "ab","c" hashes "2:ab1:c" while "a","bc" hashes
                     // "1:a2:bc".
-                    byte[] prefix = System.Text.Encoding.ASCII.GetBytes(data.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":");
+                    byte[] prefix = Encoding.ASCII.GetBytes(data.Length.ToString(CultureInfo.InvariantCulture) + ":");
                     stream.Write(prefix, 0, prefix.Length);
                     stream.Write(data, 0, data.Length);
                 }
                 // The stream has to be rewound before hashing or ComputeHash would read from the
                 // end and see no bytes.
                 stream.Position = 0;
-                using (System.Security.Cryptography.SHA256 hash = System.Security.Cryptography.SHA256.Create())
+                using (SHA256 hash = SHA256.Create())
                     return BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
             }
         }
