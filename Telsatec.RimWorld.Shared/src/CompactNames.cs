@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text;
 
 namespace Telsatec.RimWorld.Shared;
 
@@ -27,6 +28,6 @@ public static class CompactNames
         const string alphabet = "0123456789abcdefghijklmnopqrstuvwxyz";
         // The NUL separator keeps "ab"+"1" apart from "a"+"b1"; length above 32 yields only 32
         // characters because SHA-256 gives 32 bytes.
-        return new(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(identity + "\0" + attempt)).Take(length).Select(b => alphabet[b % alphabet.Length]).ToArray());
+        return new(SHA256.HashData(Encoding.UTF8.GetBytes(identity + "\0" + attempt)).Take(length).Select(b => alphabet[b % alphabet.Length]).ToArray());
     }
 }

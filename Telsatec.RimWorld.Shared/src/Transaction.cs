@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace Telsatec.RimWorld.Shared;
 
 /// <summary>
@@ -49,7 +51,7 @@ public sealed class OperationIoPhase : IDisposable
     private readonly string phase;
     private readonly IProgress<OperationProgress>? progress;
     private readonly string? root;
-    private readonly System.Diagnostics.Stopwatch elapsed;
+    private readonly Stopwatch elapsed;
     private long read, written, files;
     private TimeSpan reported;
     private bool disposed;
@@ -59,7 +61,7 @@ public sealed class OperationIoPhase : IDisposable
         this.phase = phase;
         this.progress = progress;
         this.root = root;
-        elapsed = System.Diagnostics.Stopwatch.StartNew();
+        elapsed = Stopwatch.StartNew();
     }
 
     public void Add(long readBytes = 0, long writtenBytes = 0)

@@ -11,7 +11,7 @@ public static class UserDataTemplatePath
 
         // Rejects empty segments, "." and "..", drive or stream colons and rooted paths, so only
         // relative paths inside the template pass.
-        if (parts.Any(p => string.IsNullOrWhiteSpace(p) || p == "." || p == ".." || p.Contains(':')) || System.IO.Path.IsPathRooted(path))
+        if (parts.Any(p => string.IsNullOrWhiteSpace(p) || p == "." || p == ".." || p.Contains(':')) || Path.IsPathRooted(path))
         {
             return false;
         }
