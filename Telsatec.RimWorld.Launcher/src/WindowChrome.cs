@@ -59,11 +59,10 @@ internal static class WindowChrome
             var edges = new[] { (WindowEdge.North, HorizontalAlignment.Stretch, VerticalAlignment.Top, StandardCursorType.TopSide), (WindowEdge.South, HorizontalAlignment.Stretch, VerticalAlignment.Bottom, StandardCursorType.BottomSide), (WindowEdge.West, HorizontalAlignment.Left, VerticalAlignment.Stretch, StandardCursorType.LeftSide), (WindowEdge.East, HorizontalAlignment.Right, VerticalAlignment.Stretch, StandardCursorType.RightSide), (WindowEdge.NorthWest, HorizontalAlignment.Left, VerticalAlignment.Top, StandardCursorType.TopLeftCorner), (WindowEdge.NorthEast, HorizontalAlignment.Right, VerticalAlignment.Top, StandardCursorType.TopRightCorner), (WindowEdge.SouthWest, HorizontalAlignment.Left, VerticalAlignment.Bottom, StandardCursorType.BottomLeftCorner), (WindowEdge.SouthEast, HorizontalAlignment.Right, VerticalAlignment.Bottom, StandardCursorType.BottomRightCorner) };
             foreach (var (edge, hAlign, vAlign, cursor) in edges)
             {
-                var handleBackground = Brushes.Transparent;
                 // Corner handles get both alignments fixed and a 12 square; edge handles are 5
                 // thick and stretch along their side.
                 var corner = hAlign != HorizontalAlignment.Stretch && vAlign != VerticalAlignment.Stretch;
-                var handle = new Border { Name = "Resize" + edge, Background = handleBackground, HorizontalAlignment = hAlign, VerticalAlignment = vAlign, Cursor = new Cursor(cursor), ZIndex = 40 };
+                var handle = new Border { Name = "Resize" + edge, Background = Brushes.Transparent, HorizontalAlignment = hAlign, VerticalAlignment = vAlign, Cursor = new Cursor(cursor), ZIndex = 40 };
                 if (hAlign != HorizontalAlignment.Stretch) handle.Width = corner ? 12 : 5;
                 if (vAlign != VerticalAlignment.Stretch) handle.Height = corner ? 12 : 5;
                 handle.PointerPressed += (_, e) =>
