@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -32,7 +33,7 @@ internal sealed class App : Application
     public override void Initialize()
     {
         // The interface is German, so numbers and dates are formatted German whatever the system culture.
-        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
         RequestedThemeVariant = ThemeVariant.Dark;
         Styles.Add(new FluentTheme());
         ButtonClass("nav", "Transparent", "#1AFFFFFF", "#C2CDD3",
