@@ -7,6 +7,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Styling;
@@ -81,7 +82,7 @@ internal sealed partial class MainWindow : Window
         var install = new InstallPanel
         {
             Window = this, pack = pack, dialog = dialog,
-            releaseChoice = new ComboBox { ItemsSource = releases, DisplayMemberBinding = new Avalonia.Data.Binding("Label"), SelectedIndex = 0 },
+            releaseChoice = new ComboBox { ItemsSource = releases, DisplayMemberBinding = new Binding("Label"), SelectedIndex = 0 },
             pin = new CheckBox { Content = "Dieses Modpack-Release festhalten (zusätzliches historisches Profil)" },
             name = new TextBox { Text = pack.Name },
             library = LibraryChoice(),
@@ -120,7 +121,7 @@ internal sealed partial class MainWindow : Window
         // installations page.
         if (installations.Count == 0) { ShowPage("Installationen"); SetNotice("Installiere zuerst eine RimWorld-Basisversion."); return; }
         var dialog = new LauncherDialog("Vanilla-Profil erstellen");
-        var source = new ComboBox { ItemsSource = installations, DisplayMemberBinding = new Avalonia.Data.Binding("ReleaseId"), SelectedIndex = 0 };
+        var source = new ComboBox { ItemsSource = installations, DisplayMemberBinding = new Binding("ReleaseId"), SelectedIndex = 0 };
         var name = new TextBox { Text = "Vanilla" };
         var library = LibraryChoice();
         string plannedProfileId = Guid.NewGuid().ToString("N");
