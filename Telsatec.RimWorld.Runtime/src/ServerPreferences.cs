@@ -37,7 +37,7 @@ public static class ServerPreferencesMerge
             // An entry counts as a local override when it differs from the central version the
             // user last saw. If it was not central before, it is compared with the incoming one.
             // Overrides only grow here; nothing removes an Id.
-            if (previous.TryGetValue(local.Id, out var oldCentral) ? !Equal(local, oldCentral) : freshById.TryGetValue(local.Id, out var fresh2) && !Equal(local, fresh2)) overrides.Add(local.Id);
+            if (previous.TryGetValue(local.Id, out var oldCentral) ? !Equal(local, oldCentral) : freshById.TryGetValue(local.Id, out var newCentral) && !Equal(local, newCentral)) overrides.Add(local.Id);
             // Overrides are kept, and so are purely local entries absent from both central lists.
             // Unchanged copies of central entries are dropped, so the fresh central version
             // replaces them.
