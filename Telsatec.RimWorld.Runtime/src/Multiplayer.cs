@@ -70,10 +70,10 @@ public static class MultiplayerJoin
         // because the mod is present even when joining must happen in game.
         if (!Proofs.ContainsKey(gameLine))
             return new(true, false, unsupported);
-        var modsConfig = SafeFiles.Resolve(modRoot, "LoadFolders.xml");
-        if (!File.Exists(modsConfig))
+        var loadFolders = SafeFiles.Resolve(modRoot, "LoadFolders.xml");
+        if (!File.Exists(loadFolders))
             return new(true, false, unsupported);
-        var document = ConfigRules.ReadXml(modsConfig);
+        var document = ConfigRules.ReadXml(loadFolders);
         var order = document.Root?.Element("v" + gameLine)?.Elements("li").ToArray();
         // The load order must be exactly "/" then the game line, with no attributes such as
         // conditional loading, so that only the hashed version folder supplies binaries.
