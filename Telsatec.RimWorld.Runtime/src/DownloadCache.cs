@@ -36,14 +36,14 @@ public sealed partial class DownloadCache
         Root = SafeFiles.Canonical(root);
         SafeFiles.RejectLinks(Root);
         Directory.CreateDirectory(Root);
-        string passport = Path.Combine(Root, ".telsatec-cache");
-        if (!File.Exists(passport))
+        string marker = Path.Combine(Root, ".telsatec-cache");
+        if (!File.Exists(marker))
         {
             // A missing ownership file is only created in an empty folder, so cleanup never claims
             // and deletes files in a directory someone else uses.
             if (Directory.EnumerateFileSystemEntries(Root).Any())
                 throw new RuntimeException("OwnershipMissing", "Der Downloadcache benötigt einen eigenen leeren Ordner.");
-            File.WriteAllText(passport, "telsatec-rimworld-cache-v1");
+            File.WriteAllText(marker, "telsatec-rimworld-cache-v1");
         }
         RequireOwnership();
     }
@@ -243,8 +243,8 @@ public sealed partial class DownloadCache
             }
             // A receipt is removed only when none of its packages exists any more; an empty hash
             // list matches immediately.
-            foreach (var removedResult in consumers.Where(r => r.Record.Hashes!.All(h => !existing.Contains(h))))
-                File.Delete(removedResult.Path);
+            foreach (var consumer in consumers.Where(r => r.Record.Hashes!.All(h => !existing.Contains(h))))
+                File.Delete(consumer.Path);
             string summaryPath = SafeFiles.Resolve(RetentionRoot, "summary.json");
             // The running total adds this pass's bytes to the stored summary, for example 500
             // earlier plus 200 now gives 700.
@@ -281,10 +281,10 @@ public sealed partial class DownloadCache
     private void RequireOwnership()
     {
         SafeFiles.RejectLinks(Root);
-        string passport = SafeFiles.Resolve(Root, ".telsatec-cache");
+        string marker = SafeFiles.Resolve(Root, ".telsatec-cache");
         // The size check stops a large file from being read whole before the marker text is
         // compared.
-        if (!File.Exists(passport) || new FileInfo(passport).Length > 128 || File.ReadAllText(passport) != "telsatec-rimworld-cache-v1")
+        if (!File.Exists(marker) || new FileInfo(marker).Length > 128 || File.ReadAllText(marker) != "telsatec-rimworld-cache-v1")
             throw new RuntimeException("OwnershipMissing", "Downloadcache hat keinen passenden Besitznachweis.");
     }
     private async Task<FileStream> AcquireSharedUseAsync(CancellationToken token)
