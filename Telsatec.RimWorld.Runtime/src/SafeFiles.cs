@@ -151,7 +151,7 @@ public static class SafeFiles
         object reportGate = new();
         // The reported overall total is four times the source size, so a 1 GiB source reports 4
         // GiB as the overall goal; checked makes an overflow throw instead of wrapping.
-        var requiredGameBaseSpace = checked(4L * total);
+        var overallTotal = checked(4L * total);
 
         void ReportFile(string phase, string path, long done, long size, long delta = 0)
         {
@@ -169,7 +169,7 @@ public static class SafeFiles
                     FilesCompleted: Volatile.Read(in files),
                     TotalFiles: snapshot.Length,
                     PhaseBytesCompleted: complete,
-                    PhaseTotalBytes: requiredGameBaseSpace));
+                    PhaseTotalBytes: overallTotal));
             }
         }
 
@@ -281,7 +281,7 @@ public static class SafeFiles
             files++;
         }
 
-        progress?.Report(new("Kopieren und prüfen", destination, FilesCompleted: files, TotalFiles: snapshot.Length, PhaseBytesCompleted: completed, PhaseTotalBytes: requiredGameBaseSpace));
+        progress?.Report(new("Kopieren und prüfen", destination, FilesCompleted: files, TotalFiles: snapshot.Length, PhaseBytesCompleted: completed, PhaseTotalBytes: overallTotal));
     }
 
     private sealed class InlineFileProgress(Action<Telsatec.RimWorld.Shared.OperationProgress> report) : IProgress<Telsatec.RimWorld.Shared.OperationProgress>
