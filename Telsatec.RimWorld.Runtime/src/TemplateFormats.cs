@@ -216,21 +216,21 @@ public static class TemplateFormats
             var ideo = root.Element("ideo") ?? throw new InvalidDataException("Ideologiedaten fehlen.");
             name = Value(ideo, "name", name);
             AddSection("Überblick", new TemplateField("Name", name), new TemplateField("Beschreibung", Value(ideo, "description")));
-            foreach (var titleAndElement in new[] { ("Memes", "memes"), ("Grundsätze", "precepts") })
+            foreach (var (title, element) in new[] { ("Memes", "memes"), ("Grundsätze", "precepts") })
             {
-                AddNode(titleAndElement.Item1, ideo.Element(titleAndElement.Item2));
+                AddNode(title, ideo.Element(element));
             }
-            foreach (var title in new[] { ("Rollen", "Role"), ("Rituale", "Ritual"), ("Relikte", "Relic") })
+            foreach (var (title, preceptClass) in new[] { ("Rollen", "Role"), ("Rituale", "Ritual"), ("Relikte", "Relic") })
             {
                 // Roles, rituals and relics are picked from precept entries whose Class attribute
                 // contains the type name, ignoring case; the matches are copied into a new wrapper
                 // element, and only when none match is the dedicated element used.
                 var items = ideo.Element("precepts")?.Elements("li")
-                    .Where(e => e.Attribute("Class")?.Value.Contains(title.Item2, StringComparison.OrdinalIgnoreCase) == true)
+                    .Where(e => e.Attribute("Class")?.Value.Contains(preceptClass, StringComparison.OrdinalIgnoreCase) == true)
                     .Select(e => new XElement(e)).ToArray() ?? Array.Empty<XElement>();
-                AddNode(title.Item1, items.Length != 0
+                AddNode(title, items.Length != 0
                     ? new XElement("items", items)
-                    : ideo.Element(title.Item1 == "Rollen" ? "roles" : title.Item1 == "Rituale" ? "rituals" : "relics"));
+                    : ideo.Element(title == "Rollen" ? "roles" : title == "Rituale" ? "rituals" : "relics"));
             }
         }
         else
