@@ -69,10 +69,10 @@ public sealed class LibraryRegistry
 
     public Library Require(string id)
     {
-        var l = List().SingleOrDefault(l => l.Id == id) ?? throw new RuntimeException("LibraryNotRegistered", "Bibliothek ist nicht registriert.");
-        if (!IsAvailable(l)) throw new RuntimeException("LibraryNotAvailable", "Bibliothek ist nicht verbunden oder hat eine andere Identität.");
-        SafeFiles.RejectLinks(l.RootPath);
-        return l;
+        var library = List().SingleOrDefault(l => l.Id == id) ?? throw new RuntimeException("LibraryNotRegistered", "Bibliothek ist nicht registriert.");
+        if (!IsAvailable(library)) throw new RuntimeException("LibraryNotAvailable", "Bibliothek ist nicht verbunden oder hat eine andere Identität.");
+        SafeFiles.RejectLinks(library.RootPath);
+        return library;
     }
 
     /// <summary>Normal use takes a shared OS file lock; exclusive use takes a lock that no other use can share.
