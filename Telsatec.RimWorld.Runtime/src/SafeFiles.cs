@@ -1,5 +1,8 @@
 using System.Buffers;
+using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Text;
+using Telsatec.RimWorld.Shared;
 
 namespace Telsatec.RimWorld.Runtime;
 
@@ -74,11 +77,11 @@ public static class SafeFiles
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // The NUL separator and trailing newline keep name and hash boundaries unambiguous, so two
         // different file sets cannot produce the same byte stream.
-        foreach (var (relative, path) in files) hash.AppendData(System.Text.Encoding.UTF8.GetBytes(relative + "\0" + Hash(path) + "\n"));
+        foreach (var (relative, path) in files) hash.AppendData(Encoding.UTF8.GetBytes(relative + "\0" + Hash(path) + "\n"));
         return Convert.ToHexStringLower(hash.GetHashAndReset());
     }
 
-    public static async Task<string> DirectoryHashAsync(string root, CancellationToken cancellationToken = default, IProgress<Telsatec.RimWorld.Shared.OperationProgress>? progress = null)
+    public static async Task<string> DirectoryHashAsync(string root, CancellationToken cancellationToken = default, IProgress<OperationProgress>? progress = null)
     {
         progress?.Report(new("Modinventar suchen", root));
         var files = EnumerateFiles(root).Select(path => (relative: Path.GetRelativePath(root, path).Replace('\\', '/'), path)).OrderBy(item => item.relative, StringComparer.Ordinal);
@@ -87,7 +90,7 @@ public static class SafeFiles
         {
             cancellationToken.ThrowIfCancellationRequested();
             var fileHash = await HashAsync(path, cancellationToken, progress);
-            hash.AppendData(System.Text.Encoding.UTF8.GetBytes(relative + "\0" + fileHash + "\n"));
+            hash.AppendData(Encoding.UTF8.GetBytes(relative + "\0" + fileHash + "\n"));
         }
         return Convert.ToHexStringLower(hash.GetHashAndReset());
     }
@@ -96,14 +99,14 @@ public static class SafeFiles
         string modsRoot,
         IReadOnlyDictionary<string, string> expectedHashes,
         CancellationToken cancellationToken = default,
-        IProgress<Telsatec.RimWorld.Shared.OperationProgress>? progress = null)
+        IProgress<OperationProgress>? progress = null)
         => OwnedModInventory.VerifyAsync(modsRoot, expectedHashes, cancellationToken, progress);
 
     internal static Task PrepareGameBaseAsync(
         string source,
         string destination,
         CancellationToken cancellationToken = default,
-        IProgress<Telsatec.RimWorld.Shared.OperationProgress>? progress = null,
+        IProgress<OperationProgress>? progress = null,
         long additionalReserveBytes = 0)
         => GameBasePreparation.PrepareAsync(source, destination, cancellationToken, progress, additionalReserveBytes);
 
@@ -120,7 +123,7 @@ public static class SafeFiles
         string destination,
         Func<string, bool>? include = null,
         CancellationToken cancellationToken = default,
-        IProgress<Telsatec.RimWorld.Shared.OperationProgress>? progress = null)
+        IProgress<OperationProgress>? progress = null)
         => CopyTreeWithConcurrencyAsync(source, destination, 2, include, cancellationToken, progress);
 
     internal static async Task CopyTreeWithConcurrencyAsync(
@@ -129,7 +132,7 @@ public static class SafeFiles
         int concurrency,
         Func<string, bool>? include = null,
         CancellationToken cancellationToken = default,
-        IProgress<Telsatec.RimWorld.Shared.OperationProgress>? progress = null)
+        IProgress<OperationProgress>? progress = null)
     {
         // Concurrency is limited to 1 through 4 parallel file copies.
         if (concurrency is < 1 or > 4) throw new ArgumentOutOfRangeException(nameof(concurrency));
@@ -245,7 +248,7 @@ public static class SafeFiles
             return result.ToArray();
         }
 
-        IProgress<Telsatec.RimWorld.Shared.OperationProgress> HashProgress()
+        IProgress<OperationProgress> HashProgress()
         {
             var reported = 0L;
             return new InlineFileProgress(p =>
@@ -284,15 +287,15 @@ public static class SafeFiles
         progress?.Report(new("Kopieren und prüfen", destination, FilesCompleted: files, TotalFiles: snapshot.Length, PhaseBytesCompleted: completed, PhaseTotalBytes: overallTotal));
     }
 
-    private sealed class InlineFileProgress(Action<Telsatec.RimWorld.Shared.OperationProgress> report) : IProgress<Telsatec.RimWorld.Shared.OperationProgress>
+    private sealed class InlineFileProgress(Action<OperationProgress> report) : IProgress<OperationProgress>
     {
-        public void Report(Telsatec.RimWorld.Shared.OperationProgress value) => report(value);
+        public void Report(OperationProgress value) => report(value);
     }
 
     public static async Task<string> HashAsync(
         string path,
         CancellationToken cancellationToken = default,
-        IProgress<Telsatec.RimWorld.Shared.OperationProgress>? progress = null)
+        IProgress<OperationProgress>? progress = null)
     {
         await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -334,18 +337,18 @@ public static class SafeFiles
         }
     }
 
-    public static async Task ExtractZipAsync(string archivePath, string destination, long maximumUnpackedBytes = 100L * 1024 * 1024 * 1024, string? stripPrefix = null, CancellationToken cancellationToken = default, IProgress<Telsatec.RimWorld.Shared.OperationProgress>? progress = null)
+    public static async Task ExtractZipAsync(string archivePath, string destination, long maximumUnpackedBytes = 100L * 1024 * 1024 * 1024, string? stripPrefix = null, CancellationToken cancellationToken = default, IProgress<OperationProgress>? progress = null)
     {
         // Extraction needs an empty or missing destination, so every file can be created with
         // CreateNew and never overwrites existing data.
         if (Directory.Exists(destination) && Directory.EnumerateFileSystemEntries(destination).Any()) throw new RuntimeException("StagingNotEmpty", "Entpackziel muss leer sein.");
         RejectLinks(destination);
         Directory.CreateDirectory(destination);
-        using var archive = System.IO.Compression.ZipFile.OpenRead(archivePath);
+        using var archive = ZipFile.OpenRead(archivePath);
         // More than 250,000 entries fails before any entry is examined.
         if (archive.Entries.Count > 250_000) throw new RuntimeException("ArchiveLimitExceeded", "Zu viele Archiveinträge.");
         var seen = new HashSet<string>(OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
-        var extracted = new List<(System.IO.Compression.ZipArchiveEntry Entry, string Relative, string Target, bool Directory)>();
+        var extracted = new List<(ZipArchiveEntry Entry, string Relative, string Target, bool Directory)>();
         var total = 0L;
         progress?.Report(new("Archiv prüfen", archivePath));
         foreach (var entry in archive.Entries)
