@@ -1,6 +1,8 @@
 using Telsatec.RimWorld.Shared;
 using System.Security.Cryptography;
+using System.Diagnostics;
 using System.Text.Json;
+using System.Text;
 using System.Xml.Linq;
 
 namespace Telsatec.RimWorld.Runtime;
@@ -179,8 +181,8 @@ internal sealed class OperationPlanProgress
         string[] steps) : IProgress<OperationProgress>
     {
         private readonly OperationWorkProgress nested = new();
-        private readonly System.Diagnostics.Stopwatch elapsed =
-            System.Diagnostics.Stopwatch.StartNew();
+        private readonly Stopwatch elapsed =
+            Stopwatch.StartNew();
 
         internal double ElapsedMilliseconds => elapsed.Elapsed.TotalMilliseconds;
 
@@ -267,7 +269,7 @@ public static class OriginalDownloads
         // different targets hold separate uses of the same artifact.
         using var cacheUse = await cache.BeginUseAsync(
             "original/" + Convert.ToHexStringLower(SHA256.HashData(
-                System.Text.Encoding.UTF8.GetBytes(target))),
+                Encoding.UTF8.GetBytes(target))),
             [offer.Artifact], cancellationToken);
         using var lease = await cache.AcquireAsync(baseUri, offer.Artifact, cancellationToken,
             work.For("download"));
@@ -313,7 +315,7 @@ public static class OriginalDownloads
             {
                 var buffer = new byte[81920];
                 long copied = 0;
-                var clock = System.Diagnostics.Stopwatch.StartNew();
+                var clock = Stopwatch.StartNew();
                 var lastReport = TimeSpan.Zero;
                 int read;
                 while ((read = await input.ReadAsync(buffer, cancellationToken)) != 0)

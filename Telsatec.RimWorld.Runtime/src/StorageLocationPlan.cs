@@ -80,7 +80,7 @@ public static class StorageLocations
                 if (registeredRoot is not null && registeredRoot.Id != existing.Id) throw Error(LibraryField, "Dieser Ordner gehört zu einer anderen Bibliothek.");
             }
             catch (StorageLocationException) { throw; }
-            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or ArgumentException) { throw Error(LibraryField, "Die vorhandene Bibliothekskennung ist nicht lesbar.", ex); }
+            catch (Exception ex) when (ex is IOException or JsonException or ArgumentException) { throw Error(LibraryField, "Die vorhandene Bibliothekskennung ist nicht lesbar.", ex); }
         }
         else if (registered.Any(item => string.Equals(SafeFiles.Canonical(item.RootPath), path, SafeFiles.PathComparison))) throw Error(LibraryField, "Die registrierte Bibliothekskennung fehlt; bitte die ursprüngliche Bibliothek verbinden.");
         else if (Directory.EnumerateFileSystemEntries(path).Any()) throw Error(LibraryField, "Eine neue Bibliothek benötigt einen leeren, eigenen Ordner.");
