@@ -143,7 +143,7 @@ public sealed partial class DownloadCache
         }
         finally { shared.Dispose(); }
     }
-    private IEnumerable<string> CacheFiles() => Directory.EnumerateFiles(Root, "*.pkg").Where(p => CacheHash(Path.GetFileNameWithoutExtension(p)) && !File.GetAttributes(p).HasFlag(FileAttributes.ReparsePoint));
+    private IEnumerable<string> CacheFiles() => Directory.EnumerateFiles(Root, "*.pkg").Where(p => IsCacheHash(Path.GetFileNameWithoutExtension(p)) && !File.GetAttributes(p).HasFlag(FileAttributes.ReparsePoint));
     public CacheCleanupResult Maintain()
     {
         try
@@ -181,7 +181,7 @@ public sealed partial class DownloadCache
             var consumers = Directory.EnumerateFiles(RetentionRoot, "consumer-*.json").Select(p => (Path: p, Record: AtomicJson.Read<CacheConsumerRecord>(SafeFiles.Resolve(RetentionRoot, Path.GetFileName(p))))).ToArray();
             // Any malformed receipt aborts the whole cleanup, because a misread hash list could
             // delete a package that is still needed.
-            if (consumers.Any(r => !Guid.TryParseExact(r.Record.AttemptId, "N", out _) || r.Record.Hashes is null || r.Record.Hashes.Any(h => !CacheHash(h)) || r.Record.State is not ("pending" or "success")))
+            if (consumers.Any(r => !Guid.TryParseExact(r.Record.AttemptId, "N", out _) || r.Record.Hashes is null || r.Record.Hashes.Any(h => !IsCacheHash(h)) || r.Record.State is not ("pending" or "success")))
                 throw new InvalidDataException("Ungültiger Cache-Verbrauchsnachweis.");
             // A hash listed by any unfinished consumer stays protected even if another consumer
             // already succeeded with it.
@@ -189,9 +189,9 @@ public sealed partial class DownloadCache
             HashSet<string> successful = consumers.Where(r => r.Record.State == "success").SelectMany(r => r.Record.Hashes!).ToHashSet(StringComparer.OrdinalIgnoreCase);
             string legacyPath = SafeFiles.Resolve(RetentionRoot, "legacy.json");
             CacheLegacyRecord? legacy = File.Exists(legacyPath) ? AtomicJson.Read<CacheLegacyRecord>(legacyPath) : null;
-            if (legacy?.Pending is not null && legacy.Pending.Any(h => !CacheHash(h)))
+            if (legacy?.Pending is not null && legacy.Pending.Any(h => !IsCacheHash(h)))
                 throw new InvalidDataException("Ungültige Altbestand-Bereinigung.");
-            HashSet<string> old = new(legacy?.Pending ?? [], StringComparer.OrdinalIgnoreCase);
+            HashSet<string> legacyHashes = new(legacy?.Pending ?? [], StringComparer.OrdinalIgnoreCase);
             // Oldest access first, so a size-limited cleanup removes the least recently used
             // packages first.
             var files = CacheFiles().Select(p => new FileInfo(p)).OrderBy(f => f.LastAccessTimeUtc).ToArray();
@@ -204,7 +204,7 @@ public sealed partial class DownloadCache
                 // example 300 bytes with a 100 limit deletes files until 100 or less remain.
                 // Otherwise only legacy files, or files whose consumers all succeeded, are
                 // removed.
-                bool deletable = !(allUnused ? before <= maximumBytes : !old.Contains(hash) && (!successful.Contains(hash) || retained.Contains(hash)));
+                bool deletable = !(allUnused ? before <= maximumBytes : !legacyHashes.Contains(hash) && (!successful.Contains(hash) || retained.Contains(hash)));
                 if (!deletable) continue;
                 try
                 {
@@ -223,7 +223,7 @@ public sealed partial class DownloadCache
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { error = ex.Message; }
             }
             HashSet<string> existing = new(CacheFiles().Select(Path.GetFileNameWithoutExtension), StringComparer.OrdinalIgnoreCase);
-            foreach (string hash in old.Concat(successful).Distinct(StringComparer.OrdinalIgnoreCase).Where(h => !existing.Contains(h)))
+            foreach (string hash in legacyHashes.Concat(successful).Distinct(StringComparer.OrdinalIgnoreCase).Where(h => !existing.Contains(h)))
             {
                 string partial = SafeFiles.Resolve(Root, hash + ".pkg.partial");
                 string tag = SafeFiles.Resolve(Root, hash + ".pkg.partial.etag");
@@ -237,7 +237,7 @@ public sealed partial class DownloadCache
             {
                 // Legacy entries shrink to the hashes still on disk; the record is complete once
                 // none remain.
-                legacy.Pending = old.Where(existing.Contains).ToArray();
+                legacy.Pending = legacyHashes.Where(existing.Contains).ToArray();
                 legacy.Complete = legacy.Pending.Length == 0;
                 AtomicJson.Write(legacyPath, legacy);
             }
@@ -249,7 +249,7 @@ public sealed partial class DownloadCache
             // The running total adds this pass's bytes to the stored summary, for example 500
             // earlier plus 200 now gives 700.
             long previous = File.Exists(summaryPath) ? AtomicJson.Read<CacheCleanupResult>(summaryPath).TotalRemovedBytes : 0;
-            CacheCleanupResult result = new(removed, previous + removed, existing.Count(h => old.Contains(h) || (successful.Contains(h) && !retained.Contains(h))), legacy?.Complete ?? false, error);
+            CacheCleanupResult result = new(removed, previous + removed, existing.Count(h => legacyHashes.Contains(h) || (successful.Contains(h) && !retained.Contains(h))), legacy?.Complete ?? false, error);
             AtomicJson.Write(summaryPath, result);
             LastCleanup = result;
             return result;
@@ -313,10 +313,10 @@ public sealed partial class DownloadCache
         FileStream shared = await AcquireSharedUseAsync(token).ConfigureAwait(false);
         return new CacheBatch(this, shared);
     }
-    private static bool CacheHash(string hash) => hash.Length == 64 && hash.All(char.IsAsciiHexDigit);
+    private static bool IsCacheHash(string hash) => hash.Length == 64 && hash.All(char.IsAsciiHexDigit);
     private string LockPath(string hash)
     {
-        if (!CacheHash(hash)) throw new InvalidDataException("Ungültige Cachekennung.");
+        if (!IsCacheHash(hash)) throw new InvalidDataException("Ungültige Cachekennung.");
 
         Directory.CreateDirectory(RetentionRoot);
         return SafeFiles.Resolve(RetentionRoot, hash.ToLowerInvariant() + ".lock");
