@@ -16,23 +16,23 @@ public static class RuntimePathPreflight
         IEnumerable<string> Enumerate()
         {
             var pending = new Stack<string>(); pending.Push(sourceRoot);
-            while (pending.TryPop(out var d))
-            foreach (var p in Directory.EnumerateFileSystemEntries(d))
-            { token.ThrowIfCancellationRequested(); var rel=Path.GetRelativePath(sourceRoot,p).Replace('\\','/'); var attrs=File.GetAttributes(p); if((attrs&FileAttributes.ReparsePoint)!=0) throw new RuntimeException("PathLinkRejected","Dateisystemlinks sind für verwaltete Daten nicht erlaubt: "+p);
+            while (pending.TryPop(out var directory))
+            foreach (var entry in Directory.EnumerateFileSystemEntries(directory))
+            { token.ThrowIfCancellationRequested(); var rel=Path.GetRelativePath(sourceRoot,entry).Replace('\\','/'); var attrs=File.GetAttributes(entry); if((attrs&FileAttributes.ReparsePoint)!=0) throw new RuntimeException("PathLinkRejected","Dateisystemlinks sind für verwaltete Daten nicht erlaubt: "+entry);
                 // An excluded directory is not descended into, so the filter prunes whole
                 // subtrees.
-                if(include!=null && !include(rel))continue; if((attrs&FileAttributes.Directory)!=0)pending.Push(p);else yield return rel; }
+                if(include!=null && !include(rel))continue; if((attrs&FileAttributes.Directory)!=0)pending.Push(entry);else yield return rel; }
         }
     }
     public static RuntimePathReport CheckRelativePaths(string finalRoot, IEnumerable<string> relativeFiles, CancellationToken token = default)
     {
         finalRoot = SafeFiles.Canonical(finalRoot); SafeFiles.RejectLinks(finalRoot);
         long count=0; string longest=""; var issues=new List<RuntimePathIssue>();
-        foreach(var r in relativeFiles)
-        { token.ThrowIfCancellationRequested(); SafeFiles.ValidateRelative(r);
+        foreach(var relative in relativeFiles)
+        { token.ThrowIfCancellationRequested(); SafeFiles.ValidateRelative(relative);
             // Both separator styles are normalised so that Windows and Unix archive names resolve
             // the same way before the containment check.
-            var full=Path.GetFullPath(Path.Combine(finalRoot,r.Replace('/',Path.DirectorySeparatorChar).Replace('\\',Path.DirectorySeparatorChar)));
+            var full=Path.GetFullPath(Path.Combine(finalRoot,relative.Replace('/',Path.DirectorySeparatorChar).Replace('\\',Path.DirectorySeparatorChar)));
             if(!SafeFiles.IsWithin(finalRoot,full)) throw new RuntimeException("ArchivePathRejected","Zielpfad verlässt den geprüften Ordner.");
             // Ties keep the first path found, and with zero files the longest path stays empty.
             count++; if(full.Length>longest.Length)longest=full;
