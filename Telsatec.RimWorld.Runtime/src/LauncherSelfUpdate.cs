@@ -145,14 +145,14 @@ public static class LauncherSelfUpdate
     /// </summary>
     public static void ConfirmHealthy(string[] args)
     {
-        var initialized = Array.IndexOf(args, "--update-health");
-        if (initialized < 0 || initialized + 1 >= args.Length || Environment.ProcessPath is not { } running) return;
+        var healthArgument = Array.IndexOf(args, "--update-health");
+        if (healthArgument < 0 || healthArgument + 1 >= args.Length || Environment.ProcessPath is not { } running) return;
         running = WindowsExecutableIdentity.Read(running).Path;
         var dir = Path.GetDirectoryName(running)!;
-        var request = Path.GetFullPath(args[initialized + 1]);
+        var healthFile = Path.GetFullPath(args[healthArgument + 1]);
         // The health file must be in the same directory as the running executable.
-        if (!string.Equals(Path.GetDirectoryName(request), dir, SafeFiles.PathComparison)) return;
-        var file = Path.GetFileName(request);
+        if (!string.Equals(Path.GetDirectoryName(healthFile), dir, SafeFiles.PathComparison)) return;
+        var file = Path.GetFileName(healthFile);
         if (!file.StartsWith(".telsatec-update-", StringComparison.Ordinal) || !file.EndsWith(".healthy", StringComparison.Ordinal)) return;
         // Strips the 17-character ".telsatec-update-" prefix and the 8-character ".healthy"
         // suffix, leaving the 32-character operation id.
@@ -161,14 +161,14 @@ public static class LauncherSelfUpdate
 
         var requestFile = Path.Combine(dir, ".telsatec-update-" + operation + ".json");
         SafeFiles.RejectLinks(requestFile);
-        SafeFiles.RejectLinks(request);
+        SafeFiles.RejectLinks(healthFile);
         var updateRequest = AtomicJson.Read<LauncherUpdateRequest>(requestFile, 8 * 1024 * 1024);
         // The request must name this operation and the executable now running; otherwise no health
         // is confirmed.
         if (updateRequest.OperationId != operation || !string.Equals(updateRequest.TargetPath, running, SafeFiles.PathComparison)) return;
         // CreateNew is the handoff lock.
         SafeFiles.Verify(running, updateRequest.Sha256, updateRequest.SizeBytes);
-        using var health = new FileStream(request, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using var health = new FileStream(healthFile, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         health.Flush(true);
     }
 }
