@@ -14,7 +14,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Xml.Linq;
-using MpButton = Avalonia.Controls.Button; using MpWindow = Avalonia.Controls.Window;
 namespace Telsatec.RimWorld.Launcher;
 
 internal sealed partial class MainWindow : Window
@@ -48,11 +47,11 @@ internal sealed partial class MainWindow : Window
             Width = size.X;Height = size.Y;
             ShowPage("Übersicht");
             await SavePreview(this,directory,$"launcher-join-overview-{size.X}x{size.Y}.png");
-            var visibleJoin=page.GetVisualDescendants().OfType<MpButton>().Any(button=>ButtonText(button).Contains("Beitreten",StringComparison.Ordinal));
+            var visibleJoin=page.GetVisualDescendants().OfType<Button>().Any(button=>ButtonText(button).Contains("Beitreten",StringComparison.Ordinal));
             var overviewAlignment=LaunchActionsAligned();
             ShowProfile(multiplayer,0);
             await SavePreview(this,directory,$"launcher-join-profile-{size.X}x{size.Y}.png");
-            var profileJoin=page.GetVisualDescendants().OfType<MpButton>().Any(button=>ButtonText(button).Contains("Beitreten",StringComparison.Ordinal));
+            var profileJoin=page.GetVisualDescendants().OfType<Button>().Any(button=>ButtonText(button).Contains("Beitreten",StringComparison.Ordinal));
             var profileAlignment=LaunchActionsAligned();
             var dialog=await BuildJoinDialog(multiplayer);
             dialog.Show(this);
@@ -76,7 +75,7 @@ internal sealed partial class MainWindow : Window
             // Checking the last choice must leave exactly one choice checked, which is the mutual
             // exclusion of the radio group.
             var selectable=choices.Last().IsChecked==true && choices.Count(choice=>choice.IsChecked==true)==1;
-            var fallbackVisible=dialog.GetVisualDescendants().OfType<MpButton>()
+            var fallbackVisible=dialog.GetVisualDescendants().OfType<Button>()
                 .Any(button=>ButtonText(button)=="Spiel starten – im Spiel verbinden");
             var withinWindow=dialog.ClientSize.Height<=size.Y && dialog.ClientSize.Width<=size.X;
             await SavePreview(dialog,directory,$"launcher-join-servers-bottom-{size.X}x{size.Y}.png");
@@ -94,12 +93,12 @@ internal sealed partial class MainWindow : Window
     {
         // Only buttons whose text is exactly "Beitreten ▼" count. The looser "Beitreten" substring
         // checks in CaptureJoinPreview would also match other labels.
-        var joins=page.GetVisualDescendants().OfType<MpButton>().Where(button=>ButtonText(button)=="Beitreten ▼").ToList();
+        var joins=page.GetVisualDescendants().OfType<Button>().Where(button=>ButtonText(button)=="Beitreten ▼").ToList();
         if(joins.Count==0)return false;
         // Every join button must sit directly inside a StackPanel that also holds a "Spielen"
         // button. Any other parent makes the whole check false.
         return joins.All(join=>{if(join.Parent is not StackPanel row)return false;
-            var play=row.Children.OfType<MpButton>().FirstOrDefault(button=>ButtonText(button)=="Spielen");
+            var play=row.Children.OfType<Button>().FirstOrDefault(button=>ButtonText(button)=="Spielen");
             // Both buttons must match in height and top edge within half a pixel, and the play
             // button must be 38 high. For example, heights 38.2 and 37.9 pass.
             return play is not null&&Math.Abs(play.Bounds.Height-join.Bounds.Height)<.5&&Math.Abs(play.Bounds.Y-join.Bounds.Y)<.5
@@ -109,7 +108,7 @@ internal sealed partial class MainWindow : Window
     /// Text is read from a TextBlock content, then from all TextBlocks under a composite content
     /// joined by spaces, then from ToString. An icon plus a label therefore reads as "icon label".
     /// </summary>
-    private static string ButtonText(MpButton button)=>button.Content is TextBlock text ? text.Text ?? ""
+    private static string ButtonText(Button button)=>button.Content is TextBlock text ? text.Text ?? ""
         : button.Content is Control control ? string.Join(" ",control.GetVisualDescendants().OfType<TextBlock>().Select(text=>text.Text)) : button.Content?.ToString() ?? "";
 
     private async Task CaptureLaunchPolicy(string directory,Library library)
@@ -150,8 +149,8 @@ internal sealed partial class MainWindow : Window
         // clicked. It is awaited below with a 20 second timeout.
         var dialogTask=dialog.ShowDialog<bool>(this);
         await SavePreview(dialog,directory,"launch-policy-join.png");
-        dialog.GetVisualDescendants().OfType<MpButton>().Single(b=>ButtonText(b)=="Spiel starten – im Spiel verbinden")
-            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MpButton.ClickEvent));
+        dialog.GetVisualDescendants().OfType<Button>().Single(b=>ButtonText(b)=="Spiel starten – im Spiel verbinden")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         await dialogTask.WaitAsync(TimeSpan.FromSeconds(20));
         await probe.ProbeLaunchAsync("manual-join");
         AtomicJson.Write(Path.Combine(directory,"launch-policy-verification.json"),new{
