@@ -37,11 +37,11 @@ internal sealed partial class MainWindow : Window
                 entry.Handler = handler;
                 entry.key = key;
                 MainWindow.SettingRow row = new MainWindow.SettingRow();
-                row.Entry2 = entry;
+                row.Entry = entry;
                 // A key missing from the draft falls back to "inherit" on a profile page and to
                 // "game" on the global page. So an empty draft shows every row as not set at this
                 // level.
-                Telsatec.RimWorld.Runtime.GameSetting setting = draft.Fields.GetValueOrDefault(row.Entry2.key, new Telsatec.RimWorld.Runtime.GameSetting(profile ? "inherit" : "game", null));
+                Telsatec.RimWorld.Runtime.GameSetting setting = draft.Fields.GetValueOrDefault(row.Entry.key, new Telsatec.RimWorld.Runtime.GameSetting(profile ? "inherit" : "game", null));
                 string[] modes = profile ? new[] { "Global übernehmen", "Festlegen", "Vom Spiel verwalten" } : new[] { "Festlegen", "Vom Spiel verwalten" };
                 ComboBox modeBox = new ComboBox();
                 modeBox.ItemsSource = modes;
@@ -51,12 +51,12 @@ internal sealed partial class MainWindow : Window
                 modeBox.SelectedIndex = profile ? setting.Mode == "inherit" ? 0 : setting.Mode == "value" ? 1 : 2 : setting.Mode == "value" ? 0 : 1;
                 modeBox.MinWidth = 240;
                 row.mode = modeBox;
-                Telsatec.RimWorld.Runtime.GameSetting effective = Telsatec.RimWorld.Runtime.PersonalGameSettings.Effective(Window.state.Preferences.GameSettings, draft, row.Entry2.key);
+                Telsatec.RimWorld.Runtime.GameSetting effective = Telsatec.RimWorld.Runtime.PersonalGameSettings.Effective(Window.state.Preferences.GameSettings, draft, row.Entry.key);
                 // The row's own value wins. Otherwise the effective value prefills the input, so
                 // switching to "Festlegen" starts from what currently applies.
                 string value = setting.Value ?? effective.Value;
                 row.refresh = () => { };
-                if (row.Entry2.key == "resolution")
+                if (row.Entry.key == "resolution")
                 {
                     MainWindow.ResolutionRow resolution = new MainWindow.ResolutionRow();
                     resolution.Row = row;
@@ -89,7 +89,7 @@ internal sealed partial class MainWindow : Window
                 }
                 else
                 {
-                    string id = row.Entry2.key;
+                    string id = row.Entry.key;
                     string[] values;
                     if (id == "language")
                     {
@@ -114,7 +114,7 @@ internal sealed partial class MainWindow : Window
                             values = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Telsatec.RimWorld.Runtime.PersonalGameSettings.Scales, s => s.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                         }
                     }
-                    string[] display = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(values, row.Entry2.FormatOption));
+                    string[] display = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(values, row.Entry.FormatOption));
                     ComboBox selectBox = new ComboBox();
                     selectBox.ItemsSource = display;
                     // A value not found in the list selects the first option instead of leaving no
@@ -140,21 +140,21 @@ internal sealed partial class MainWindow : Window
                 row.UpdateView();
                 // Save reads every row only through this map, keyed by the setting key. Each
                 // rebuild replaces it together with the handler.
-                handler.readers[row.Entry2.key] = row.BuildSetting;
+                handler.readers[row.Entry.key] = row.BuildSetting;
                 string title;
-                if (row.Entry2.key == "language")
+                if (row.Entry.key == "language")
                 {
                     title = "Sprache";
                 }
                 else
                 {
-                    if (row.Entry2.key == "resolution")
+                    if (row.Entry.key == "resolution")
                     {
                         title = "Auflösung";
                     }
                     else
                     {
-                        if (row.Entry2.key == "fullscreen")
+                        if (row.Entry.key == "fullscreen")
                         {
                             title = "Fenstermodus";
                         }
@@ -165,12 +165,12 @@ internal sealed partial class MainWindow : Window
                     }
                 }
                 string label = title;
-                string section = row.Entry2.key;
+                string section = row.Entry.key;
                 // Headings appear only before language, resolution and scale. Fullscreen follows
                 // resolution, so it falls under the "Anzeige" heading.
                 if (section == "language" || section == "resolution" || section == "scale")
                 {
-                    body.Children.Add(Ui.Text(row.Entry2.key == "language" ? "Sprache" : row.Entry2.key == "resolution" ? "Anzeige" : "UI-Skalierung", 18, true));
+                    body.Children.Add(Ui.Text(row.Entry.key == "language" ? "Sprache" : row.Entry.key == "resolution" ? "Anzeige" : "UI-Skalierung", 18, true));
                 }
                 StackPanel card = Ui.Stack(Ui.Text(label, 14, true), Ui.Row(row.mode, row.input), row.source, row.lastObserved);
                 card.Spacing = 6;
@@ -285,12 +285,12 @@ internal sealed partial class MainWindow : Window
         public System.Func<string> read;
         public TextBlock source;
         public TextBlock lastObserved;
-        public MainWindow.SettingEntry Entry2;
+        public MainWindow.SettingEntry Entry;
         internal string CurrentMode()
         {
             // This must stay in step with the modes arrays and the SelectedIndex mapping in
             // Rebuild.
-            return !Entry2.Handler.Page.profile
+            return !Entry.Handler.Page.profile
                 ? mode.SelectedIndex == 0 ? "value" : "game"
                 : mode.SelectedIndex == 0 ? "inherit" : mode.SelectedIndex == 1 ? "value" : "game";
         }
@@ -311,20 +311,20 @@ internal sealed partial class MainWindow : Window
             // An inherited row previews the global field, or "game" when the global settings lack
             // it. It never shows the row's own input.
             GameSetting preview = CurrentMode() == "inherit"
-                ? Entry2.Handler.Page.Window.state.Preferences.GameSettings.Fields.GetValueOrDefault(Entry2.key, new GameSetting("game", null))
+                ? Entry.Handler.Page.Window.state.Preferences.GameSettings.Fields.GetValueOrDefault(Entry.key, new GameSetting("game", null))
                 : new GameSetting(CurrentMode(), CurrentMode() == "value" ? read() : null);
             string mixed = CurrentMode() == "inherit" ? "Global" : CurrentMode() == "value"
-                ? Entry2.Handler.Page.profile ? "Profil" : "Global"
+                ? Entry.Handler.Page.profile ? "Profil" : "Global"
                 : "Spiel";
             source.Text = "Wirksam · " + mixed + ": " + (preview.Mode == "game"
                 ? "Vom Spiel verwalten"
                 : preview.Value == "auto"
                     ? "Monitorauflösung (automatisch)"
                     : preview.Value);
-            string observedValue = Entry2.Handler.Page.observed?.Invoke()?.Observed.GetValueOrDefault(Entry2.key);
+            string observedValue = Entry.Handler.Page.observed?.Invoke()?.Observed.GetValueOrDefault(Entry.key);
             // The mismatch note appears only for an explicit, non-automatic value when an observed
             // game value exists.
-            lastObserved.Text = Entry2.Handler.Page.profile ? "Zuletzt vom Spiel: " + (observedValue ?? "Noch nicht bekannt") + (preview.Mode == "value" && preview.Value != "auto" && observedValue != null && observedValue != preview.Value ? " · weicht von der Vorgabe ab" : "") : "";
+            lastObserved.Text = Entry.Handler.Page.profile ? "Zuletzt vom Spiel: " + (observedValue ?? "Noch nicht bekannt") + (preview.Mode == "value" && preview.Value != "auto" && observedValue != null && observedValue != preview.Value ? " · weicht von der Vorgabe ab" : "") : "";
         }
         internal void OnSelectionChanged(object _, SelectionChangedEventArgs __)
         {
