@@ -112,7 +112,7 @@ public MainWindow Owner;
 
 internal void AddMenuItem(string label, Func<Task> action)
 {
-var handler = new MenuActionHandler { Owner = this, action = action };
+var handler = new BackupMenuActionHandler { Owner = this, action = action };
 var item = new MenuItem { Header = label };
 item.Click += handler.OnClick;
 menu.Items.Add(item);
@@ -146,7 +146,7 @@ menu.Open(more);
 }
 }
 
-private sealed class MenuActionHandler
+private sealed class BackupMenuActionHandler
 {
 public Func<Task> action;
 public BackupMenuState Owner;

@@ -34,8 +34,8 @@ sealed partial class MainWindow : Window
         /// </summary>
         internal void AddMenuItem(string text, Func<Task> action)
         {
-            MenuActionHandler2 handler = new MenuActionHandler2();
-            handler.handler = this;
+            ProfileMenuActionHandler handler = new ProfileMenuActionHandler();
+            handler.Owner = this;
             handler.action = action;
             MenuItem item = new MenuItem { Header = text };
             item.Click += handler.OnClick;
@@ -81,10 +81,10 @@ sealed partial class MainWindow : Window
         internal Control CreateProfileGameSettingsPage() => window.ProfileGameSettings(profile);
     }
 
-    private sealed class MenuActionHandler2
+    private sealed class ProfileMenuActionHandler
     {
         public Func<Task> action;
-        public ProfileDetailState handler;
+        public ProfileDetailState Owner;
 
         /// <summary>
         /// As an event handler this has to be async void. The action runs through Guard rather than
@@ -92,7 +92,7 @@ sealed partial class MainWindow : Window
         /// </summary>
         internal async void OnClick(object sender, RoutedEventArgs e)
         {
-            await handler.window.Guard(action);
+            await Owner.window.Guard(action);
         }
     }
 
