@@ -208,7 +208,7 @@ sealed partial class MainWindow : Window
             using var batchLock = Context.queuedCacheBatch;
             foreach (var child in group.Children)
             {
-                var run = new JobRunState { Context = this, child = child };
+                var run = new JobRunState { Batch = this, child = child };
                 ct.ThrowIfCancellationRequested();
                 using CancellationTokenRegistration completionCancellation = ct.Register(run.Cancel);
                 await Dispatcher.UIThread.InvokeAsync(() => { _ = run.RunJobAsync(); });
@@ -240,10 +240,10 @@ sealed partial class MainWindow : Window
         }
     }
 
-    sealed partial class ProfileFilter
+    sealed partial class ProfileUpdate
     {
         public Profile profile;
-        public AutomaticUpdateBatch Context;
+        public AutomaticUpdateBatch Batch;
         public Func<Profile, bool> Matches;
     }
 }

@@ -34,14 +34,14 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class ProfileFilter
+    private sealed partial class ProfileUpdate
     {
         internal Task UpdateProfileAsync(CancellationToken ct, IProgress<OperationProgress> progress)
         {
             // Single throws if no profile or more than one profile matches the Id and LibraryId
             // pair. The delegate is cached in Matches on first use.
-            Profile target = Context.Context.Owner.runtime.ListProfiles().Single(Matches ??= MatchesProfile);
-            return Context.Context.Owner.runtime.UpdateAsync(target, Context.Context.feed, Context.Context.current, ct, progress);
+            Profile target = Batch.Context.Owner.runtime.ListProfiles().Single(Matches ??= MatchesProfile);
+            return Batch.Context.Owner.runtime.UpdateAsync(target, Batch.Context.feed, Batch.Context.current, ct, progress);
         }
 
         internal bool MatchesProfile(Profile p)
@@ -55,7 +55,7 @@ internal sealed partial class MainWindow : Window
     private sealed class JobRunState
     {
         public LauncherJob child;
-        public MainWindow.AutomaticUpdateBatch Context;
+        public MainWindow.AutomaticUpdateBatch Batch;
 
         internal void Cancel()
         {
@@ -64,7 +64,7 @@ internal sealed partial class MainWindow : Window
 
         internal Task RunJobAsync()
         {
-            return Context.Context.Owner.RunJob(child);
+            return Batch.Context.Owner.RunJob(child);
         }
     }
 

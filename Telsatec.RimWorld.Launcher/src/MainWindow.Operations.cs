@@ -329,8 +329,8 @@ internal sealed partial class MainWindow
                     batch.AddJob("Basisinstallationen", null, batch.Context.RunUpdateAsync);
                 foreach (var profile in profiles)
                 {
-                    var filter = new ProfileFilter { Context = batch, profile = profile };
-                    filter.Context.AddJob(filter.profile.Name, filter.profile, filter.UpdateProfileAsync);
+                    var update = new ProfileUpdate { Batch = batch, profile = profile };
+                    update.Batch.AddJob(update.profile.Name, update.profile, update.UpdateProfileAsync);
                 }
                 batch.group.ProgressAction = batch.RunAsync;
                 jobs.Add(batch.group);
