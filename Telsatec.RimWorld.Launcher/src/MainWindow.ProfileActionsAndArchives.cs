@@ -13,30 +13,30 @@ internal sealed partial class MainWindow : Window
 {
     private async Task Clone(Profile profile)
     {
-        var d = new LauncherDialog("Eigene Kopie erstellen", 640);
-        TextBox n = new() { Text = profile.Name + " · Meine Kopie" };
+        var dialog = new LauncherDialog("Eigene Kopie erstellen", 640);
+        TextBox name = new() { Text = profile.Name + " · Meine Kopie" };
         ComboBox lib = LibraryChoice();
         CheckBox saves = new() { Content = "Spielstände ausdrücklich mitkopieren", IsChecked = false };
-        d.Body.Children.Add(Ui.Text("Eine vollständige unabhängige Kopie mit eingefrorenem Modbestand. Die Spielbasis wird weiter innerhalb ihrer Versionslinie aktualisiert.", 14));
-        foreach (Control c in new Control[] { Ui.Text("Name", 14), n, Ui.Text("Bibliothek", 14), lib, saves }) d.Body.Children.Add(c);
+        dialog.Body.Children.Add(Ui.Text("Eine vollständige unabhängige Kopie mit eingefrorenem Modbestand. Die Spielbasis wird weiter innerhalb ihrer Versionslinie aktualisiert.", 14));
+        foreach (Control c in new Control[] { Ui.Text("Name", 14), name, Ui.Text("Bibliothek", 14), lib, saves }) dialog.Body.Children.Add(c);
         // The size is measured before the dialog is shown, so the dialog only appears after
         // measuring completes. User data is not included in this figure, which is why the text
         // says "plus" selected user data.
-        ProfileSize s = await runtime.MeasureAsync(profile);
-        d.Body.Children.Add(Ui.Text("Zusätzlicher Platz für Spiel und Mods: " + Ui.Bytes(s.GameBytes + s.ModsBytes) + " plus ausgewählte Benutzerdaten. Ein laufendes Profil muss zuerst beendet werden.", 13, false));
-        d.AddCancel("Abbrechen");
-        d.AddAction("Kopie erstellen", () =>
+        ProfileSize size = await runtime.MeasureAsync(profile);
+        dialog.Body.Children.Add(Ui.Text("Zusätzlicher Platz für Spiel und Mods: " + Ui.Bytes(size.GameBytes + size.ModsBytes) + " plus ausgewählte Benutzerdaten. Ein laufendes Profil muss zuerst beendet werden.", 13, false));
+        dialog.AddCancel("Abbrechen");
+        dialog.AddAction("Kopie erstellen", () =>
         {
             // Throwing inside the action aborts it before anything is queued; no job starts
             // without a library and a valid name.
-            Library provider = lib.SelectedItem as Library ?? throw new InvalidOperationException("Bitte Bibliothek auswählen.");
-            string clone = RequireName(n.Text);
+            Library library = lib.SelectedItem as Library ?? throw new InvalidOperationException("Bitte Bibliothek auswählen.");
+            string cloneName = RequireName(name.Text);
             // An indeterminate (null) checkbox state counts as not copying saves.
             bool copySaves = saves.IsChecked == true;
-            QueueJob(clone + " · Klonen", t => runtime.CloneAsync(profile, provider, clone, copySaves, t), profile);
+            QueueJob(cloneName + " · Klonen", t => runtime.CloneAsync(profile, library, cloneName, copySaves, t), profile);
             return Task.CompletedTask;
         }, "blue");
-        await d.ShowDialog<bool>(this);
+        await dialog.ShowDialog<bool>(this);
     }
 
     private Task SaveProfileSettings(Profile profile, string name, bool automatic, long retention)
