@@ -57,7 +57,7 @@ sealed partial class MainWindow : Window
             card.Root.IsVisible = MatchesActivityFilter(job);
             card.Update();
         }
-        foreach (var id in activityCards.Keys.Where(IsIdAvailable).ToArray())
+        foreach (var id in activityCards.Keys.Where(HasNoJob).ToArray())
         {
             if (activityCards[id].Root.Parent is Panel obsoleteParent) obsoleteParent.Children.Remove(activityCards[id].Root);
             activityCards.Remove(id);

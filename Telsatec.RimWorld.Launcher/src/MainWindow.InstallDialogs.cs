@@ -31,7 +31,7 @@ internal sealed partial class MainWindow : Window
             if (this.vanillaExists) await this.Actions.Window.CreateVanilla();
             else await this.Actions.Window.OfferMissingVanilla(this.Actions.install);
         }
-        internal void OpenMenu(object? b, Avalonia.Interactivity.RoutedEventArgs c) { this.menu.Open(this.more); }
+        internal void OpenMenu(object? sender, Avalonia.Interactivity.RoutedEventArgs e) { this.menu.Open(this.more); }
     }
 
     private sealed class BaseInstallDialogState
@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Window
                 basePath.Text = ""; vanillaPath.Text = "";
             }
         }
-        internal void OnPlanLibraryChanged(object? b, SelectionChangedEventArgs c) { UpdatePlanPreview(); }
+        internal void OnPlanLibraryChanged(object? sender, SelectionChangedEventArgs e) { UpdatePlanPreview(); }
         internal Task StartBaseInstall()
         {
             var selected = library.SelectedItem as Library ?? throw new InvalidOperationException("Bitte eine Bibliothek auswählen.");
@@ -135,12 +135,12 @@ internal sealed partial class MainWindow : Window
         /// This handler writes the error text but leaves the error's visibility unchanged. Use
         /// OnReleaseChoiceChangedSafe where the message must also become visible.
         /// </summary>
-        internal async void OnReleaseChoiceChanged(object? b, SelectionChangedEventArgs c)
+        internal async void OnReleaseChoiceChanged(object? sender, SelectionChangedEventArgs e)
         {
             try { await this.RefreshReleaseInfo(); }
             catch (Exception ex) { this.dialog.Error.Text = ex.Message; }
         }
-        internal async void OnReleaseChoiceChangedSafe(object? b, SelectionChangedEventArgs c)
+        internal async void OnReleaseChoiceChangedSafe(object? sender, SelectionChangedEventArgs e)
         {
             try { await this.RefreshReleaseInfo(); }
             catch (Exception ex) { this.dialog.Error.Text = ex.Message; this.dialog.Error.IsVisible = true; }
@@ -170,7 +170,7 @@ internal sealed partial class MainWindow : Window
         /// With no library selected, the path is cleared rather than kept from the earlier choice.
         /// </summary>
         internal void UpdatePathPreview() { try { this.path.Text = library.SelectedItem is Library selectedLibrary ? this.Window.runtime.PlanProfilePath(selectedLibrary, this.profileId) : ""; this.dialog.Error.IsVisible = false; } catch (Exception exception) { this.path.Text = ""; this.dialog.Error.Text = exception.Message; this.dialog.Error.IsVisible = true; } }
-        internal void OnLibraryChanged(object? b, SelectionChangedEventArgs c) { this.UpdatePathPreview(); }
+        internal void OnLibraryChanged(object? sender, SelectionChangedEventArgs e) { this.UpdatePathPreview(); }
     }
     private sealed partial class JoinDialogState
     {

@@ -87,15 +87,15 @@ internal sealed partial class MainWindow : Window
             p.WindowMaximized = WindowState == WindowState.Maximized;
         });
     }
-    private bool IsIdAvailable(Guid id) => jobs.All(j => j.Id != id);
+    private bool HasNoJob(Guid id) => jobs.All(j => j.Id != id);
     private bool IsVisibleFinishedJob(LauncherJob j)
-    { bool b = MatchesActivityFilter(j) && j.Finished; if (b) { string c = j.ActivityState; bool w; if (c == "Abgeschlossen" || c == "Abgebrochen") { w = true; } else { w = false; } b = w; } return b; }
+    { bool visible = MatchesActivityFilter(j) && j.Finished; if (visible) { string activityState = j.ActivityState; bool done; if (activityState == "Abgeschlossen" || activityState == "Abgebrochen") { done = true; } else { done = false; } visible = done; } return visible; }
     internal static void RequireTrue(bool value, string reason) { if (!value) throw new InvalidOperationException(reason); }
-    private async void OnRefreshRequested(object? b, EventArgs c)
+    private async void OnRefreshRequested(object? sender, EventArgs e)
     {
         await RefreshCatalog();
     }
-    private async void OnMaintenanceTick(object? b, EventArgs c)
+    private async void OnMaintenanceTick(object? sender, EventArgs e)
     {
         RefreshJobs(); RefreshUpdateBanner();
         await ResumeWaitingLauncherUpdate();
@@ -121,7 +121,7 @@ internal sealed partial class MainWindow : Window
             }
         }
     }
-    private void OnWindowClosed(object? b, EventArgs c)
+    private void OnWindowClosed(object? sender, EventArgs e)
     {
         refreshTimer.Stop();
         deferredTimer.Stop();
@@ -143,7 +143,7 @@ internal sealed partial class MainWindow : Window
     private bool IsTrackedJob(LauncherJob job) => !job.Finished && job != selfUpdateActivity;
     internal static void RequireValid(bool value, string reason) { if (!value) throw new InvalidOperationException(reason); }
     internal static void RequireState(bool value, string reason) { if (!value) throw new InvalidOperationException(reason); }
-    private async void OnTemplateFileDropped(object? b, DragEventArgs e)
+    private async void OnTemplateFileDropped(object? sender, DragEventArgs e)
     {
         IStorageItem[] items = e.DataTransfer.TryGetFiles()?.ToArray() ?? [];
         // Only a single file with a template name and a local path is accepted. Anything else is
