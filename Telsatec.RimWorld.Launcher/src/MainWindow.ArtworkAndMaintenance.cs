@@ -68,9 +68,9 @@ internal sealed partial class MainWindow:Window
             // Copies the loop variable so each thumbnail's click shows its own index rather than
             // the final value of i.
             int index=i;
-            var g=Ui.Hero("","",80,ProfileFallback(profile)); 
-            LoadArtwork((Image)((Grid)g.Child!).Children[1],references[index]);
-            var button=Ui.Button(g,new GalleryStepState{index=index,Gallery=gallery}.Show,"thumbnail");Grid.SetColumn(button,i);grid.Children.Add(button);}
+            var thumbnail=Ui.Hero("","",80,ProfileFallback(profile)); 
+            LoadArtwork((Image)((Grid)thumbnail.Child!).Children[1],references[index]);
+            var button=Ui.Button(thumbnail,new GalleryStepState{index=index,Gallery=gallery}.Show,"thumbnail");Grid.SetColumn(button,i);grid.Children.Add(button);}
         stack.Children.Add(grid);
         stack.Children.Add(caption);
         return stack;
@@ -195,10 +195,10 @@ internal sealed partial class MainWindow:Window
             compactMigrationJob=new LauncherJob("Profilordner automatisch verkürzen",_=>Task.CompletedTask);
             compactMigrationJob.ProgressAction=async(token,progress)=>
             {
-                var offline=await Task.Run(FindLegacyLaunchers,token);
+                var blockers=await Task.Run(FindLegacyLaunchers,token);
                 // Any old launcher running defers the whole migration; the blocker list is shown
                 // as error details and no profile is touched.
-                if(offline.Count>0){compactMigrationStatus="Zurückgestellt · alten Launcher zuerst schließen";compactMigrationJob.ErrorDetails=string.Join("\n",offline);return;}
+                if(blockers.Count>0){compactMigrationStatus="Zurückgestellt · alten Launcher zuerst schließen";compactMigrationJob.ErrorDetails=string.Join("\n",blockers);return;}
                 // Only incomplete results are kept, so they can be retried on a later schedule.
                 var pending=(await runtime.MigrateCompactProfilesAsync(token,progress)).Where(r=>!r.Completed).ToList();
                 compactMigrationStatus=pending.Count==0?"Abgeschlossen":$"Zurückgestellt · {pending.Count} Profile werden später erneut geprüft";

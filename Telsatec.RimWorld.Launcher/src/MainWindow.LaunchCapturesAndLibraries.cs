@@ -23,8 +23,8 @@ internal sealed partial class MainWindow : Window
         connection.Text = "Vorschau · synthetisch"; notice.Text = "";
         // Both profiles are matched with Single, so the preview throws unless exactly one profile
         // is named Multiplayer and exactly one has type vanilla.
-        var e=runtime.ListProfiles();var multiplayer=e.Single(profile=>profile.Name=="Multiplayer");var f=e.Single(profile=>profile.Type=="vanilla");
-        if(!HasMultiplayer(multiplayer)||HasMultiplayer(f)) throw new InvalidOperationException("Aktive Multiplayererkennung in der Vorschau ist falsch.");
+        var profiles=runtime.ListProfiles();var multiplayer=profiles.Single(profile=>profile.Name=="Multiplayer");var vanilla=profiles.Single(profile=>profile.Type=="vanilla");
+        if(!HasMultiplayer(multiplayer)||HasMultiplayer(vanilla)) throw new InvalidOperationException("Aktive Multiplayererkennung in der Vorschau ist falsch.");
         var seedDirectory = Path.Combine(directory, "SeedCheck-" + Guid.NewGuid().ToString("N"));
         var seed = new LauncherState(seedDirectory);
         seed.InitializeServerDefaults();
