@@ -93,17 +93,17 @@ internal sealed partial class MainWindow : Window
         catalogBusy = true;
         try
         {
-            using var response = typeof(MainWindow).Assembly.GetManifestResourceStream("Telsatec.Launcher.Deployment.json");
-            if (response is null)
+            using var resource = typeof(MainWindow).Assembly.GetManifestResourceStream("Telsatec.Launcher.Deployment.json");
+            if (resource is null)
             {
                 connection.Text = "Offline · lokal spielbar";
                 return;
             }
-            var source = await JsonSerializer.DeserializeAsync<DistributionConfiguration>(response, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new InvalidOperationException("Verteilungskonfiguration fehlt.");
+            var config = await JsonSerializer.DeserializeAsync<DistributionConfiguration>(resource, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new InvalidOperationException("Verteilungskonfiguration fehlt.");
             // Only an absolute https address without embedded user info is accepted; anything else
             // throws and falls through to the generic catch, which reports offline play instead of
             // contacting the source.
-            if (!Uri.TryCreate(string.IsNullOrWhiteSpace(state.Preferences.CatalogUrl) ? source.BaseUri : state.Preferences.CatalogUrl, UriKind.Absolute, out var address) || address.Scheme != "https" || address.UserInfo.Length > 0) throw new InvalidOperationException("Die Katalogquelle muss eine gültige HTTPS-Adresse sein.");
+            if (!Uri.TryCreate(string.IsNullOrWhiteSpace(state.Preferences.CatalogUrl) ? config.BaseUri : state.Preferences.CatalogUrl, UriKind.Absolute, out var address) || address.Scheme != "https" || address.UserInfo.Length > 0) throw new InvalidOperationException("Die Katalogquelle muss eine gültige HTTPS-Adresse sein.");
             var catalogUrl = address.AbsolutePath.EndsWith("catalog.json", StringComparison.OrdinalIgnoreCase) ? new Uri(address, ".") : new Uri(address.AbsoluteUri.TrimEnd('/') + "/");
             // Credentials go only to the origin of the configured BaseUri: scheme and authority
             // (host plus port) must both match the effective catalog URL, so a user-supplied
@@ -111,7 +111,7 @@ internal sealed partial class MainWindow : Window
             // The header is set on the shared client each refresh, so it is cleared to null
             // whenever the user is empty or the origin differs; leaving it untouched would carry
             // an earlier header to the new host.
-            http.DefaultRequestHeaders.Authorization = source.AuthorizationFor(catalogUrl);
+            http.DefaultRequestHeaders.Authorization = config.AuthorizationFor(catalogUrl);
             distribution = new CatalogClient(http, catalogUrl, Path.Combine(state.Root, "Feed"), new DownloadCache(http, state.Preferences.CachePath));
             distribution.Cache.ProgressChanged += progress => Avalonia.Threading.Dispatcher.UIThread.Post(() => { transfers[progress.ArtifactPath] = progress; RefreshJobs(); });
             // The cached catalog is loaded off the UI thread first, so something is shown before
