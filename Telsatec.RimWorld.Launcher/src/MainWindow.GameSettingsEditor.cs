@@ -25,23 +25,23 @@ internal sealed partial class MainWindow : Window
         {
             int width;
             int height;
-            MainWindow.SaveHandler handler = new MainWindow.SaveHandler();
+            SaveHandler handler = new SaveHandler();
             handler.Page = this;
             body.Children.Clear();
             body.Children.Add(Ui.Text(profile ? "Spieleinstellungen für dieses Profil" : "Globale Spielkonfiguration", 20, true));
             body.Children.Add(Ui.Text("Windows · RimWorld 1.6. Änderungen gelten beim nächsten Start. Explizite Launcher-Vorgaben gelten bei jedem Start. Beobachtete Spielwerte ändern diese Auswahl nicht.", 13, false));
-            handler.readers = new System.Collections.Generic.Dictionary<string, System.Func<Telsatec.RimWorld.Runtime.GameSetting>>();
-            foreach (string key in Telsatec.RimWorld.Runtime.PersonalGameSettings.Keys)
+            handler.readers = new Dictionary<string, Func<GameSetting>>();
+            foreach (string key in PersonalGameSettings.Keys)
             {
-                MainWindow.SettingEntry entry = new MainWindow.SettingEntry();
+                SettingEntry entry = new SettingEntry();
                 entry.Handler = handler;
                 entry.key = key;
-                MainWindow.SettingRow row = new MainWindow.SettingRow();
+                SettingRow row = new SettingRow();
                 row.Entry = entry;
                 // A key missing from the draft falls back to "inherit" on a profile page and to
                 // "game" on the global page. So an empty draft shows every row as not set at this
                 // level.
-                Telsatec.RimWorld.Runtime.GameSetting setting = draft.Fields.GetValueOrDefault(row.Entry.key, new Telsatec.RimWorld.Runtime.GameSetting(profile ? "inherit" : "game", null));
+                GameSetting setting = draft.Fields.GetValueOrDefault(row.Entry.key, new GameSetting(profile ? "inherit" : "game", null));
                 string[] modes = profile ? new[] { "Global übernehmen", "Festlegen", "Vom Spiel verwalten" } : new[] { "Festlegen", "Vom Spiel verwalten" };
                 ComboBox modeBox = new ComboBox();
                 modeBox.ItemsSource = modes;
@@ -51,21 +51,21 @@ internal sealed partial class MainWindow : Window
                 modeBox.SelectedIndex = profile ? setting.Mode == "inherit" ? 0 : setting.Mode == "value" ? 1 : 2 : setting.Mode == "value" ? 0 : 1;
                 modeBox.MinWidth = 240;
                 row.mode = modeBox;
-                Telsatec.RimWorld.Runtime.GameSetting effective = Telsatec.RimWorld.Runtime.PersonalGameSettings.Effective(Window.state.Preferences.GameSettings, draft, row.Entry.key);
+                GameSetting effective = PersonalGameSettings.Effective(Window.state.Preferences.GameSettings, draft, row.Entry.key);
                 // The row's own value wins. Otherwise the effective value prefills the input, so
                 // switching to "Festlegen" starts from what currently applies.
                 string value = setting.Value ?? effective.Value;
                 row.refresh = () => { };
                 if (row.Entry.key == "resolution")
                 {
-                    MainWindow.ResolutionRow resolution = new MainWindow.ResolutionRow();
+                    ResolutionRow resolution = new ResolutionRow();
                     resolution.Row = row;
                     CheckBox check = new CheckBox();
                     check.Content = "Automatisch / Monitorauflösung";
                     // A null value and the literal "auto" both mean the monitor resolution.
                     check.IsChecked = value == null || value == "auto";
                     resolution.automatic = check;
-                    Telsatec.RimWorld.Runtime.PersonalGameSettings.TryResolution(value ?? "", out width, out height);
+                    PersonalGameSettings.TryResolution(value ?? "", out width, out height);
                     NumericUpDown widthBox = new NumericUpDown();
                     widthBox.Minimum = 1m;
                     widthBox.Maximum = 32768;
@@ -96,7 +96,7 @@ internal sealed partial class MainWindow : Window
                         // The current value is appended so a language that is not installed can
                         // still be shown and kept selected. Distinct stops it appearing twice when
                         // it is installed.
-                        values = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Concat(languages, value == null ? System.Array.Empty<string>() : new[] { value })));
+                        values = languages.Concat(value == null ? Array.Empty<string>() : new[] { value }).Distinct().ToArray();
                     }
                     else
                     {
@@ -111,15 +111,15 @@ internal sealed partial class MainWindow : Window
                             // These strings use the invariant culture because FormatOption parses
                             // them back with the invariant culture. Under a German culture, "1,5"
                             // would not parse.
-                            values = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Telsatec.RimWorld.Runtime.PersonalGameSettings.Scales, s => s.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                            values = PersonalGameSettings.Scales.Select(s => s.ToString(CultureInfo.InvariantCulture)).ToArray();
                         }
                     }
-                    string[] display = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(values, row.Entry.FormatOption));
+                    string[] display = values.Select(row.Entry.FormatOption).ToArray();
                     ComboBox selectBox = new ComboBox();
                     selectBox.ItemsSource = display;
                     // A value not found in the list selects the first option instead of leaving no
                     // selection.
-                    selectBox.SelectedIndex = System.Math.Max(0, System.Array.IndexOf(values, value));
+                    selectBox.SelectedIndex = Math.Max(0, Array.IndexOf(values, value));
                     selectBox.MinWidth = 200;
                     selectBox.MaxWidth = 380;
                     ComboBox select = selectBox;
@@ -184,26 +184,26 @@ internal sealed partial class MainWindow : Window
             body.Children.Add(handler.message);
             // Discarding copies the saved values instead of assigning them, so later edits to the
             // draft cannot change the saved values.
-            body.Children.Add(Ui.Row(Ui.Button("Speichern", handler.SaveAsync, "blue"), Ui.Button("Verwerfen", () => { draft = Telsatec.RimWorld.Runtime.PersonalGameSettings.Copy(saved); Rebuild(); }), profile ? Ui.Button("Alle Profilwerte auf global zurücksetzen", () => { draft = new Telsatec.RimWorld.Runtime.GameSettingsValues(); Rebuild(); }) : (Control)new Border()));
+            body.Children.Add(Ui.Row(Ui.Button("Speichern", handler.SaveAsync, "blue"), Ui.Button("Verwerfen", () => { draft = PersonalGameSettings.Copy(saved); Rebuild(); }), profile ? Ui.Button("Alle Profilwerte auf global zurücksetzen", () => { draft = new GameSettingsValues(); Rebuild(); }) : (Control)new Border()));
         }
         internal void RevertDraft()
         {
-            draft = Telsatec.RimWorld.Runtime.PersonalGameSettings.Copy(saved);
+            draft = PersonalGameSettings.Copy(saved);
             Rebuild();
         }
         internal void ResetDraft()
         {
-            draft = new Telsatec.RimWorld.Runtime.GameSettingsValues();
+            draft = new GameSettingsValues();
             Rebuild();
         }
     }
 
     private sealed class SaveHandler
     {
-        public System.Collections.Generic.Dictionary<string, System.Func<Telsatec.RimWorld.Runtime.GameSetting>> readers;
+        public Dictionary<string, Func<GameSetting>> readers;
         public TextBlock message;
-        public MainWindow.GameSettingsEditorBuilder Page;
-        internal async System.Threading.Tasks.Task SaveAsync()
+        public GameSettingsEditorBuilder Page;
+        internal async Task SaveAsync()
         {
             try
             {
@@ -221,7 +221,7 @@ internal sealed partial class MainWindow : Window
                     // by design.
                     if (setting.Mode == "value")
                     {
-                        Telsatec.RimWorld.Runtime.PersonalGameSettings.ValidateValue(key, setting.Value ?? "", false);
+                        PersonalGameSettings.ValidateValue(key, setting.Value ?? "", false);
                     }
                 }
                 // The monitor of this window is preferred, then the primary monitor. With neither,
@@ -230,26 +230,26 @@ internal sealed partial class MainWindow : Window
                 // On a profile, the global preferences are the parent and the edited values are
                 // the profile layer. On the global page, the edited values are the parent and the
                 // profile layer is empty.
-                Telsatec.RimWorld.Runtime.GameSettingsValues parent = Page.profile ? Page.Window.state.Preferences.GameSettings : values;
-                Telsatec.RimWorld.Runtime.GameSettingsValues existing = Page.profile ? values : new Telsatec.RimWorld.Runtime.GameSettingsValues();
-                System.Collections.Generic.Dictionary<string, string> snapshot;
-                System.Collections.Generic.Dictionary<string, string> observed;
-                Telsatec.RimWorld.Runtime.PersonalGameSettingsState observedState = Page.observed?.Invoke();
+                GameSettingsValues parent = Page.profile ? Page.Window.state.Preferences.GameSettings : values;
+                GameSettingsValues existing = Page.profile ? values : new GameSettingsValues();
+                Dictionary<string, string> snapshot;
+                Dictionary<string, string> observed;
+                PersonalGameSettingsState observedState = Page.observed?.Invoke();
                 snapshot = observedState?.Observed;
                 // Without an observed state, validation receives an empty dictionary instead of
                 // null.
-                observed = snapshot ?? new System.Collections.Generic.Dictionary<string, string>();
-                Avalonia.PixelRect bounds = screen.Bounds;
+                observed = snapshot ?? new Dictionary<string, string>();
+                PixelRect bounds = screen.Bounds;
                 int monitorWidth = bounds.Width;
                 bounds = screen.Bounds;
-                Telsatec.RimWorld.Runtime.PersonalGameSettings.ValidateDisplay(parent, existing, observed, monitorWidth, bounds.Height);
+                PersonalGameSettings.ValidateDisplay(parent, existing, observed, monitorWidth, bounds.Height);
                 // The saved and draft copies change only after the save completes. A failure
                 // leaves the draft as edited and only shows the message.
                 await Page.save(values);
-                Page.saved = Telsatec.RimWorld.Runtime.PersonalGameSettings.Copy(values);
+                Page.saved = PersonalGameSettings.Copy(values);
                 // saved and draft are separate copies, so editing the draft never changes the
                 // saved baseline.
-                Page.draft = Telsatec.RimWorld.Runtime.PersonalGameSettings.Copy(Page.saved);
+                Page.draft = PersonalGameSettings.Copy(Page.saved);
                 Page.feedback = "Gespeichert · gilt beim nächsten Spielstart.";
                 Page.Rebuild();
             }
@@ -263,7 +263,7 @@ internal sealed partial class MainWindow : Window
     private sealed class SettingEntry
     {
         public string key;
-        public MainWindow.SaveHandler Handler;
+        public SaveHandler Handler;
         internal string FormatOption(string v)
         {
             // For the scale, the decimal keeps its scale digits after the multiplication. For
@@ -280,12 +280,12 @@ internal sealed partial class MainWindow : Window
     private sealed class SettingRow
     {
         public ComboBox mode;
-        public System.Action refresh;
+        public Action refresh;
         public Control input;
-        public System.Func<string> read;
+        public Func<string> read;
         public TextBlock source;
         public TextBlock lastObserved;
-        public MainWindow.SettingEntry Entry;
+        public SettingEntry Entry;
         internal string CurrentMode()
         {
             // This must stay in step with the modes arrays and the SelectedIndex mapping in
@@ -351,7 +351,7 @@ internal sealed partial class MainWindow : Window
         public NumericUpDown width;
         public NumericUpDown height;
         public CheckBox automatic;
-        public MainWindow.SettingRow Row;
+        public SettingRow Row;
         internal void UpdateEnabledState()
         {
             // A null check state counts as unchecked, which keeps both number boxes editable.
@@ -384,17 +384,17 @@ internal sealed partial class MainWindow : Window
     {
         public BaseInstallation install;
         public MainWindow Window;
-        public System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> RemoveJob;
+        public Func<CancellationToken, Task> RemoveJob;
         internal long GetSize()
         {
-            return MainWindow.DirectorySize(install.Root);
+            return DirectorySize(install.Root);
         }
-        internal System.Threading.Tasks.Task OpenInstallFolder()
+        internal Task OpenInstallFolder()
         {
             Window.OpenFolder(install.Root);
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
-        internal async System.Threading.Tasks.Task RemoveAsync()
+        internal async Task RemoveAsync()
         {
             if (await Window.Confirm("Basisinstallation entfernen", "Die reine Basis RimWorld " + install.GameLine + " · Build " + install.Build + " entfernen? Bereits angelegte Profile besitzen vollständige unabhängige Kopien und bleiben erhalten.", "Basis entfernen"))
             {
@@ -403,11 +403,11 @@ internal sealed partial class MainWindow : Window
                 Window.QueueJob("RimWorld " + install.GameLine + " · Basis entfernen", RemoveJob ?? (RemoveJob = ct => Window.runtime.RemoveInstallationAsync(install, true, ct)), null);
             }
         }
-        internal System.Threading.Tasks.Task RemoveInstallation(System.Threading.CancellationToken ct)
+        internal Task RemoveInstallation(CancellationToken ct)
         {
             return Window.runtime.RemoveInstallationAsync(install, true, ct);
         }
-        internal async System.Threading.Tasks.Task OfferVanillaAsync()
+        internal async Task OfferVanillaAsync()
         {
             await Window.OfferMissingVanilla(install);
         }
@@ -419,7 +419,7 @@ internal sealed partial class MainWindow : Window
         public ContextMenu menu;
         public bool vanillaExists;
         public Button more;
-        public MainWindow.InstallationActions Actions;
+        public InstallationActions Actions;
         internal void OnSizeComputed(Task<long> t)
         {
             // The continuation can run off the UI thread, so the text is set through the
