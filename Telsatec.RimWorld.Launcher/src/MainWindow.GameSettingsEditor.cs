@@ -313,10 +313,10 @@ internal sealed partial class MainWindow : Window
             GameSetting preview = CurrentMode() == "inherit"
                 ? Entry.Handler.Page.Window.state.Preferences.GameSettings.Fields.GetValueOrDefault(Entry.key, new GameSetting("game", null))
                 : new GameSetting(CurrentMode(), CurrentMode() == "value" ? read() : null);
-            string mixed = CurrentMode() == "inherit" ? "Global" : CurrentMode() == "value"
+            string level = CurrentMode() == "inherit" ? "Global" : CurrentMode() == "value"
                 ? Entry.Handler.Page.profile ? "Profil" : "Global"
                 : "Spiel";
-            source.Text = "Wirksam · " + mixed + ": " + (preview.Mode == "game"
+            source.Text = "Wirksam · " + level + ": " + (preview.Mode == "game"
                 ? "Vom Spiel verwalten"
                 : preview.Value == "auto"
                     ? "Monitorauflösung (automatisch)"

@@ -25,8 +25,8 @@ internal sealed partial class MainWindow
             jobs.Clear();
             transfers.Clear();
             selectedProfile = null;
-            for (int f = 0; f < 20; f++)
-                jobs.Add(new LauncherJob("Synthetischer Vorgang " + f, _ => Task.CompletedTask) { Finished = true, Status = "Abgeschlossen" });
+            for (int i = 0; i < 20; i++)
+                jobs.Add(new LauncherJob("Synthetischer Vorgang " + i, _ => Task.CompletedTask) { Finished = true, Status = "Abgeschlossen" });
             var failed = new LauncherJob("Synthetischer Fehler", _ => throw new IOException(huge));
             jobs.Add(failed);
             ShowPage("Downloads");

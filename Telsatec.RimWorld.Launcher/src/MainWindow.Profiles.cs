@@ -225,11 +225,11 @@ internal sealed partial class MainWindow
         // The third click is expected to close the dialog. The 20-second limit keeps a hung export
         // from stalling the test.
         await picker.shown.WaitAsync(TimeSpan.FromSeconds(20));
-        using(var z=ZipFile.OpenRead(picker.output))
+        using(var archive=ZipFile.OpenRead(picker.output))
         {
             // These entries come from the fixture files written above, so each chosen category
             // must appear in the archive.
-            if(z.GetEntry("sessions/first/runtime.json")==null||z.GetEntry("sessions/second/MpDesyncs/desync.log")==null||z.GetEntry("config/Prefs.xml")==null)
+            if(archive.GetEntry("sessions/first/runtime.json")==null||archive.GetEntry("sessions/second/MpDesyncs/desync.log")==null||archive.GetEntry("config/Prefs.xml")==null)
             {
                 throw new InvalidOperationException("Gewählte Diagnoseinhalte fehlen.");
             }

@@ -25,7 +25,6 @@ using Telsatec.RimWorld.Shared;
 using ZipArchive = System.IO.Compression.ZipArchive;
 using ZipArchiveMode = System.IO.Compression.ZipArchiveMode;
 using ZipFile = System.IO.Compression.ZipFile;
-using RuntimeGameLine = Telsatec.RimWorld.Runtime;
 
 namespace Telsatec.RimWorld.Launcher;
 
