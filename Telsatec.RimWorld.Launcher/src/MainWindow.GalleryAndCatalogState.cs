@@ -52,7 +52,7 @@ if (Owner.artworkCache.Count >= 20) Owner.artworkCache.Remove(Owner.artworkCache
 Owner.artworkCache[artifact.Sha256] = bitmap; image.Source = bitmap;
 });
 }
-catch (Exception ex) when (ex is IOException or HttpRequestException or System.ArgumentException or System.NotSupportedException or InvalidOperationException) { }
+catch (Exception ex) when (ex is IOException or HttpRequestException or ArgumentException or NotSupportedException or InvalidOperationException) { }
 }
 }
 
@@ -208,7 +208,7 @@ await Owner.CapturePreview(captureDirectory);
 return;
 }
 // Runs before the slower steps below, with the process arguments minus the executable path.
-LauncherSelfUpdate.ConfirmHealthy(((IEnumerable<string>)Environment.GetCommandLineArgs()).Skip(1).ToArray());
+LauncherSelfUpdate.ConfirmHealthy(Environment.GetCommandLineArgs().Skip(1).ToArray());
 if (Owner.state.LoadWarning != null) Owner.SetNotice(Owner.state.LoadWarning);
 try
 {
@@ -261,7 +261,7 @@ internal bool MatchesProfile(Profile p)
 {
 // Both tests are case-insensitive; "Alle" disables the type filter, and an empty query matches
 // every name.
-return p.Name.Contains(Owner.query, StringComparison.OrdinalIgnoreCase) && (Owner.profileFilter == "Alle" || MainWindow.ProfileType(p).Contains(Owner.profileFilter, StringComparison.OrdinalIgnoreCase));
+return p.Name.Contains(Owner.query, StringComparison.OrdinalIgnoreCase) && (Owner.profileFilter == "Alle" || ProfileType(p).Contains(Owner.profileFilter, StringComparison.OrdinalIgnoreCase));
 }
 
 internal bool MatchesPack(CatalogPack p)

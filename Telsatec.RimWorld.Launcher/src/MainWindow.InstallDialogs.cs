@@ -121,8 +121,7 @@ internal sealed partial class MainWindow : Window
             // automatically. The user can still change the checkbox before installing.
             pin.IsChecked = release.Sequence != pack.LatestSequence;
             var manifest = await Window.distribution.GetManifestAsync<ModpackRelease>(release.Manifest, "modpackRelease");
-            var targetItem = library.SelectedItem;
-            var target = targetItem as Library;
+            var target = library.SelectedItem as Library;
             // The base counts as present only when an installation in the target library matches
             // both the pack's game line and GameRid. With no library selected, it is treated as
             // missing.
