@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -71,7 +73,7 @@ sealed partial class MainWindow:Window {
         using var bytes=new MemoryStream();stream.CopyTo(bytes);
         // The file is stored content-addressed as <sha256>.pkg next to a cache marker file.
         // Writing the same asset again just overwrites the identical file.
-        var data=bytes.ToArray();var hash=Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(data));Directory.CreateDirectory(state.Preferences.CachePath);File.WriteAllText(Path.Combine(state.Preferences.CachePath,".telsatec-cache"),"telsatec-rimworld-cache-v1");File.WriteAllBytes(Path.Combine(state.Preferences.CachePath,hash+".pkg"),data);
+        var data=bytes.ToArray();var hash=Convert.ToHexStringLower(SHA256.HashData(data));Directory.CreateDirectory(state.Preferences.CachePath);File.WriteAllText(Path.Combine(state.Preferences.CachePath,".telsatec-cache"),"telsatec-rimworld-cache-v1");File.WriteAllBytes(Path.Combine(state.Preferences.CachePath,hash+".pkg"),data);
         return new ArtifactRef{Path="preview/" + asset + ".png",Sha256=hash,SizeBytes=data.Length};
     }
     /// <summary>
@@ -82,7 +84,7 @@ sealed partial class MainWindow:Window {
         // leaveOpen is true so the MemoryStream is still readable after the archive is disposed.
         // Disposing the archive is what finishes writing the zip.
         var asset=component+"-1.6.4633-"+platform+".zip";using var bytes=new MemoryStream();using(var archive=new ZipArchive(bytes,ZipArchiveMode.Create,true)){using var entry=new StreamWriter(archive.CreateEntry("DesignPreview.txt").Open());entry.Write("Isolated original-download UI fixture. No manufacturer files or executable game included.");}
-        var data=bytes.ToArray();var hash=Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(data));
+        var data=bytes.ToArray();var hash=Convert.ToHexStringLower(SHA256.HashData(data));
         // This assumes the cache directory already exists. Only PreviewArtifact creates it.
         File.WriteAllBytes(Path.Combine(state.Preferences.CachePath,hash + ".pkg"),data);
         return new OriginalDownload{Id="preview-original-"+platform+"-"+component.ToLowerInvariant(),Platform=platform,Architecture=architecture,GameLine="1.6",Build=4633,Component=component,Kind=kind,PackageIds=kind=="dlc"?["preview.dlc.royalty"]:["preview.rimworld"],Artifact=new ArtifactRef{Path="preview/originals/"+asset,Sha256=hash,SizeBytes=data.Length}};
@@ -113,7 +115,7 @@ sealed partial class MainWindow:Window {
         var config=Path.Combine(root,"UserData","Config");Directory.CreateDirectory(config);
         // ModsConfig activates every seeded mod in inventory order. For vanilla profiles the list
         // is empty, giving an empty activeMods element.
-        new System.Xml.Linq.XDocument(new System.Xml.Linq.XElement("ModsConfigData",new System.Xml.Linq.XElement("version","1.6"),new System.Xml.Linq.XElement("activeMods",entries.Select(mod=>new System.Xml.Linq.XElement("li",mod.PackageId))))).Save(Path.Combine(config,"ModsConfig.xml"));
+        new XDocument(new XElement("ModsConfigData",new XElement("version","1.6"),new XElement("activeMods",entries.Select(mod=>new XElement("li",mod.PackageId))))).Save(Path.Combine(config,"ModsConfig.xml"));
         File.WriteAllText(Path.Combine(config,"Prefs.xml"),"<PrefsData><designPreview>true</designPreview></PrefsData>");
         var saves=Path.Combine(root,"UserData","Saves");Directory.CreateDirectory(saves);File.WriteAllText(Path.Combine(saves,"New Hope.rws"),"Isolated UI fixture; not a game save.");
         // Session i starts i days and the given minutes ago and lasts one hour. With minutes=7,

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using Avalonia;
 using Avalonia.Controls;
@@ -159,7 +160,7 @@ internal sealed partial class MainWindow
         }
         // With shell execute on, the folder opens in the system file browser instead of being run
         // as a program.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path){UseShellExecute=true});
+        Process.Start(new ProcessStartInfo(path){UseShellExecute=true});
     }
     private async Task<string?> PickFolder(string title)
     {
