@@ -132,8 +132,7 @@ internal sealed partial class MainWindow : Window
         {
             ("Installiert", InstalledBases), ("Verfügbar", AvailableBases),
         }, installationTab));
-        var outer = Ui.Scroll(panel);
-        return outer;
+        return Ui.Scroll(panel);
     }
 
     private Control InstalledBases()
