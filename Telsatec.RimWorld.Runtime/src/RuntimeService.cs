@@ -5,14 +5,13 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Telsatec.RimWorld.Shared;
-using P1=Telsatec.RimWorld.Shared.OperationProgress;
 namespace Telsatec.RimWorld.Runtime;
 public sealed partial class RuntimeService
 {
     private readonly string stateRoot;
     const long MaximumTemplateArchiveBytes=100*1024*1024;
     public Func<ActivationBlockInfo,CancellationToken,Task>? ActivationBlockedAsync { get; set; }
-    async Task MoveFirstForActivationAsync(Profile profile,string source,string target,CancellationToken token,IProgress<P1>? progress)
+    async Task MoveFirstForActivationAsync(Profile profile,string source,string target,CancellationToken token,IProgress<OperationProgress>? progress)
     {
         // A bare denial is retried every second within ActivationRetryWindow, since a scanner may
         // hold the folder briefly. Locked source files, or a denial that outlasts the window, are
@@ -127,7 +126,7 @@ public sealed partial class RuntimeService
             return resolved;
         }
     }
-    public async Task<IReadOnlyList<ProfileMigrationResult>> MigrateCompactProfilesAsync(CancellationToken token=default,IProgress<P1>? progress=null)
+    public async Task<IReadOnlyList<ProfileMigrationResult>> MigrateCompactProfilesAsync(CancellationToken token=default,IProgress<OperationProgress>? progress=null)
     {
         return await Task.Run(()=>
         {
