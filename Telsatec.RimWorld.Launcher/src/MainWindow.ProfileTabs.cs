@@ -209,7 +209,7 @@ internal sealed partial class MainWindow : Window
     private async Task ShowRestorePreview(Profile profile,String backupPath)
     {
         BackupInfo backup=AtomicJson.Read<BackupInfo>(Path.Combine(backupPath,"backup.json"));
-        List<QFile> files=AtomicJson.Read<List<QFile>>(Path.Combine(backupPath,"files.json"));
+        List<BackupFileEntry> files=AtomicJson.Read<List<BackupFileEntry>>(Path.Combine(backupPath,"files.json"));
         String owner=backup.ProfileId==profile.Id?$"Wiederherstellen ersetzt UserData von „{profile.Name}“ durch diese Dateien. Der aktuelle Zustand wird vorher gesichert.":"Diese Sicherung gehört zu einem anderen Profil und kann hier nicht eingespielt werden.";
         String report=$"{(backup.Automatic?"Automatische":"Manuelle")} Sicherung vom {backup.CreatedUtc.ToLocalTime():g}\nSpielrelease: {backup.GameReleaseId??"–"} · Modpack-Release: {backup.ModpackReleaseId??"–"}\n{files.Count} Dateien · {Ui.Bytes(files.Sum(f=>f.Length))}\n{owner}\n\n"
             +String.Join("\n",files.OrderBy(f=>f.Path,StringComparer.OrdinalIgnoreCase).Select(f=>$"UserData/{f.Path} · {Ui.Bytes(f.Length)}"));

@@ -111,7 +111,7 @@ public sealed partial class RuntimeService
         // The backup is verified twice: its file set must equal files.json exactly (no extras,
         // none missing), then every hash must match. Paths are compared with '/' separators as
         // files.json stores them.
-        var files = AtomicJson.Read<List<QFile>>(Path.Combine(backupPath, "files.json")); var userData = Path.Combine(backupPath, "UserData"); var actual = SafeFiles.EnumerateFiles(userData).Select(p => p.Replace(userData + Path.DirectorySeparatorChar, "", StringComparison.Ordinal).Replace(Path.DirectorySeparatorChar, '/')).ToHashSet(); if (!actual.SetEquals(files.Select(f => f.Path))) throw new RuntimeException("BackupInventoryMismatch", "Sicherungsinhalt entspricht nicht der Inventarliste."); foreach (var f in files) if (SafeFiles.Hash(SafeFiles.Resolve(userData, f.Path)) != f.ShaHex) throw new RuntimeException("BackupCorrupt", "Prüfsumme einer Sicherungsdatei ist fehlerhaft.");
+        var files = AtomicJson.Read<List<BackupFileEntry>>(Path.Combine(backupPath, "files.json")); var userData = Path.Combine(backupPath, "UserData"); var actual = SafeFiles.EnumerateFiles(userData).Select(p => p.Replace(userData + Path.DirectorySeparatorChar, "", StringComparison.Ordinal).Replace(Path.DirectorySeparatorChar, '/')).ToHashSet(); if (!actual.SetEquals(files.Select(f => f.Path))) throw new RuntimeException("BackupInventoryMismatch", "Sicherungsinhalt entspricht nicht der Inventarliste."); foreach (var f in files) if (SafeFiles.Hash(SafeFiles.Resolve(userData, f.Path)) != f.ShaHex) throw new RuntimeException("BackupCorrupt", "Prüfsumme einer Sicherungsdatei ist fehlerhaft.");
         // A restore point is made before the live UserData is touched. A leftover
         // "UserData.restore.next" is the staging copy of an interrupted restore; the backup holds
         // the same files, so it is removed and the copy starts afresh. A restore stopped after the
@@ -162,4 +162,4 @@ public sealed partial class RuntimeService
     public Task<ProfileSize> MeasureAsync(Profile profile, CancellationToken cancellationToken = default) => Task.Run(() => { cancellationToken.ThrowIfCancellationRequested(); var root = RequireRoot(profile); var game = SafeFiles.Size(Path.Combine(root, "Game")); var mods = SafeFiles.Size(Path.Combine(root, "Game", "Mods")); return new ProfileSize(game - mods, mods, SafeFiles.Size(Path.Combine(root, "UserData")), SafeFiles.Size(Path.Combine(root, "Sessions")), SafeFiles.Size(Path.Combine(root, "Backups")), DateTimeOffset.UtcNow); }, cancellationToken);
 }
 /// <summary>One entry of a backup's files.json, as BackupLockedAsync writes it.</summary>
-public sealed record QFile(string Path, string ShaHex, long Length);
+public sealed record BackupFileEntry(string Path, string ShaHex, long Length);

@@ -30,7 +30,7 @@ public sealed class BackupJobsTests : IDisposable
         var folder = f.Runtime.ListBackups(p)[1].Path;
         Assert.Equal("save", File.ReadAllText(Path.Combine(folder, "UserData", "Saves", "Kolonie.rws")));
         // files.json lists paths with '/', as RestoreAsync and "Inhalt prüfen" read them.
-        Assert.Equal(["Config/ModsConfig.xml", "Saves/Kolonie.rws"], AtomicJson.Read<List<QFile>>(Path.Combine(folder, "files.json")).Select(q => q.Path).Order(StringComparer.Ordinal));
+        Assert.Equal(["Config/ModsConfig.xml", "Saves/Kolonie.rws"], AtomicJson.Read<List<BackupFileEntry>>(Path.Combine(folder, "files.json")).Select(q => q.Path).Order(StringComparer.Ordinal));
     }
 
     [Fact] // 58: "Diese Sicherung wiederherstellen …", "Wiederherstellen"
@@ -81,7 +81,7 @@ public sealed class BackupJobsTests : IDisposable
         var p = await f.Profile("A");
         var backup = await f.Runtime.BackupAsync(p);
         var files = Path.Combine(backup.Path, "files.json");
-        AtomicJson.Write(files, AtomicJson.Read<List<QFile>>(files).Select(q => new { q.Path, Sha256 = q.ShaHex, SizeBytes = q.Length }));
+        AtomicJson.Write(files, AtomicJson.Read<List<BackupFileEntry>>(files).Select(q => new { q.Path, Sha256 = q.ShaHex, SizeBytes = q.Length }));
         // The backup of the current UserData, taken after staging, has no UserData to copy.
         Directory.Delete(Path.Combine(f.Root(p), "UserData"), true);
         var first = await Assert.ThrowsAnyAsync<IOException>(() => f.Runtime.RestoreTemplateBackupAsync(p, backup.Path, true, default));
