@@ -70,12 +70,12 @@ public sealed partial class RuntimeService
                     Path.GetFileName(p)
                         .Equals("About.xml", StringComparison.OrdinalIgnoreCase)))
             {
-                bool id = ConfigRules.ReadXml(existing).Root?.Elements()
+                bool duplicate = ConfigRules.ReadXml(existing).Root?.Elements()
                     .Any(e =>
                         e.Name.LocalName.Equals("packageId", StringComparison.OrdinalIgnoreCase)
                         && string.Equals(e.Value.Trim(), packageId, StringComparison.OrdinalIgnoreCase)
                     ) ?? false;
-                if (id)
+                if (duplicate)
                     throw new RuntimeException(
                         "DuplicateModIdentity", "Diese PackageId ist im Profil bereits vorhanden."
                     );
