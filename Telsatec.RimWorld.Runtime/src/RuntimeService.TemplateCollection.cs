@@ -131,7 +131,7 @@ public sealed partial class RuntimeService {
     if (referenceProfile is null)
       return info with { Sections = [.. info.Sections.Select(MarkUnknownLabels)] };
     TemplateDefinitionContext context = TemplateDefinitionsFor(referenceProfile, cancellationToken);
-    return info with { Sections = [.. info.Sections.Select(section => TemplateModel(section, context))] };
+    return info with { Sections = [.. info.Sections.Select(section => ApplyDefinitionLabels(section, context))] };
   }
   public TemplateCompatibility InspectTemplateCompatibility(Profile target, IReadOnlyList<TemplateReference> references, CancellationToken cancellationToken = default) {
     HashSet<string> missing = new();

@@ -108,7 +108,7 @@ public sealed partial class RuntimeService {
   /// Replaces definition names with the reference profile's labels. A known definition without a
   /// label is marked "Bezeichnung unbekannt", an unknown one "nicht aufgelöst".
   /// </summary>
-  private static TemplateSection TemplateModel(TemplateSection section, TemplateDefinitionContext context) => section with {
+  private static TemplateSection ApplyDefinitionLabels(TemplateSection section, TemplateDefinitionContext context) => section with {
     Fields = [.. section.Fields.Select(field => {
       if (field.Definition is null) return field;
       string? label = context.Labels.GetValueOrDefault(field.Definition);
