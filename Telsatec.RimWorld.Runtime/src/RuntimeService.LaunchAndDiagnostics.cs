@@ -288,15 +288,15 @@ public sealed partial class RuntimeService
                         else if (!Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase) || includeDesync) await AddFileAsync(path, "sessions/" + id + "/" + relative);
                     }
                     var session = sessions.Single(value => value.Id == id);
-                    await foreach (var o in ScanDiagnosticsAsync(profile, session, cancellationToken))
+                    await foreach (var evidence in ScanDiagnosticsAsync(profile, session, cancellationToken))
                     {
                         // Files already copied from the session directory are not added again from
                         // the UserData fallback.
-                        if (captured.Contains(o.Relative)) continue;
-                        var destination = "sessions/" + id + "/" + o.Relative;
-                        entries.Add(new { path = destination, status = o.Status, ownershipRule = "profile-userdata-fallback", sessionId = id, o.ModifiedUtc, candidates = o.CandidateSessions });
-                        if (o.Bytes is null) continue;
-                        if (o.Status == "ambiguous-session-time-window")
+                        if (captured.Contains(evidence.Relative)) continue;
+                        var destination = "sessions/" + id + "/" + evidence.Relative;
+                        entries.Add(new { path = destination, status = evidence.Status, ownershipRule = "profile-userdata-fallback", sessionId = id, evidence.ModifiedUtc, candidates = evidence.CandidateSessions });
+                        if (evidence.Bytes is null) continue;
+                        if (evidence.Status == "ambiguous-session-time-window")
                         {
                             if (!includeDesync)
                             {
@@ -306,20 +306,20 @@ public sealed partial class RuntimeService
                             // Ambiguous desync files are keyed by the SHA-256 of their content.
                             // Identical bytes that more than one session claims are stored once
                             // under unassigned/, and later copies become manifest references.
-                            var duplicateKey = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(o.Bytes));
+                            var duplicateKey = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(evidence.Bytes));
                             if (unassignedDesyncs.TryGetValue(duplicateKey, out var additionalPath))
-                                entries.Add(new { path = additionalPath, status = "unassigned-duplicate-content", contentSha256 = duplicateKey, originalRelative = o.Relative, o.ModifiedUtc, candidates = o.CandidateSessions });
+                                entries.Add(new { path = additionalPath, status = "unassigned-duplicate-content", contentSha256 = duplicateKey, originalRelative = evidence.Relative, evidence.ModifiedUtc, candidates = evidence.CandidateSessions });
                             else
                             {
-                                var unassignedPath = "unassigned/MpDesyncs/" + duplicateKey + "_" + System.IO.Path.GetFileName(o.Relative);
+                                var unassignedPath = "unassigned/MpDesyncs/" + duplicateKey + "_" + Path.GetFileName(evidence.Relative);
                                 unassignedDesyncs.Add(duplicateKey, unassignedPath);
-                                entries.Add(new { path = unassignedPath, status = "unassigned-ambiguous-session-time-window", contentSha256 = duplicateKey, o.ModifiedUtc, candidates = o.CandidateSessions, ruleBasis = "Nicht eindeutig zugeordnet" });
-                                await AddFileAsync(SafeFiles.Resolve(Path.Combine(root, "UserData"), o.Relative), unassignedPath, o.Bytes);
+                                entries.Add(new { path = unassignedPath, status = "unassigned-ambiguous-session-time-window", contentSha256 = duplicateKey, evidence.ModifiedUtc, candidates = evidence.CandidateSessions, ruleBasis = "Nicht eindeutig zugeordnet" });
+                                await AddFileAsync(SafeFiles.Resolve(Path.Combine(root, "UserData"), evidence.Relative), unassignedPath, evidence.Bytes);
                             }
                             continue;
                         }
-                        if (!includeDesync && o.Relative.StartsWith("MpDesyncs/", StringComparison.OrdinalIgnoreCase)) { entries.Add(new { path = destination, status = "omitted-desync-opt-in-required" }); continue; }
-                        await AddFileAsync(SafeFiles.Resolve(Path.Combine(root, "UserData"), o.Relative), destination, o.Bytes);
+                        if (!includeDesync && evidence.Relative.StartsWith("MpDesyncs/", StringComparison.OrdinalIgnoreCase)) { entries.Add(new { path = destination, status = "omitted-desync-opt-in-required" }); continue; }
+                        await AddFileAsync(SafeFiles.Resolve(Path.Combine(root, "UserData"), evidence.Relative), destination, evidence.Bytes);
                     }
                 }
                 foreach (var relative in configRelativePaths ?? ["Config/ModsConfig.xml"])
