@@ -122,7 +122,7 @@ internal static class ActivationLockDiagnostic
     }
     private struct UniqueProcess { public uint Pid; public System.Runtime.InteropServices.ComTypes.FILETIME StartTime; }
     [DllImport("rstrtmgr.dll",CharSet=CharSet.Unicode)]
-    private static extern int RmStartSession(out uint session,uint flags,System.Text.StringBuilder key);
+    private static extern int RmStartSession(out uint session,uint flags,StringBuilder key);
     [DllImport("rstrtmgr.dll",CharSet=CharSet.Unicode)]
     private static extern int RmRegisterResources(uint session,uint files,string[] names,uint apps,nint processes,uint services,nint serviceNames);
     [DllImport("rstrtmgr.dll")]
@@ -133,7 +133,7 @@ internal static class ActivationLockDiagnostic
     private static string FindLockOwners(string path)
     {
         // The session key buffer holds 32 characters plus the terminating null.
-        var key=new System.Text.StringBuilder(33);
+        var key=new StringBuilder(33);
         if(RmStartSession(out uint session,0,key)!=0)return "Sperrverursacher unbekannt.";
         try
         {

@@ -240,7 +240,7 @@ public sealed partial class RuntimeService
                 var unassignedDesyncs = new Dictionary<string, string>(StringComparer.Ordinal);
                 async Task AddFileAsync(string path, string destination, byte[]? preserved = null)
                 {
-                        var extension = System.IO.Path.GetExtension(path).ToLowerInvariant();
+                        var extension = Path.GetExtension(path).ToLowerInvariant();
                         var expanded = preserved is null && extension == ".zip";
                         // Text files get the secrets, known fields and user paths masked; the budget
                         // still counts their original length.

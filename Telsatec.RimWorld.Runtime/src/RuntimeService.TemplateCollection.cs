@@ -36,7 +36,7 @@ public sealed partial class RuntimeService {
           manifest.Entries.Add(new(relative, payload.Info.Sha256, payload.Bytes.Length, payload.Info.OriginalFilename, payload.Info.Kind, payload.Info.FormatVersion, payload.Annotations));
         }
         using Stream manifestStream = archive.CreateEntry("manifest.json").Open();
-        System.Text.Json.JsonSerializer.Serialize(manifestStream, manifest, AtomicJson.Options);
+        JsonSerializer.Serialize(manifestStream, manifest, AtomicJson.Options);
       }
       // File.Move without overwrite fails if the target appeared after the earlier existence
       // check. The finally block then removes the temporary file.
@@ -79,7 +79,7 @@ public sealed partial class RuntimeService {
     }
     // The lookup ignores case, so "Manifest.json" is also found here.
     if (!entries.TryGetValue("manifest.json", out ZipArchiveEntry? manifestEntry)) throw new InvalidDataException("Dies ist kein Launcher-Vorlagenpaket: manifest.json fehlt.");
-    TemplateArchiveManifest manifest = System.Text.Json.JsonSerializer.Deserialize<TemplateArchiveManifest>(ReadZipEntry(manifestEntry, 1024 * 1024), AtomicJson.Options)
+    TemplateArchiveManifest manifest = JsonSerializer.Deserialize<TemplateArchiveManifest>(ReadZipEntry(manifestEntry, 1024 * 1024), AtomicJson.Options)
       ?? throw new InvalidDataException("Vorlagenmanifest fehlt.");
     // Only schema 1 of this package kind is accepted, with 1 to 256 entries, the same range as
     // export.
