@@ -179,7 +179,7 @@ public sealed partial class RuntimeService
                 catch(Exception ex) when(ex is IOException or UnauthorizedAccessException)
                 { results.Add(new(old.Id,false,$"{old.Name}: Migration zurückgestellt · {ex.Message}\nHRESULT: 0x{ex.HResult:X8}\n{ex}")); }
             }
-            return (IReadOnlyList<ProfileMigrationResult>)results;
+            return results;
         },token);
     }
     private IReadOnlyList<ProfileMigrationResult> RecoverCompactMigrations(Library library)
