@@ -177,7 +177,7 @@ public sealed partial class RuntimeService
                 // the running total only grows by files actually returned.
                 if (
                     fileInfo.Length > MaximumTemplateArchiveBytes
-                    || sensitiveTotal + fileInfo.Length > 524288000L
+                    || sensitiveTotal + fileInfo.Length > MaximumDiagnosticsArchiveBytes
                 )
                 {
                     yield return new(relative, "omitted-size-limit", null, null, null);

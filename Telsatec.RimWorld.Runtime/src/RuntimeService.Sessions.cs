@@ -46,7 +46,7 @@ public sealed partial class RuntimeService
         await foreach (var evidence in ScanDiagnosticsAsync(profile, session, token))
         {
             var output = evidence.Bytes is null ? null : SafeFiles.Resolve(target, evidence.Relative); var previousLength = output is not null && File.Exists(output) ? new FileInfo(output).Length : 0;
-            var overrun = evidence.Bytes is not null && collected - previousLength + evidence.Bytes.Length > 500 * 1024 * 1024L;
+            var overrun = evidence.Bytes is not null && collected - previousLength + evidence.Bytes.Length > MaximumDiagnosticsArchiveBytes;
             // Every piece of evidence gets a manifest entry, including skipped or over-limit ones,
             // so gaps are recorded rather than silent.
             manifest.Add(new { evidence.Relative, Status = overrun ? "omitted-size-limit" : evidence.Status, evidence.ModifiedUtc, evidence.CandidateSessions });

@@ -16,7 +16,7 @@ public sealed partial class RuntimeService {
     TemplatePayload[] payloads = [.. references.Select(reference => ReadTemplate(reference)).DistinctBy(payload => payload.Info.Sha256)];
     // The limit is 100 MiB minus 1 MiB, which is 104,857,600 − 1,048,576 = 103,809,024 bytes of
     // raw template data.
-    if (payloads.Sum(payload => (long)payload.Bytes.Length) > 100L * 1024 * 1024 - 1024 * 1024)
+    if (payloads.Sum(payload => (long)payload.Bytes.Length) > MaximumTemplateArchiveBytes - 1024 * 1024)
       throw new InvalidDataException("Ein Vorlagenpaket darf höchstens 99 MiB Originaldateien enthalten.");
     string target = SafeFiles.Canonical(destinationPath); SafeFiles.RejectLinks(target);
     if (File.Exists(target) || Directory.Exists(target)) throw new IOException("Die ZIP-Zieldatei existiert bereits. Bitte einen neuen Namen wählen.");
@@ -48,7 +48,7 @@ public sealed partial class RuntimeService {
     using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
     // ZIP imports may be 2 MiB larger than the archive content limit to allow for headers and the
     // manifest. Single template files are capped at 16 MiB.
-    long maximum = Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase) ? MaximumTemplateArchiveBytes + 2L * 1024 * 1024 : 16L * 1024 * 1024;
+    long maximum = Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase) ? MaximumTemplateArchiveBytes + 2L * 1024 * 1024 : TemplateFormats.MaximumDocumentBytes;
     if (stream.Length > maximum) throw new InvalidDataException("Die Importdatei überschreitet die erlaubte Größe.");
     using MemoryStream result = new();
     stream.CopyTo(result);
@@ -95,7 +95,7 @@ public sealed partial class RuntimeService {
           || item.Path != "payload/" + item.Sha256 + TemplateFormats.Extension(item.TemplateKind) || !expected.Add(item.Path)
           || !entries.TryGetValue(item.Path, out ZipArchiveEntry? fileEntry) || item.SizeBytes != fileEntry.Length)
         throw new InvalidDataException("Vorlagenmanifest und ZIP-Inhalt sind widersprüchlich.");
-      byte[] data = ReadZipEntry(fileEntry, 16 * 1024 * 1024);
+      byte[] data = ReadZipEntry(fileEntry, TemplateFormats.MaximumDocumentBytes);
       TemplateInfo info = TemplateFormats.Inspect(data, item.Filename);
       // The payload is inspected again after reading, so a manifest claiming a different hash,
       // kind or format version than the bytes themselves is rejected.
@@ -205,7 +205,7 @@ public sealed partial class RuntimeService {
   private static byte[] ReadTemplateBytes(string path) {
     SafeFiles.RejectLinks(path);
     using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-    if (stream.Length > 16L * 1024 * 1024) throw new InvalidDataException("Die Vorlage ist größer als 16 MiB.");
+    if (stream.Length > TemplateFormats.MaximumDocumentBytes) throw new InvalidDataException("Die Vorlage ist größer als 16 MiB.");
     using MemoryStream memory = new();
     stream.CopyTo(memory);
     return memory.ToArray();
