@@ -193,15 +193,15 @@ public sealed partial class RuntimeService
         AtomicJson.Write(Path.Combine(target, "omissions.json"), omissions);
         AtomicJson.Write(Path.Combine(target, "session.json"), session);
         long total = 0; int count = 0;
-        foreach (var s in ListSessions(profile))
+        foreach (var stored in ListSessions(profile))
         {
-            var d = SafeFiles.Resolve(Path.Combine(root, "Sessions"), s.Id); var size = SafeFiles.Size(d);
+            var folder = SafeFiles.Resolve(Path.Combine(root, "Sessions"), stored.Id); var size = SafeFiles.Size(folder);
             // Retention keeps between 1 and 5 sessions and between 1 MiB and 500 MiB in total,
             // whatever the configured values are. Sessions beyond either limit are deleted, except
             // the session just finalized and any session still marked running. Those stay and
             // count toward the total.
             if (++count > Math.Clamp(SessionRetentionCount, 1, 5) || total + size > Math.Clamp(SessionHistoryMaximumBytes, 1024L * 1024, 500L * 1024 * 1024))
-            { if (s.Id != session.Id && s.Completeness != "running") { SafeFiles.DeleteTree(d); continue; } }
+            { if (stored.Id != session.Id && stored.Completeness != "running") { SafeFiles.DeleteTree(folder); continue; } }
             total += size;
         }
     }
@@ -307,8 +307,8 @@ public sealed partial class RuntimeService
                             // Identical bytes that more than one session claims are stored once
                             // under unassigned/, and later copies become manifest references.
                             var duplicateKey = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(evidence.Bytes));
-                            if (unassignedDesyncs.TryGetValue(duplicateKey, out var additionalPath))
-                                entries.Add(new { path = additionalPath, status = "unassigned-duplicate-content", contentSha256 = duplicateKey, originalRelative = evidence.Relative, evidence.ModifiedUtc, candidates = evidence.CandidateSessions });
+                            if (unassignedDesyncs.TryGetValue(duplicateKey, out var existingPath))
+                                entries.Add(new { path = existingPath, status = "unassigned-duplicate-content", contentSha256 = duplicateKey, originalRelative = evidence.Relative, evidence.ModifiedUtc, candidates = evidence.CandidateSessions });
                             else
                             {
                                 var unassignedPath = "unassigned/MpDesyncs/" + duplicateKey + "_" + Path.GetFileName(evidence.Relative);
