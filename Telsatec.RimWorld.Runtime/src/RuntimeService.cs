@@ -311,7 +311,7 @@ public sealed partial class RuntimeService
         if(Directory.Exists(profiles))foreach(var dir in Directory.EnumerateDirectories(profiles))
         {
             var manifest=Path.Combine(dir,"profile.json"); if(!File.Exists(manifest)) throw new RuntimeException("LibraryForeignContent","Unbekannter Profilordner: "+dir);
-            var p=AtomicJson.Read<Profile>(manifest,8*1024*1024); if(p.LibraryId!=library.Id || !string.Equals(RequireRoot(p),dir,SafeFiles.PathComparison)) throw new RuntimeException("OwnershipInvalid","Profilbesitz stimmt nicht überein.");
+            var profile=AtomicJson.Read<Profile>(manifest,8*1024*1024); if(profile.LibraryId!=library.Id || !string.Equals(RequireRoot(profile),dir,SafeFiles.PathComparison)) throw new RuntimeException("OwnershipInvalid","Profilbesitz stimmt nicht überein.");
             if(Directory.Exists(Path.Combine(dir,".transaction"))) throw new RuntimeException("LibraryBusy","Profiltransaktion zuerst abschließen.");
         }
         var installations=Path.Combine(library.RootPath,"Installations");
@@ -343,8 +343,8 @@ public sealed partial class RuntimeService
         // The version must be the first major.minor.build triple not preceded by a digit. The
         // build must parse to a value above zero, for example "1.5.4104 rev..." gives build 4104
         // and line "1.5".
-        var raw=File.ReadAllText(version);var m=Regex.Match(raw,@"(?<!\d)(?<major>\d+)\.(?<minor>\d+)\.(?<build>\d+)(?:\D|$)");
-        if(!m.Success||!long.TryParse(m.Groups["build"].Value,out var build)||build<=0) throw new RuntimeException("GameLayoutUnresolved","Version.txt enthält keinen eindeutigen RimWorld-Build.");
+        var raw=File.ReadAllText(version);var match=Regex.Match(raw,@"(?<!\d)(?<major>\d+)\.(?<minor>\d+)\.(?<build>\d+)(?:\D|$)");
+        if(!match.Success||!long.TryParse(match.Groups["build"].Value,out var build)||build<=0) throw new RuntimeException("GameLayoutUnresolved","Version.txt enthält keinen eindeutigen RimWorld-Build.");
         // The header check rejects anything that is not an x64 PE image with an optional header.
         // BadImageFormatException also covers files that are not PE at all.
         try{using var s=File.OpenRead(exe);using var pe=new System.Reflection.PortableExecutable.PEReader(s);if(pe.PEHeaders.CoffHeader.Machine != System.Reflection.PortableExecutable.Machine.Amd64 || pe.PEHeaders.PEHeader==null) throw new BadImageFormatException();}
@@ -364,7 +364,7 @@ public sealed partial class RuntimeService
         // package ids. Two copies that differ in any of these get different ids, while folder
         // order does not matter.
         var signature=Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(raw+"\0"+SafeFiles.Hash(exe)+"\0"+string.Join('\n',components.SelectMany(c=>c.PackageIds).Order(StringComparer.Ordinal)))));
-        return new GameRelease{ReleaseId="local-"+signature[..24],GameLine=m.Groups["major"].Value+"."+m.Groups["minor"].Value,Build=build,Rid="win-x64",PublishedUtc=DateTimeOffset.UtcNow,Components=components,
+        return new GameRelease{ReleaseId="local-"+signature[..24],GameLine=match.Groups["major"].Value+"."+match.Groups["minor"].Value,Build=build,Rid="win-x64",PublishedUtc=DateTimeOffset.UtcNow,Components=components,
             ExecutableRelativePath="RimWorldWin64.exe",ModRootRelativePath="Mods",VersionFileRelativePath="Version.txt",UnpackedSizeBytes=SafeFiles.Size(gameSourceRoot)};
     }
     private static string LocalPackageId(string about)
