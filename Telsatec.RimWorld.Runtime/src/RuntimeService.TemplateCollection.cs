@@ -142,9 +142,9 @@ public sealed partial class RuntimeService {
       TemplateInfo info = ReadTemplate(reference).Info;
       // Ideology templates depend on the Ideology DLC. All other kinds are checked against the
       // Prepare Carefully mod.
-      string dlc = info.Kind == TemplateKind.Ideology ? "ludeon.rimworld.ideology" : "EdB.PrepareCarefully";
-      if (!context.Installed.Contains(dlc)) missing.Add(info.Kind == TemplateKind.Ideology ? "Das Zielprofil enthält das Ideology-DLC nicht." : "Prepare Carefully ist im Zielprofil nicht installiert.");
-      else if (!context.Active.Contains(dlc)) missing.Add(dlc + " ist im Zielprofil nicht aktiviert.");
+      string requiredPackage = info.Kind == TemplateKind.Ideology ? "ludeon.rimworld.ideology" : "EdB.PrepareCarefully";
+      if (!context.Installed.Contains(requiredPackage)) missing.Add(info.Kind == TemplateKind.Ideology ? "Das Zielprofil enthält das Ideology-DLC nicht." : "Prepare Carefully ist im Zielprofil nicht installiert.");
+      else if (!context.Active.Contains(requiredPackage)) missing.Add(requiredPackage + " ist im Zielprofil nicht aktiviert.");
       string? gameVersion = info.GameVersion;
       // Accepts a saved version equal to the game line or starting with it plus a dot. For
       // example, with line "1.6" both "1.6" and "1.6.4000" match, but "1.60" does not.
