@@ -175,7 +175,6 @@ public sealed partial class RuntimeService {
   public TemplateInfo ReadTemplateDetails(TemplateReference reference) => ReadTemplate(reference).Info;
 
   private TemplatePayload ReadTemplate(TemplateReference reference, Profile? knownProfile = null) {
-    TemplateAnnotations annotations;
     if (reference.Source == "collection") {
       string folder = CollectionFolder(reference.Id);
       // Reads the stored metadata with an 8 MiB size cap before it is checked against the
@@ -198,8 +197,7 @@ public sealed partial class RuntimeService {
     string path = ResolveProfileTemplate(root, reference.RelativePath!);
     byte[] bytes = ReadTemplateBytes(path);
     TemplateInfo info = TemplateFormats.Inspect(bytes, Path.GetFileName(path));
-    annotations = ReadProfileAnnotations(reference, info.Sha256);
-    return new(info, bytes, annotations);
+    return new(info, bytes, ReadProfileAnnotations(reference, info.Sha256));
   }
 
   private static byte[] ReadTemplateBytes(string path) {
