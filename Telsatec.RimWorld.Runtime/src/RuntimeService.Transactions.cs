@@ -318,9 +318,9 @@ public sealed partial class RuntimeService
             // applies to game-release.json below.
             if (state.OldModpack is not null) AtomicJson.Write(modpackPath, state.OldModpack);
             else if (state.NewModpack is not null && File.Exists(modpackPath)) File.Delete(modpackPath);
-            var versionPath = Path.Combine(root, "game-release.json");
-            if (state.OldGameRelease is not null) AtomicJson.Write(versionPath, state.OldGameRelease);
-            else if (state.NewGameRelease is not null && File.Exists(versionPath)) File.Delete(versionPath);
+            var gameReleasePath = Path.Combine(root, "game-release.json");
+            if (state.OldGameRelease is not null) AtomicJson.Write(gameReleasePath, state.OldGameRelease);
+            else if (state.NewGameRelease is not null && File.Exists(gameReleasePath)) File.Delete(gameReleasePath);
             Save(state.OldProfile);
             UpdateCaller(profile, state.OldProfile);
         }
