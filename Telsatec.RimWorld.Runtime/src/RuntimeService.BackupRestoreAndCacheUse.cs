@@ -52,7 +52,7 @@ public sealed partial class RuntimeService
     }
     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return null; }
     }
-    public async Task RestoreUserDataBackupAsync(Profile profile, string backupPath, bool confirmed, CancellationToken cancellationToken)
+    public async Task RestoreTemplateBackupAsync(Telsatec.RimWorld.Shared.Profile profile, string backupPath, bool confirmed, CancellationToken cancellationToken)
     {
         // Restoring replaces the profile's UserData, so it runs only with explicit confirmation.
         if (!confirmed) throw new RuntimeException("ConfirmationRequired", "UserData-Wiederherstellung muss ausdrücklich bestätigt werden.");

@@ -75,8 +75,8 @@ public sealed class BackupJobsTests : IDisposable
         Assert.Equal(("save", false), (File.ReadAllText(Save(p)), Directory.Exists(staging)));
     }
 
-    [Fact] // RestoreUserDataBackupAsync: a failure once the copy is staged leaves no staging folder behind
-    public async Task RestoreUserDataBackup_FailingAfterStagingDoesNotBlockTheNextAttempt()
+    [Fact] // RestoreTemplateBackupAsync: a failure once the copy is staged leaves no staging folder behind
+    public async Task RestoreTemplateBackup_FailingAfterStagingDoesNotBlockTheNextAttempt()
     {
         var p = await f.Profile("A");
         var backup = await f.Runtime.BackupAsync(p);
@@ -84,9 +84,9 @@ public sealed class BackupJobsTests : IDisposable
         AtomicJson.Write(files, AtomicJson.Read<List<BackupFileEntry>>(files).Select(q => new { q.Path, Sha256 = q.ShaHex, SizeBytes = q.Length }));
         // The backup of the current UserData, taken after staging, has no UserData to copy.
         Directory.Delete(Path.Combine(f.Root(p), "UserData"), true);
-        var first = await Assert.ThrowsAnyAsync<IOException>(() => f.Runtime.RestoreUserDataBackupAsync(p, backup.Path, true, default));
+        var first = await Assert.ThrowsAnyAsync<IOException>(() => f.Runtime.RestoreTemplateBackupAsync(p, backup.Path, true, default));
         Assert.False(Directory.Exists(Path.Combine(f.Root(p), "UserData.restore-next")));
-        Assert.Equal(first.GetType(), (await Assert.ThrowsAnyAsync<IOException>(() => f.Runtime.RestoreUserDataBackupAsync(p, backup.Path, true, default))).GetType());
+        Assert.Equal(first.GetType(), (await Assert.ThrowsAnyAsync<IOException>(() => f.Runtime.RestoreTemplateBackupAsync(p, backup.Path, true, default))).GetType());
     }
 
     [Fact] // 59: "Sicherung löschen …"
